@@ -1,0 +1,6 @@
+namespace FentaLix
+{
+    internal static partial class ToolRegistry
+    {
+    }
+}
