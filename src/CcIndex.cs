@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Core = Autodesk.AutoCAD.ApplicationServices.Core;
 
 // FentaLix — CCINDEX: the project-wide index. CCINDEX maintains the persisted semantic index
 // of the whole project — host building + every referenced DWG.

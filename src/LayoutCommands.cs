@@ -1,4 +1,5 @@
 using System;
+using Exception = System.Exception;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
