@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using App = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -47,7 +48,7 @@ namespace FentaLix
             int made = 0;
             while (true)
             {
-                var pt = ed.GetPoint("\nPick a point inside an area to fill (Enter to finish): ");
+                var pt = ed.GetPoint(new PromptPointOptions("\nPick a point inside an area to fill (Enter to finish): ") { AllowNone = true });
                 if (pt.Status != PromptStatus.OK) break;
 
                 // Every closed loop traced under the pick is passed on for hatching.
@@ -67,6 +68,47 @@ namespace FentaLix
                 foreach (DBObject b in bounds) b.Dispose();
             }
             ed.WriteMessage($"\n{made} hatch(es) created on {Layer}.");
+        }
+
+        /// <summary>
+        /// One hatch per traced boundary, on the hatch layer, with the pattern's scale and angle.
+        /// Returns how many were made.
+        /// </summary>
+        internal static int HatchBounds(Transaction tr, Database db, DBObjectCollection bounds, string pattern, double scale, double angle)
+        {
+            LayerStandards.EnsureLayer(tr, db, Layer);
+            int made = 0;
+            foreach (DBObject b in bounds)
+            {
+                var loop = new Point2dCollection();
+                var bulges = new DoubleCollection();
+                if (b is Polyline pl)
+                {
+                    for (int i = 0; i < pl.NumberOfVertices; i++) { loop.Add(pl.GetPoint2dAt(i)); bulges.Add(pl.GetBulgeAt(i)); }
+                }
+                else if (b is Circle c)
+                {
+                    // A circle is two half-circle arcs (bulge 1 each).
+                    loop.Add(new Point2d(c.Center.X + c.Radius, c.Center.Y)); bulges.Add(1);
+                    loop.Add(new Point2d(c.Center.X - c.Radius, c.Center.Y)); bulges.Add(1);
+                }
+                else continue;
+                if (loop.Count < 2) continue;
+                // The loop closes back on its first vertex.
+                loop.Add(loop[0]); bulges.Add(0);
+
+                var h = new Hatch();
+                h.SetDatabaseDefaults();
+                h.Layer = Layer;
+                Txn.AppendToModelSpace(tr, db, h);
+                h.SetHatchPattern(HatchPatternType.PreDefined, pattern);
+                h.PatternScale = scale;
+                h.PatternAngle = angle;
+                h.AppendLoop(HatchLoopTypes.Outermost, loop, bulges);
+                h.EvaluateHatch(true);
+                made++;
+            }
+            return made;
         }
 
         /// <summary>

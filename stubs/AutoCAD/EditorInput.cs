@@ -251,7 +251,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 var l = Read(o.FullMessage());
                 if (IsCancel(l)) return new PromptPointResult(PromptStatus.Cancel);
                 l = l.Trim();
-                if (l.Length == 0) { if (allowNone) return new PromptPointResult(PromptStatus.None); continue; }
+                if (l.Length == 0) { if (allowNone) return new PromptPointResult(PromptStatus.None); Say("\nPoint or option keyword required."); continue; }
                 if (TryPoint(l, out var p)) { Core.Application.SetSystemVariable("LASTPOINT", p); return new PromptPointResult(PromptStatus.OK, l) { Value = p }; }
                 var k = o.Keywords.Match(l);
                 if (k != null) return new PromptPointResult(PromptStatus.Keyword, k.GlobalName);

@@ -182,3 +182,10 @@ namespace Autodesk.AutoCAD.Geometry
         public override Point3d EvaluatePoint(double param) => f(param);
     }
 }
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    public class Point2dCollection : System.Collections.Generic.List<Point2d> { }
+    public class Point3dCollection : System.Collections.Generic.List<Point3d> { }
+    public class DoubleCollection : System.Collections.Generic.List<double> { }
+}

@@ -380,15 +380,29 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Hatch : Entity
     {
-        string patternName = "SOLID"; double patternScale = 1, patternAngle;
-        internal List<List<Point2d>> loops = new List<List<Point2d>>();
+        string patternName = "SOLID"; double patternScale = 1, patternAngle; bool associative;
+        internal List<Polyline> loops = new List<Polyline>();
         public string PatternName => patternName;
         public double PatternScale { get => patternScale; set => patternScale = value; }
         public double PatternAngle { get => patternAngle; set => patternAngle = value; }
+        public bool Associative { get => associative; set => associative = value; }
         public void SetHatchPattern(HatchPatternType type, string name) { patternName = name; }
         public int NumberOfLoops => loops.Count;
-        internal override IEnumerable<Point3d> ExtentPoints() => loops.SelectMany(l => l).Select(p => new Point3d(p.X, p.Y, 0));
+        /// <summary>A loop of vertices with the bulge of each segment (the last vertex repeats the first).</summary>
+        public void AppendLoop(HatchLoopTypes loopType, Point2dCollection vertices, DoubleCollection bulges)
+        {
+            var pl = new Polyline { Closed = true };
+            int n = vertices.Count;
+            if (n > 1 && vertices[0] == vertices[n - 1]) n--;
+            for (int i = 0; i < n; i++) pl.AddVertexAt(i, vertices[i], i < bulges.Count ? bulges[i] : 0, 0, 0);
+            loops.Add(pl);
+        }
+        public void EvaluateHatch(bool underEstimateNumLines) { }
+        /// <summary>The outer loops' area less the holes (every loop after the first counts as a hole).</summary>
+        public double Area => loops.Count == 0 ? 0 : loops[0].Area - loops.Skip(1).Sum(l => l.Area);
+        internal override IEnumerable<Point3d> ExtentPoints() => loops.SelectMany(l => l.Sample());
     }
+    public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
 
     public class BlockReference : Entity
