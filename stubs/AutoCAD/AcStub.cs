@@ -18,6 +18,8 @@ namespace AcStub
         public static Action<string> Output { get; set; } = s => { Console.Out.Write(s); Console.Out.Flush(); };
         /// <summary>Repeat each line read after its prompt (for scripts and tests, where nobody typed it).</summary>
         public static bool Echo { get; set; }
+        /// <summary>Set when *cancel* (Esc) was read; the host clears it as each command starts.</summary>
+        public static bool Cancelled { get; set; }
 
         public static void Write(string s) => Output(s);
 
@@ -29,8 +31,8 @@ namespace AcStub
             bool queued;
             lock (pending) { queued = pending.Count > 0; line = queued ? pending.Dequeue() : null; }
             if (!queued) line = Source?.Invoke();
-            if (line != null && (Echo || queued)) Output(line);
-            if (line != null && (Echo || queued)) Output("\n");
+            if (line != null && line.Trim().Equals("*cancel*", StringComparison.OrdinalIgnoreCase)) Cancelled = true;
+            if (line != null && (Echo || queued)) Output(line + "\n");
             return line;
         }
 
@@ -45,11 +47,7 @@ namespace AcStub
                     for (int i = 0; i < parts.Length; i++)
                         if (i < parts.Length - 1 || parts[i].Length > 0) pending.Enqueue(parts[i]);
                 }
-            Sent?.Invoke();
         }
-        public static bool HasPending { get { lock (pending) return pending.Count > 0; } }
-        /// <summary>Raised when text is queued, so a waiting host can pick it up.</summary>
-        public static event Action Sent;
     }
 
     /// <summary>What the host program tells the stand-in: commands starting and ending, idle time, the window.</summary>

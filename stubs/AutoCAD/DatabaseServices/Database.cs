@@ -66,8 +66,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class Database : RXObject
     {
         readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
-        internal long HandSeed = 1;
-        internal long NextHandle => HandSeed;
+        internal long HandSeed { get; set; } = 1;
         internal Dictionary<string, object> Vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         internal ObjectId blockTable, layerTable, linetypeTable, textStyleTable, regAppTable, dimStyleTable, nod, layoutDict;
         internal ObjectId continuous, byLayer, byBlock, layer0, dimStandard;

@@ -177,7 +177,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var sb = new StringBuilder();
             sb.Append(Header).Append('\n');
-            sb.Append("HANDSEED ").Append(db.NextHandle.ToString("X", Inv)).Append('\n');
+            sb.Append("HANDSEED ").Append(db.HandSeed.ToString("X", Inv)).Append('\n');
             sb.Append("SYSVARS "); Write(sb, db.Vars); sb.Append('\n');
             foreach (var o in db.AllObjects())
             {

@@ -23,7 +23,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Add(SymbolTableRecord value)
         {
             if (db == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-            if (string.IsNullOrEmpty(value.Name) && !(value is BlockTableRecord b && b.anonymous)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "record has no name");
+            if (string.IsNullOrEmpty(value.Name)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "record has no name");
             if (!string.IsNullOrEmpty(value.Name) && Has(value.Name)) throw new Runtime.Exception(ErrorStatus.DuplicateKey, "duplicate record name " + value.Name);
             db.TransactionManager.TopTransaction?.NoteWrite(this);
             return AddRecord(value);
@@ -33,7 +33,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             r.ownerId = ObjectId;
             var id = db.Register(r);
-            if (r is BlockTableRecord b && b.anonymous && string.IsNullOrEmpty(r.Name)) r.Name = "*U" + id.Handle.Value;
             entries.Add(id);
             return id;
         }
@@ -94,13 +93,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static string PaperSpace => "*Paper_Space";
         internal List<ObjectId> ents = new List<ObjectId>();
         internal ObjectId layoutId;
-        internal bool anonymous;
         internal string pathName = "";
         Geometry.Point3d origin;
 
         public bool IsLayout => !layoutId.IsNull;
         public ObjectId LayoutId => layoutId;
-        public bool IsAnonymous => anonymous || name.StartsWith("*U", StringComparison.OrdinalIgnoreCase);
+        public bool IsAnonymous => name.StartsWith("*U", StringComparison.OrdinalIgnoreCase);
         /// <summary>An xref block: its contents are those of the drawing file at PathName.</summary>
         public bool IsFromExternalReference => pathName.Length > 0;
         public bool IsResolved => IsFromExternalReference && AcStub.Xrefs.Resolve(this) != null;
