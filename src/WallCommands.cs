@@ -131,7 +131,7 @@ namespace FentaLix
                     // returns in either case.
                     if (ProjectEdit.EditFloor(filehit.AbsPath, (t, fd) =>
                         {
-                            fid = WallBuilder.CreateAxis(t, fd, filePts, width, role, fill);
+                            fid = WallBuilder.CreateAxis(t, fd, filePts, width, role, fill: fill);
                             WallHealer.HealAll(t, fd);
                             RoomBuilder.RefreshDb(t, fd);
                         }))
@@ -148,7 +148,7 @@ namespace FentaLix
                 WallReactor.Suspend();
                 try
                 {
-                    Txn.Run<Guid>((tr, db) => id = WallBuilder.CreateAxis(tr, db, pts, width, role, fill));
+                    Txn.Run<Guid>((tr, db) => id = WallBuilder.CreateAxis(tr, db, pts, width, role, fill: fill));
                 }
                 finally
                 {
