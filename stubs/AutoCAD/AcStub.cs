@@ -80,13 +80,19 @@ namespace AcStub
     {
         static readonly Dictionary<string, (DateTime stamp, Database db)> cache = new Dictionary<string, (DateTime, Database)>(StringComparer.OrdinalIgnoreCase);
 
-        internal static Database Resolve(BlockTableRecord b)
+        /// <summary>The xref's file: a relative PathName is looked for next to the host drawing, as AutoCAD does.</summary>
+        static string FileOf(BlockTableRecord b)
         {
             string path = b.PathName;
             if (!Path.IsPathRooted(path) && b.Database != null && b.Database.Filename.Length > 0)
                 path = Path.Combine(Path.GetDirectoryName(b.Database.Filename), path);
-            if (!File.Exists(path)) return null;
-            path = Path.GetFullPath(path);
+            return File.Exists(path) ? Path.GetFullPath(path) : null;
+        }
+
+        internal static Database Resolve(BlockTableRecord b)
+        {
+            string path = FileOf(b);
+            if (path == null) return null;
             var stamp = File.GetLastWriteTimeUtc(path);
             if (cache.TryGetValue(path, out var c) && c.stamp == stamp) return c.db;
             var db = new Database(false, true);
@@ -95,7 +101,12 @@ namespace AcStub
             return db;
         }
 
-        internal static void Forget(string path) => cache.Remove(Path.GetFullPath(path));
+        /// <summary>Drops the cached copy, so the block shows the file as it is now on its next use (XREF Reload).</summary>
+        internal static void Forget(BlockTableRecord b)
+        {
+            string path = FileOf(b);
+            if (path != null) cache.Remove(path);
+        }
 
         internal static List<ObjectId> Contents(BlockTableRecord b)
         {

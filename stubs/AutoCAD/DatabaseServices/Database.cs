@@ -191,6 +191,32 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Filename = full;
         }
 
+        // ---- xrefs and copies between drawings ----
+        /// <summary>Adds an xref block named blockName for the drawing file; a relative path is found next to this drawing.
+        /// Its contents are the file's model space, read when first shown (AcStub.Xrefs).</summary>
+        public ObjectId AttachXref(string fileName, string blockName)
+        {
+            var bt = (BlockTable)blockTable.Target;
+            return bt.Add(new BlockTableRecord { Name = blockName, PathName = fileName });
+        }
+
+        /// <summary>Reads the xrefs' files again, so their blocks show what the files hold now.</summary>
+        public void ReloadXrefs(ObjectIdCollection xrefBlockIds)
+        {
+            foreach (ObjectId id in xrefBlockIds)
+                if (id.Target is BlockTableRecord b && b.IsFromExternalReference) AcStub.Xrefs.Forget(b);
+        }
+
+        /// <summary>Copies the entities into a block of another drawing (id: e.g. its model space). What they use that the
+        /// other drawing lacks (layers, block definitions, registered applications) comes along; records it already has
+        /// are kept (this stand-in treats every cloning mode as Ignore). mapping receives source id -> copy id.</summary>
+        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
+        {
+            var owner = id.Target as BlockTableRecord ?? throw new Runtime.Exception(ErrorStatus.InvalidInput, "the owner must be a block of the other drawing");
+            foreach (ObjectId src in identifiers)
+                if (src.Target is Entity e) mapping.map[src] = Cloning.EntityInto(e, owner);
+        }
+
         /// <summary>Loads a linetype definition by name from the host's linetype file (acad.lin holds the standard ones).</summary>
         public void LoadLineTypeFile(string ltName, string filename)
         {

@@ -401,6 +401,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The outer loops' area less the holes (every loop after the first counts as a hole).</summary>
         public double Area => loops.Count == 0 ? 0 : loops[0].Area - loops.Skip(1).Sum(l => l.Area);
         internal override IEnumerable<Point3d> ExtentPoints() => loops.SelectMany(l => l.Sample());
+        public override void TransformBy(Matrix3d m) { foreach (var l in loops) l.TransformBy(m); }
     }
     public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
@@ -466,6 +467,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d DimLinePoint { get => dimLine; set => dimLine = value; }
         public override double Measurement => x1.DistanceTo(x2);
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { x1, x2, dimLine };
+        public override void TransformBy(Matrix3d m) { x1 = x1.TransformBy(m); x2 = x2.TransformBy(m); dimLine = dimLine.TransformBy(m); TextPosition = TextPosition.TransformBy(m); }
     }
 
     public class RotatedDimension : Dimension
@@ -480,6 +482,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The distance measured along the dimension's direction.</summary>
         public override double Measurement => Math.Abs((x2 - x1).DotProduct(new Vector3d(Math.Cos(rotation), Math.Sin(rotation), 0)));
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { x1, x2, dimLine };
+        // Moves only (the direction stays): what copying a plan between drawings needs.
+        public override void TransformBy(Matrix3d m) { x1 = x1.TransformBy(m); x2 = x2.TransformBy(m); dimLine = dimLine.TransformBy(m); TextPosition = TextPosition.TransformBy(m); }
     }
 
     public class Viewport : Entity
