@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Xunit;
+
+namespace FentaLix.Tests
+{
+    public class ProjectTests : IDisposable
+    {
+        string dir;
+
+        public void Dispose() { if (dir != null) Directory.Delete(dir, true); }
+
+        /// <summary>A new drawing saved as host.dwg in a fresh folder, set up with two floors 40 m apart.</summary>
+        string TwoFloorHost(out string report)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "fentalix-project-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Cad.Run("SAVEAS " + Path.Combine(dir, "host.dwg"));
+            report = ProjectScaffold.Run("Tower", 2, "Ground,First", 3000, 0, 0, 40000);
+            return dir;
+        }
+
+        static ObjectId[] ModelSpaceOf(Transaction tr, Database db) =>
+            ((BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead))
+                .Cast<ObjectId>().ToArray();
+
+        [Fact]
+        public void Two_floors_get_their_files_their_xrefs_and_the_manifest_and_a_rerun_changes_nothing()
+        {
+            string dir = TwoFloorHost(out string report);
+
+            Assert.Contains("2 floor(s) set up, 0 already existed", report);
+            Assert.True(File.Exists(Path.Combine(dir, "Tower-L0.dwg")));
+            Assert.True(File.Exists(Path.Combine(dir, "Tower-L1.dwg")));
+            var m = ManifestJson.Parse(File.ReadAllText(Path.Combine(dir, "host.ccproject.json")));
+            Assert.Equal("Tower", m.Project);
+            Assert.Equal("host.dwg", m.Host);
+            Assert.Equal(new[] { "Tower-L0.dwg", "Tower-L1.dwg" }, m.Floors.Select(f => f.File));
+            Assert.Equal("First", m.Floor(1).Name);
+            Assert.Equal(3000, m.Floor(1).FFL);
+            Assert.Equal(40000, m.Floor(1).Insert.X);
+            var xrefs = Cad.Read(tr => ProjectModel.ListXrefs(tr, Cad.Db, null));
+            Assert.Equal(new[] { Path.Combine(dir, "Tower-L0.dwg"), Path.Combine(dir, "Tower-L1.dwg") }, xrefs.Select(x => x.FullPath).OrderBy(p => p));
+            Assert.Equal(new[] { 0.0, 40000.0 }, xrefs.Select(x => x.Inserts.Single().X).OrderBy(x => x));
+            // The host's NOD holds the same manifest as the sidecar.
+            Assert.Equal(2, Cad.Read(tr => ProjectModel.LoadNod(tr, Cad.Db)).Floors.Count);
+
+            string again = ProjectScaffold.Run("Tower", 2, "", 3000, 0, 0, 40000);
+            Assert.Contains("0 floor(s) set up, 2 already existed", again);
+            Assert.Equal(2, Cad.Read(tr => ProjectModel.ListXrefs(tr, Cad.Db, null)).Count);
+        }
+
+        [Fact]
+        public void A_line_written_into_a_floor_file_shows_in_the_host_through_its_xref()
+        {
+            string dir = TwoFloorHost(out _);
+            var hit = Cad.Read(tr => ProjectEdit.HitTest(tr, Cad.Db, new Point3d(41000, 500, 0)));
+            Assert.Equal("Tower-L1.dwg", hit.File);
+            Assert.Equal(40000, hit.Offset.X);
+
+            bool ok = ProjectEdit.EditFloor(hit.AbsPath, (tr, db) =>
+                Txn.AppendToModelSpace(tr, db, new Line(new Point3d(1000, 0, 0), new Point3d(5000, 2000, 0))));
+
+            Assert.True(ok);
+            using (var file = new Database(false, true))
+            {
+                file.ReadDwgFile(hit.AbsPath, FileOpenMode.OpenForReadAndAllShare, false, null);
+                using (var tr = file.TransactionManager.StartTransaction())
+                    Assert.Equal(new Point3d(1000, 0, 0), ModelSpaceOf(tr, file).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>().Single().StartPoint);
+            }
+            // In the host the line sits where it was drawn: file coordinates + the xref's insert.
+            var ext = Cad.ModelSpace<BlockReference>().Single(b => b.Position.X == 40000).GeometricExtents;
+            Assert.Equal(new Point3d(41000, 0, 0), ext.MinPoint);
+            Assert.Equal(new Point3d(45000, 2000, 0), ext.MaxPoint);
+        }
+
+        [Fact]
+        public void A_point_outside_every_floor_is_on_no_floor()
+        {
+            TwoFloorHost(out _);
+            // Empty floors claim 24 m squares around (0,0) and (40000,0).
+            Assert.Null(Cad.Read(tr => ProjectEdit.HitTest(tr, Cad.Db, new Point3d(20000, 0, 0))));
+            Assert.Null(Cad.Read(tr => ProjectEdit.HitTest(tr, Cad.Db, new Point3d(0, 30000, 0))));
+            Assert.Equal("L0", Cad.Read(tr => ProjectEdit.HitTest(tr, Cad.Db, new Point3d(-11000, 11000, 0))).FloorKey);
+        }
+
+        [Fact]
+        public void The_push_moves_what_was_drawn_in_the_host_over_a_floor_into_that_floor_file()
+        {
+            string dir = TwoFloorHost(out _);
+            Cad.Write(tr => Txn.AppendToModelSpace(tr, Cad.Db, new Line(new Point3d(42000, 1000, 0), new Point3d(46000, 1000, 0))));
+            Cad.Write(tr => Txn.AppendToModelSpace(tr, Cad.Db, new Line(new Point3d(20000, 0, 0), new Point3d(21000, 0, 0))));
+
+            int moved = ProjectPush.PushAll(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
+
+            Assert.Equal(1, moved);
+            Assert.False(ProjectPush.LastRunHadFailures);
+            // The line between the floors stays in the host; the other one is now in Tower-L1.dwg at file coordinates.
+            Assert.Equal(20000, Cad.ModelSpace<Line>().Single().StartPoint.X);
+            var ext = Cad.ModelSpace<BlockReference>().Single(b => b.Position.X == 40000).GeometricExtents;
+            Assert.Equal(new Point3d(42000, 1000, 0), ext.MinPoint);
+            Assert.Equal(0, ProjectPush.PushAll(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument));
+        }
+    }
+}
