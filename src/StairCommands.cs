@@ -397,7 +397,7 @@ namespace FentaLix
                         if (Overlap(q, band))
                         {
                             var c = Mid(q);
-                            return $"the stair body near ({c.X:0},{c.Y:0}) runs into a {m.Role} wall — keep it clear of every wall face";
+                            return $"the stair body near ({c.X:0},{c.Y:0}) runs into a wall ({m.Role}) — keep it clear of every wall face";
                         }
 
             Vector3d d0 = (cl[1] - cl[0]).GetNormal();

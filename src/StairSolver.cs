@@ -49,9 +49,9 @@ namespace FentaLix
 
             if (key == "U")
             {
-                // The odd riser goes to the lower flight, as the folded tread walk gives the odd
-                // tread to it (StairPath.TreadWalk).
-                s.Flight1Risers = (n + 1) / 2;
+                // The odd riser goes to the upper flight, as in the rise profile StairPath.Runs
+                // draws the sections from: 17 risers climb 8 to the landing and 9 from it.
+                s.Flight1Risers = n / 2;
                 s.Flight2Risers = n - s.Flight1Risers;
                 // One flight's treads plus a landing as deep as the stair is wide.
                 s.RunLength = (s.Treads + 1) / 2 * s.Going + width;

@@ -41,10 +41,10 @@ namespace FentaLix.Tests
         }
 
         [Theory]
-        [InlineData(3000, 9, 8)]
-        [InlineData(2400, 7, 6)]
+        [InlineData(3000, 8, 9)]
+        [InlineData(2400, 6, 7)]
         [InlineData(3600, 10, 10)]
-        public void A_U_splits_the_risers_over_two_flights_the_odd_one_below(double h, int f1, int f2)
+        public void A_U_splits_the_risers_over_two_flights_the_odd_one_above(double h, int f1, int f2)
         {
             var s = StairSolver.Solve(h, 0, 1000, "dog-leg");
 
