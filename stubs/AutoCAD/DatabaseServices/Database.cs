@@ -63,7 +63,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectErasedEventArgs(DBObject o, bool erased) { DBObject = o; Erased = erased; }
     }
 
-    public sealed class Database : RXObject
+    public sealed partial class Database : RXObject
     {
         readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
         internal long HandSeed { get; set; } = 1;
@@ -121,6 +121,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ObjectAppended?.Invoke(this, new ObjectEventArgs(o));
             return o.ObjectId;
         }
+        /// <summary>Gives an object that is still being filled its handle; ObjectAppended is raised once it is.</summary>
+        internal ObjectId Reserve(DBObject o) { Attach(o, HandSeed); TransactionManager.TopTransaction?.NoteCreated(o); return o.ObjectId; }
+        internal void RaiseAppended(DBObject o) => ObjectAppended?.Invoke(this, new ObjectEventArgs(o));
         internal void Attach(DBObject o, long h) { o.db = this; o.handle = h; objects[h] = o; if (h >= HandSeed) HandSeed = h + 1; }
         internal void Detach(DBObject o) { objects.Remove(o.handle); o.db = null; o.handle = 0; }
         internal DBObject Find(long h) => objects.TryGetValue(h, out var o) ? o : null;

@@ -92,7 +92,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal sealed class Reader
         {
             readonly string s; int i; readonly Database db;
-            public Reader(string text, Database db) { s = text; this.db = db; }
+            readonly Func<ObjectId, ObjectId> ids;
+            /// <summary>ids, when given, translates each id read (cloning into another database).</summary>
+            public Reader(string text, Database db, Func<ObjectId, ObjectId> ids = null) { s = text; this.db = db; this.ids = ids; }
             public bool AtEnd { get { SkipWs(); return i >= s.Length; } }
             void SkipWs() { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
             char Next() { SkipWs(); return s[i++]; }
@@ -135,7 +137,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     case 'P': { var p = Until(';').Split(','); return new Point3d(D(p[0]), D(p[1]), D(p[2])); }
                     case 'V': { var p = Until(';').Split(','); return new Vector3d(D(p[0]), D(p[1]), D(p[2])); }
                     case 'Q': { var p = Until(';').Split(','); return new Point2d(D(p[0]), D(p[1])); }
-                    case 'H': { long h = long.Parse(Until(';'), NumberStyles.HexNumber, Inv); return h == 0 ? ObjectId.Null : new ObjectId(db, h); }
+                    case 'H':
+                        {
+                            long h = long.Parse(Until(';'), NumberStyles.HexNumber, Inv);
+                            if (h == 0) return ObjectId.Null;
+                            return ids == null ? new ObjectId(db, h) : ids(new ObjectId(db, h));
+                        }
                     case 'C': return Color.FromColorIndex(ColorMethod.ByAci, short.Parse(Until(';'), Inv));
                     case 'M':
                         {

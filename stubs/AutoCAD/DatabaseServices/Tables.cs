@@ -272,7 +272,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class IdMapping : DisposableWrapper, IEnumerable
     {
         internal readonly Dictionary<ObjectId, ObjectId> map = new Dictionary<ObjectId, ObjectId>();
-        public IEnumerator GetEnumerator() => map.Select(kv => new IdPair(kv.Key, kv.Value, true)).ToList().GetEnumerator();
+        /// <summary>Sources mapped to a record the destination already had (not cloned).</summary>
+        internal readonly HashSet<ObjectId> kept = new HashSet<ObjectId>();
+        public IEnumerator GetEnumerator() => map.Select(kv => new IdPair(kv.Key, kv.Value, !kept.Contains(kv.Key))).ToList().GetEnumerator();
     }
 
     public struct IdPair
