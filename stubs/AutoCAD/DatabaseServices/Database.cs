@@ -63,7 +63,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectErasedEventArgs(DBObject o, bool erased) { DBObject = o; Erased = erased; }
     }
 
-    public sealed class Database : RXObject
+    public sealed partial class Database : RXObject
     {
         readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
         internal long HandSeed { get; set; } = 1;
@@ -121,6 +121,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ObjectAppended?.Invoke(this, new ObjectEventArgs(o));
             return o.ObjectId;
         }
+        /// <summary>Gives an object that is still being filled its handle; ObjectAppended is raised once it is.</summary>
+        internal ObjectId Reserve(DBObject o) { Attach(o, HandSeed); TransactionManager.TopTransaction?.NoteCreated(o); return o.ObjectId; }
+        internal void RaiseAppended(DBObject o) => ObjectAppended?.Invoke(this, new ObjectEventArgs(o));
         internal void Attach(DBObject o, long h) { o.db = this; o.handle = h; objects[h] = o; if (h >= HandSeed) HandSeed = h + 1; }
         internal void Detach(DBObject o) { objects.Remove(o.handle); o.db = null; o.handle = 0; }
         internal DBObject Find(long h) => objects.TryGetValue(h, out var o) ? o : null;
@@ -205,16 +208,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             foreach (ObjectId id in xrefBlockIds)
                 if (id.Target is BlockTableRecord b && b.IsFromExternalReference) AcStub.Xrefs.Forget(b);
-        }
-
-        /// <summary>Copies the entities into a block of another drawing (id: e.g. its model space). What they use that the
-        /// other drawing lacks (layers, block definitions, registered applications) comes along; records it already has
-        /// are kept (this stand-in treats every cloning mode as Ignore). mapping receives source id -> copy id.</summary>
-        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
-        {
-            var owner = id.Target as BlockTableRecord ?? throw new Runtime.Exception(ErrorStatus.InvalidInput, "the owner must be a block of the other drawing");
-            foreach (ObjectId src in identifiers)
-                if (src.Target is Entity e) mapping.map[src] = Cloning.EntityInto(e, owner);
         }
 
         /// <summary>Loads a linetype definition by name from the host's linetype file (acad.lin holds the standard ones).</summary>
