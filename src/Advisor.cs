@@ -133,7 +133,7 @@ namespace FentaLix {
         /// A straight flight needs a depth of (treads+1) x going; a shallower stair
         /// footprint is raised to fit and the adjusted footprint is reported back.
         /// </summary>
-        internal static (double W, double D, string Note) StairFootprint(string element, double w, double d) {
+        internal static (double Width, double Depth, string Note) StairFootprint(string element, double w, double d) {
             if (!string.Equals(element, "stair", StringComparison.OrdinalIgnoreCase)) return (w, d, "");
             // A non-positive width falls back to 1000 mm before solving.
             if (w <= 0) w = 1000;
