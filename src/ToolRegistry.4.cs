@@ -491,7 +491,7 @@ namespace FentaLix
             SectionReactor.Start();
             // An explicit call asks for an immediate rebuild. The reactor is started first so the
             // regeneration has a running reactor to act on.
-            int n = SectionReactor.Regenerate(immediate: true); // explicit call = immediate rebuild
+            int n = SectionReactor.Regenerate(force: true); // explicit call = immediate rebuild
             return n > 0 ? $"{n} section/elevation view(s) rebuilt" : "no section/elevation views stored yet — draw one with draw_section or draw_elevation";
         }
 

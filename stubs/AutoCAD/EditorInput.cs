@@ -231,6 +231,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public Document Document => doc;
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
+        ViewTableRecord view = new ViewTableRecord();
+        /// <summary>The current view, as a copy (changing it does not zoom).</summary>
+        public ViewTableRecord GetCurrentView() => new ViewTableRecord { CenterPoint = view.CenterPoint, Height = view.Height, Width = view.Width };
+        /// <summary>Zooms: only the view changes, nothing in the drawing.</summary>
+        public void SetCurrentView(ViewTableRecord value) => view = new ViewTableRecord { CenterPoint = value.CenterPoint, Height = value.Height, Width = value.Width };
+
         public void WriteMessage(string message, params object[] parameter)
             => AcStub.CommandLine.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
 

@@ -129,7 +129,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             long v = long.Parse(Until(';'), Inv);
                             var u = Nullable.GetUnderlyingType(t) ?? t;
                             if (u.IsEnum) return Enum.ToObject(u, v);
-                            if (u == typeof(object)) return (int)v;
+                            // Untyped values (a TypedValue's) come back as int, or as long when an int cannot hold them (group 160).
+                            if (u == typeof(object)) return v >= int.MinValue && v <= int.MaxValue ? (object)(int)v : v;
                             return Convert.ChangeType(v, u, Inv);
                         }
                     case 'P': { var p = Until(';').Split(','); return new Point3d(D(p[0]), D(p[1]), D(p[2])); }

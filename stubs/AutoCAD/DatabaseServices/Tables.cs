@@ -55,6 +55,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDependent => name.Contains("|");
     }
 
+    /// <summary>A named view; the editor's current view is one too (its centre and size in model space).</summary>
+    public class ViewTableRecord : SymbolTableRecord
+    {
+        public Geometry.Point2d CenterPoint { get; set; }
+        public double Height { get; set; } = 297;
+        public double Width { get; set; } = 420;
+    }
+
     public sealed class BlockTable : SymbolTable { }
     public sealed class LayerTable : SymbolTable { }
     public sealed class LinetypeTable : SymbolTable { }
