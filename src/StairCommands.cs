@@ -261,9 +261,12 @@ namespace FentaLix
             int placed = DrawPlan(tr, def, rec, cl, walls);
             // The reference sits at the origin, so the block's coordinates are world coordinates:
             // readers shift the stored path by the block's position and find it where it was built.
-            var br = new BlockReference(Point3d.Origin, defId) { Layer = StairLayer };
-            br.XData = WallXData.StairXData(rec);
+            var br = new BlockReference(Point3d.Origin, defId);
             Txn.AppendToModelSpace(tr, db, br);
+            // Layer and XData once the reference is in its drawing: a floor file edited as a side
+            // database is not the working database a loose entity looks its layer up in.
+            br.Layer = StairLayer;
+            br.XData = WallXData.StairXData(rec);
             StairStore.Save(tr, db, rec);
             return Report(rec, sol, cl, placed);
         }
