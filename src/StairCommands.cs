@@ -220,14 +220,16 @@ namespace FentaLix
         /// A straight flight from two corners runs the full solved length when the second corner is
         /// only a direction (<paramref name="fullLength"/>); otherwise the corners are kept.
         /// </summary>
-        private static List<Point3d> ShapePath(List<Point3d> pts, StairSolution sol, double width, int side, bool fullLength)
+        private static List<Point3d> ShapePath(List<Point3d> pts, StairSolution sol, double width, int side, bool fullLength,
+            int fold = 0)
         {
             if (pts.Count > 2) return pts;
             Vector3d u = (pts[1] - pts[0]).GetNormal(), left = Left(u);
             if (sol.TypeKey == "U")
             {
                 double half = width / 2;
-                int fold = side == 0 ? 1 : side;
+                // The return flight folds to the body's side; on the axis (side 0) to the left.
+                if (fold == 0) fold = side == 0 ? 1 : side;
                 Point3d c0 = pts[0] + left * (side * half);
                 // The lower flight's treads stand a going apart from one going in (StairPath's
                 // folded walk anchors them half a width before the turn), so its leg runs on half a
@@ -284,7 +286,10 @@ namespace FentaLix
                 // the side of the first flight that the stored axis was offset from.
                 Vector3d u = (path[1] - path[0]).GetNormal();
                 Point3d edge = path[0] - Left(u) * (old.Side * old.Width / 2);
-                path = ShapePath(new List<Point3d> { edge, edge + u }, sol, w, side, true);
+                // It keeps the way it folded, unless its side was flipped.
+                int fold = (path[2] - path[1]).DotProduct(Left(u)) >= 0 ? 1 : -1;
+                if (side != old.Side) fold = -fold;
+                path = ShapePath(new List<Point3d> { edge, edge + u }, sol, w, side, true, fold);
             }
             var why = StairPath.ValidatePath(path, w);
             if (why != null) return "error: " + why + " — the stair is unchanged";
