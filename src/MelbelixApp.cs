@@ -17,6 +17,11 @@ namespace FentaLix
         {
             Headless = NoMainWindow();
             MainThread.Capture();
+            MelbelixTypes.RegisterAll();
+            WallReactor.Start();
+            RefEditFlow.Start();
+            ProjectWatcher.Start();
+            SwapUi.Register();
         }
 
         public void Terminate() { }

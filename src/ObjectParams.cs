@@ -14,7 +14,8 @@ namespace FentaLix
     {
         public double Width;          // opening width (stair width for stairs)
         public double WallWidth;      // host wall thickness
-        /// <summary>Hand bits: bit 0 swings to the wall's right (-Y), bit 1 hinges on jamb B (+X).</summary>
+        /// <summary>Hand bits, as the edit dialog lists them: bit 0 hinges on jamb B (+X) rather than A,
+        /// bit 1 opens to the far side (the wall's right, -Y) rather than the near one.</summary>
         public int Hand;
         public int Risers, Flight1Risers, Flight2Risers;
         public double Riser, Going, Height;
@@ -28,9 +29,9 @@ namespace FentaLix
 
         public double Half => Width / 2.0;
         public double HalfWall => WallWidth / 2.0;
-        public bool HingeB => (Hand & 2) != 0;
-        /// <summary>+1 when the leaf swings to the wall's left side, -1 to its right.</summary>
-        public int Side => (Hand & 1) != 0 ? -1 : 1;
+        public bool HingeB => (Hand & 1) != 0;
+        /// <summary>+1 when the leaf swings to the wall's left (near) side, -1 to its right (far).</summary>
+        public int Side => (Hand & 2) != 0 ? -1 : 1;
         public Point3d Center => Point3d.Origin;
         public Point3d JambA => At(-Half, 0);
         public Point3d JambB => At(Half, 0);

@@ -283,7 +283,8 @@ namespace FentaLix
                         // Selection sets may contain null entries, which are skipped here.
                         if (item == null)
                             continue;
-                        var ent = tr.GetObject(item.ObjectId, OpenMode.ForWrite) as Entity;
+                        // the wall layers stay locked, so the faces are opened through the lock
+                        var ent = tr.GetObject(item.ObjectId, OpenMode.ForWrite, false, true) as Entity;
                         // Entities that are not ours are still opened for write but are left
                         // unchanged and are not counted.
                         if (ent != null && WallXData.IsOurs(ent))

@@ -56,6 +56,9 @@ namespace AcStub
         /// <summary>True when the host runs with a window (the full AutoCAD); false in the no-window core console.</summary>
         public static bool HasWindow { get; set; }
 
+        /// <summary>Called with each modal dialog once it is on screen: a script or a test plays the user there.</summary>
+        public static Action<System.Windows.Forms.Form> DialogShown;
+
         public static void CommandWillStart(string name)
         {
             var doc = Application.DocumentManager.MdiActiveDocument;
@@ -73,6 +76,21 @@ namespace AcStub
         }
 
         public static void Idle() => Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseIdle();
+
+        /// <summary>A double-click at the point: what lies there becomes the pick-first selection, then BeginDoubleClick fires.</summary>
+        public static void DoubleClick(Autodesk.AutoCAD.Geometry.Point3d p)
+        {
+            var ed = Application.DocumentManager.MdiActiveDocument?.Editor;
+            if (ed == null) return;
+            var id = ed.PickAt(p);
+            ed.SetImpliedSelection(id.IsNull ? new ObjectId[0] : new[] { id });
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseDoubleClick(p);
+        }
+
+        /// <summary>The Esc key pressed outside any prompt (a WM_KEYDOWN of VK_ESCAPE through PreTranslateMessage).</summary>
+        public static void Escape() =>
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.RaisePreTranslate(
+                new Autodesk.AutoCAD.Runtime.Interop.MSG { message = 0x0100, wParam = (IntPtr)27 });
     }
 
     /// <summary>Xrefs: a block whose PathName names a drawing shows that drawing's model space.</summary>
@@ -107,6 +125,8 @@ namespace AcStub
             string path = FileOf(b);
             if (path != null) cache.Remove(path);
         }
+
+        internal static void Forget(string path) => cache.Remove(Path.GetFullPath(path));
 
         internal static List<ObjectId> Contents(BlockTableRecord b)
         {

@@ -195,9 +195,15 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
 
-        /// <summary>Shows a real WinForms dialog and returns how it was closed.</summary>
-        public static DialogResult ShowModalDialog(Form formToShow) => formToShow.ShowDialog();
-        public static DialogResult ShowModalDialog(IWin32Window owner, Form formToShow, bool persist) => formToShow.ShowDialog(owner);
+        /// <summary>Shows a real WinForms dialog and returns how it was closed. The core console has
+        /// no user interface, so there it fails as the real one does.</summary>
+        public static DialogResult ShowModalDialog(Form formToShow) => ShowModalDialog(null, formToShow, false);
+        public static DialogResult ShowModalDialog(IWin32Window owner, Form formToShow, bool persist)
+        {
+            if (!AcStub.Session.HasWindow) throw new InvalidOperationException("no user interface: the core console shows no dialogs");
+            formToShow.Shown += (s, e) => AcStub.Session.DialogShown?.Invoke(formToShow);
+            return owner == null ? formToShow.ShowDialog() : formToShow.ShowDialog(owner);
+        }
         public static void ShowModelessDialog(Form formToShow) => formToShow.Show();
 
         static readonly List<(RXClass cls, Windows.ContextMenuExtension ext)> menus = new List<(RXClass, Windows.ContextMenuExtension)>();
@@ -230,6 +236,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             var doc = docs.MdiActiveDocument;
             if (name.Equals("DWGNAME", StringComparison.OrdinalIgnoreCase)) return doc == null ? "" : Path.GetFileName(doc.Name);
             if (name.Equals("DWGPREFIX", StringComparison.OrdinalIgnoreCase)) return doc == null || doc.Database.Filename.Length == 0 ? Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar : Path.GetDirectoryName(doc.Database.Filename) + Path.DirectorySeparatorChar;
+            if (name.Equals("DBMOD", StringComparison.OrdinalIgnoreCase)) return (short)(doc != null && doc.Database.Modified ? 1 : 0);
             if (doc != null && doc.Database.Vars.TryGetValue(name, out var v)) return v;
             if (sysvars.TryGetValue(name, out v)) return v;
             throw new Runtime.Exception(ErrorStatus.InvalidInput, "unknown system variable " + name);
@@ -247,5 +254,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static event PreTranslateMessageEventHandler PreTranslateMessage;
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
         internal static void RaiseDoubleClick(Point3d p) => BeginDoubleClick?.Invoke(null, new BeginDoubleClickEventArgs(p));
+        internal static void RaisePreTranslate(Runtime.Interop.MSG m) => PreTranslateMessage?.Invoke(null, new PreTranslateMessageEventArgs(m));
     }
 }

@@ -104,5 +104,74 @@ namespace FentaLix.Tests
             Assert.Equal(new Point3d(42000, 1000, 0), ext.MinPoint);
             Assert.Equal(0, ProjectPush.PushAll(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument));
         }
+
+        [Fact]
+        public void CcWall_and_CcDoor_over_a_floor_land_in_that_floor_file()
+        {
+            string dir = TwoFloorHost(out _);
+            string said = Cad.Type("CCWALL", "40000,0", "45000,0", "", "CCDOOR", "42000,0", "", "");
+
+            Assert.Contains("drawn into Tower-L1.dwg", said);
+            Assert.Contains("door placed in Tower-L1.dwg: single-swing, width 900", said);
+            Assert.Empty(WallTests.Masters());
+            using (var floor = new Database(false, true))
+            {
+                floor.ReadDwgFile(Path.Combine(dir, "Tower-L1.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
+                using (var tr = floor.TransactionManager.StartTransaction())
+                {
+                    var wall = WallBuilder.EnumerateMasters(tr, floor).Single();
+                    Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(5000, 0, 0) }, wall.Centerline);
+                    var door = OpeningStore.LoadAll(tr, floor).Single();
+                    Assert.Equal((wall.Id, 2000.0), (door.HostId, door.PosDist));
+                }
+            }
+        }
+
+        [Fact]
+        public void A_double_click_on_a_floor_edits_it_in_place_and_Esc_saves_it_back()
+        {
+            string dir = TwoFloorHost(out _);
+            Cad.Type("CCWALL", "40000,0", "45000,0", "");
+
+            string said = Cad.Type(":dblclick 42000,100", "");
+            Assert.Contains("Editing ", said);
+            Assert.True(ProjectEdit.InRefEdit());
+            var set = Cad.ModelSpace<Polyline>();
+            Assert.Equal(40000, Assert.Single(set, p => WallXData.Marker(p) == WallXData.AxisMarker).StartPoint.X);
+            // drawn in the host while the floor is open: it joins the floor
+            Cad.Write(tr => Txn.AppendToModelSpace(tr, Cad.Db, new Line(new Point3d(40000, 3000, 0), new Point3d(45000, 3000, 0))));
+
+            said = Cad.Type(":esc", "");
+            Assert.Contains("saved back into Tower-L1.dwg", said);
+            Assert.False(ProjectEdit.InRefEdit());
+            Assert.Empty(Cad.ModelSpace<Line>());
+            using (var floor = new Database(false, true))
+            {
+                floor.ReadDwgFile(Path.Combine(dir, "Tower-L1.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
+                using (var tr = floor.TransactionManager.StartTransaction())
+                {
+                    var lines = ModelSpaceOf(tr, floor).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>().ToList();
+                    Assert.Contains(lines, l => l.StartPoint == new Point3d(0, 3000, 0));
+                    Assert.Single(WallBuilder.EnumerateMasters(tr, floor));
+                }
+            }
+        }
+
+        [Fact]
+        public void A_floor_drawing_changed_and_switched_away_from_is_saved_and_the_host_reloads_it()
+        {
+            string dir = TwoFloorHost(out _);
+            // the watcher takes the host on when it is activated, as when the project is opened
+            string host = "SWITCH " + Path.Combine(dir, "host.dwg");
+            Cad.Type("OPEN " + Path.Combine(dir, "Tower-L1.dwg"), host, "SWITCH " + Path.Combine(dir, "Tower-L1.dwg"));
+            Cad.Type("CCWALL", "0,0", "3000,0", "");
+
+            string said = Cad.Type(host, "");
+
+            Assert.Contains("[project] auto-saved Tower-L1.dwg.", said);
+            Assert.Contains("1 xref(s) reloaded", said);
+            var floor = Cad.ModelSpace<BlockReference>().Single(b => b.Position.X == 40000);
+            Assert.Equal(40000 + 3000, floor.GeometricExtents.MaxPoint.X, 6);
+        }
     }
 }

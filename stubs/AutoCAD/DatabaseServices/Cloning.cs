@@ -24,16 +24,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return mapping.map[ms];
         }
 
-        /// <summary>Copies objects of another database under owner id here (a table for records, a block for
-        /// entities), with what they own; the records they use come along (same-named ones here are kept).
-        /// cloning decides what happens to a listed record whose name is taken. Ids are always translated.</summary>
+        /// <summary>Copies objects of one database under owner id in another (a table for records, a block for
+        /// entities), with what they own; the records they use come along (same-named ones there are kept).
+        /// cloning decides what happens to a listed record whose name is taken. Ids are always translated.
+        /// The ids name the source and the owner the destination, so it may be called on either database.</summary>
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
         {
             if (identifiers == null || identifiers.Count == 0) return;
             var src = identifiers[0].Database;
-            if (src == null || src == this || id.Database != this || id.Target == null)
-                throw new Runtime.Exception(ErrorStatus.InvalidInput, "WblockCloneObjects copies from another database to an owner in this one");
-            new Cloner(src, this, mapping ?? new IdMapping(), cloning).Run(identifiers.Cast<ObjectId>(), id, null);
+            var dst = id.Database;
+            if (src == null || dst == null || src == dst || id.Target == null)
+                throw new Runtime.Exception(ErrorStatus.InvalidInput, "WblockCloneObjects copies from one database to an owner in another");
+            new Cloner(src, dst, mapping ?? new IdMapping(), cloning).Run(identifiers.Cast<ObjectId>(), id, null);
         }
     }
 

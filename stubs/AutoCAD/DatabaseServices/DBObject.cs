@@ -158,6 +158,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return;
             }
             foreach (var o in written) { o.writeEnabled = false; if (!created.Contains(o) && o.db != null) o.db.RaiseModified(o); }
+            // DBMOD: the drawing now differs from its file
+            foreach (var o in written.Concat(created)) if (o.db != null) o.db.Modified = true;
         }
 
         public void Abort()

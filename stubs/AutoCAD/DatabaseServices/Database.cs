@@ -73,6 +73,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public TransactionManager TransactionManager { get; }
         public string Filename { get; internal set; } = "";
+        /// <summary>Changed since it was read or saved (the DBMOD system variable).</summary>
+        internal bool Modified;
         public string OriginalFileName => Filename;
 
         public event ObjectEventHandler ObjectAppended;
@@ -183,6 +185,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!File.Exists(fileName)) throw new Runtime.Exception(ErrorStatus.FileNotFound, "file not found: " + fileName);
             Persist.Load(this, File.ReadAllText(fileName));
             Filename = Path.GetFullPath(fileName);
+            Modified = false;
         }
         public void CloseInput(bool closeFile) { }
         public void SaveAs(string fileName, DwgVersion version) => SaveAs(fileName, false, version, null);
@@ -192,6 +195,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (bBakAndRename && File.Exists(full)) File.Copy(full, Path.ChangeExtension(full, ".bak"), true);
             File.WriteAllText(full, Persist.Save(this));
             Filename = full;
+            Modified = false;
         }
 
         // ---- xrefs and copies between drawings ----
