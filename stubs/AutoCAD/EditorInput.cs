@@ -505,7 +505,8 @@ namespace Autodesk.AutoCAD.EditorInput
                     try { var x = e.GeometricExtents; d = p.X >= x.MinPoint.X && p.X <= x.MaxPoint.X && p.Y >= x.MinPoint.Y && p.Y <= x.MaxPoint.Y ? 0 : double.MaxValue; }
                     catch (Runtime.Exception) { continue; }
                 }
-                if (d <= box && d < bd) { bd = d; best = e.ObjectId; }
+                // on a tie the later entity wins: it lies on top in draw order, as AutoCAD picks
+                if (d <= box && d <= bd) { bd = d; best = e.ObjectId; }
             }
             return best;
         }

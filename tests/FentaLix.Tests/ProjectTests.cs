@@ -173,5 +173,22 @@ namespace FentaLix.Tests
             var floor = Cad.ModelSpace<BlockReference>().Single(b => b.Position.X == 40000);
             Assert.Equal(40000 + 3000, floor.GeometricExtents.MaxPoint.X, 6);
         }
+
+        [Fact]
+        public void CcRules_creates_the_rules_file_from_its_template_once_and_opens_it()
+        {
+            Assert.Contains("Save the drawing first", Cad.Run("CCRULES"));
+            dir = Path.Combine(Path.GetTempPath(), "fentalix-rules-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string rules = Path.Combine(dir, ".carsonrules");
+
+            string said = Cad.Type("SAVEAS " + Path.Combine(dir, "host.dwg"), "CCRULES");
+            File.AppendAllText(rules, "walls are 230 mm");
+            said += Cad.Type("CCRULES");
+
+            Assert.Contains("Created " + rules + " with a starter template.", said);
+            Assert.Contains(".carsonrules opened", said);
+            Assert.Equal(ProjectRules.Template + "walls are 230 mm", File.ReadAllText(rules));
+        }
     }
 }
