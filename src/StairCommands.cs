@@ -392,8 +392,8 @@ namespace FentaLix
 
         /// <summary>
         /// Why the stair cannot stand there, or null: its body stays inside the room its entry is
-        /// in, clear of every wall face, the entry has a clear square in front of it, and one long
-        /// side runs along a wall.
+        /// in, clear of every wall face and of the stairs already there, the entry has a clear
+        /// square in front of it, and one long side runs along a wall.
         /// </summary>
         private static string SiteCheck(Transaction tr, Database db, List<WallMaster> walls, List<Point3d> cl, double width)
         {
@@ -407,6 +407,18 @@ namespace FentaLix
                             var c = Mid(q);
                             return $"the stair body near ({c.X:0},{c.Y:0}) runs into a wall ({m.Role}) — keep it clear of every wall face";
                         }
+
+            // Nor may it stand on a stair already there.
+            foreach (var other in StairStore.LoadAll(tr, db).Where(r => r.Path.Count >= 2))
+            {
+                var ob = Body(StairPath.Centerline(other.Path, other.Width, other.Side), other.Width / 2);
+                foreach (var q in body)
+                    if (ob.Any(o => Overlap(q, o)))
+                    {
+                        var c = Mid(q);
+                        return $"the stair body near ({c.X:0},{c.Y:0}) runs into the stair already there — keep stairs apart";
+                    }
+            }
 
             Vector3d d0 = (cl[1] - cl[0]).GetNormal();
             var room = RoomStore.LoadAll(tr, db).FirstOrDefault(r => r.Boundary.Count >= 3 && RoomGeometry.Contains(r.Boundary, Mid(body[0])));
