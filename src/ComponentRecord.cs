@@ -16,6 +16,9 @@ namespace FentaLix
         public double Rotation;
         public double Scale = 1.0;
         public string Layer = "A-FURN";
+        /// <summary>Carried over from the solver's placed item.</summary>
+        public bool Mirror;
+        public string Tail = "";
 
         /// <summary>Owning room. Empty if unstamped.</summary>
         public Guid RoomId = Guid.Empty;

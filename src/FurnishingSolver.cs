@@ -29,6 +29,8 @@ namespace FentaLix
 		public double GridGapX;
 		public double GridGapY;
 		public List<SolveItem> Items = new List<SolveItem>();
+		/// <summary>The room being furnished, whose items a re-furnish replaces.</summary>
+		public RoomRecord Room;
 	}
 
 	public sealed class PlacedItem
@@ -38,6 +40,11 @@ namespace FentaLix
 		public Vec2 Center;
 		public double Rotation;
 		public double W, D;
+		// as a component record names them: the family is the role, the position the centre
+		public string Family => Role;
+		public Autodesk.AutoCAD.Geometry.Point3d Position => new Autodesk.AutoCAD.Geometry.Point3d(Center.X, Center.Y, 0);
+		public bool Mirror;
+		public string Tail = "";
 	}
 
 	public sealed class SolveResult

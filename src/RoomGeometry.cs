@@ -112,6 +112,7 @@ namespace FentaLix
         public double Area => RoomGeometry.Area(Boundary);
         public System.Collections.Generic.List<Point3d> Boundary = new System.Collections.Generic.List<Point3d>();
         public System.Collections.Generic.List<Guid> Doors = new System.Collections.Generic.List<Guid>();
+        public bool Contains(Point3d p) => RoomGeometry.Contains(Boundary, p);
         /// <summary>
         /// Kept in the coordinates of the file the record is stored in, so a room stored in a floor
         /// file has its seed shifted by the floor offset.

@@ -27,7 +27,7 @@ namespace FentaLix
                 {
                     // Boundaries with fewer than three points enclose no area, so they are skipped
                     // before the containment test and the centroid.
-                    if (r.Boundary.Count >= 3 && Room.Contains(r.Boundary, pt))
+                    if (r.Boundary.Count >= 3 && RoomGeometry.Contains(r.Boundary, pt))
                     {
                         r.HasTag = true; r.TagLoc = RoomGeometry.Centroid(r.Boundary);
                         RoomStore.Save(tr, db, r); RoomBuilder.Draw(tr, db, r);
@@ -55,7 +55,7 @@ namespace FentaLix
                     {
                         foreach (var r in RoomStore.LoadAll(tr, db))
                         {
-                            if (r.Boundary.Count >= 3 && Room.Contains(r.Boundary, fp))
+                            if (r.Boundary.Count >= 3 && RoomGeometry.Contains(r.Boundary, fp))
                             {
                                 r.HasTag = true; r.TagLoc = RoomGeometry.Centroid(r.Boundary);
                                 RoomStore.Save(tr, db, r); RoomBuilder.Draw(tr, db, r);
@@ -108,7 +108,7 @@ namespace FentaLix
             try { note = PresetLibrary.AutoImport(Application.DocumentManager.MdiActiveDocument); } catch { }
             try { Txn.Run((tr, db) => PresetStore.ReloadInto(tr, db)); } catch { }
 
-            RoomRecord room = null; Txn.Run((tr, db) => { room = RoomStore.All(tr, db).FirstOrDefault(r => Room.Contains(r.Boundary, pt)); });
+            RoomRecord room = null; Txn.Run((tr, db) => { room = RoomStore.LoadAll(tr, db).FirstOrDefault(r => RoomGeometry.Contains(r.Boundary, pt)); });
             ProjectEdit.FloorHit hit = null; var filePick = pt;
             if (room == null)
             {
@@ -116,7 +116,7 @@ namespace FentaLix
                 if (hit != null)
                 {
                     filePick = pt - hit.Offset;
-                    ProjectEdit.ReadFloor(hit.AbsPath, (tr, db) => { room = RoomStore.All(tr, db).FirstOrDefault(r => Room.Contains(r.Boundary, filePick)); });
+                    ProjectEdit.ReadFloor(hit.AbsPath, (tr, db) => { room = RoomStore.LoadAll(tr, db).FirstOrDefault(r => RoomGeometry.Contains(r.Boundary, filePick)); });
                     // Clearing hit when the floor has no room keeps the later hit != null branches
                     // from writing into a floor that did not match.
                     if (room == null) hit = null;
@@ -159,10 +159,10 @@ namespace FentaLix
             // This count is taken before the commit, only so the message can say what was
             // replaced. The deletion below re-queries on its own.
             if (hit != null)
-                ProjectEdit.ReadFloor(hit.AbsPath, (tr, db) => replaced = ComponentStore.All(tr, db)
+                ProjectEdit.ReadFloor(hit.AbsPath, (tr, db) => replaced = ComponentStore.LoadAll(tr, db)
                     .Where(c => req.Room.Contains(c.Position)).Count());
             else
-                Txn.Run((tr, db) => replaced = ComponentStore.All(tr, db)
+                Txn.Run((tr, db) => replaced = ComponentStore.LoadAll(tr, db)
                     .Where(c => req.Room.Contains(c.Position)).Count());
 
             if (hit != null)
@@ -171,9 +171,9 @@ namespace FentaLix
                 {
                     // ToList takes a snapshot of the matches before any delete, so the store is
                     // not changed while it is being enumerated.
-                    foreach (var c in ComponentStore.All(tr, db).Where(c => req.Room.Contains(c.Position)).ToList())
+                    foreach (var c in ComponentStore.LoadAll(tr, db).Where(c => req.Room.Contains(c.Position)).ToList())
                     {
-                        ComponentStore.Delete(tr, db, c.Id);
+                        ComponentStore.Remove(tr, db, c.Id);
                     }
                     foreach (var it in res.Placed)
                     {
@@ -187,9 +187,9 @@ namespace FentaLix
             }
             else Txn.Run((tr, db) =>
             {
-                foreach (var c in ComponentStore.All(tr, db).Where(c => req.Room.Contains(c.Position)).ToList())
+                foreach (var c in ComponentStore.LoadAll(tr, db).Where(c => req.Room.Contains(c.Position)).ToList())
                 {
-                    ComponentStore.Delete(tr, db, c.Id);
+                    ComponentStore.Remove(tr, db, c.Id);
                 }
                 foreach (var it in res.Placed)
                 {
@@ -337,7 +337,7 @@ namespace FentaLix
                 {
                     foreach (var r in RoomStore.LoadAll(tr, db))
                     {
-                        if (r.Boundary.Count < 3 || !r.Boundary.ContainsPoint(pt)) continue;
+                        if (r.Boundary.Count < 3 || !RoomGeometry.Contains(r.Boundary, pt)) continue;
                         roomMade = HatchGeometry.Hatch(tr, db, r.Boundary, pattern, scale, color);
                         // An unnamed room is reported by its drawing's file name.
                         roomName = string.IsNullOrWhiteSpace(r.Name) ? Path.GetFileName(db.Filename) : r.Name;
@@ -356,7 +356,7 @@ namespace FentaLix
                 ProjectEdit.EditFloor(fh.AbsPath, (tr, db) =>
                 {
                     foreach (var r in RoomStore.LoadAll(tr, db))
-                        if (r.Boundary.Count >= 3 && r.Boundary.ContainsPoint(fp))
+                        if (r.Boundary.Count >= 3 && RoomGeometry.Contains(r.Boundary, fp))
                         { roomMade = HatchGeometry.Hatch(tr, db, r.Boundary, pattern, scale, color); roomName = string.IsNullOrWhiteSpace(r.Name) ? Path.GetFileName(db.Filename) : r.Name; return; }
                 });
                 if (roomMade > 0) return $"hatched room '{roomName}' with {pattern}{colorNote} in {fh.File}";
