@@ -1,5 +1,5 @@
 // Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices): copying objects from another
-// database (Database.Insert, Database.WblockCloneObjects). Each object is copied with the stand-in's own
+// database (Database.Insert, Database.WblockCloneObjects, Database.Wblock). Each object is copied with the stand-in's own
 // encoding (Persist.cs) and every id it holds is translated through the IdMapping.
 using System;
 using System.Collections;
@@ -24,8 +24,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return mapping.map[ms];
         }
 
+        /// <summary>A new database holding a copy of this whole drawing (WBLOCK *), handles included.</summary>
+        public Database Wblock()
+        {
+            var copy = new Database(false, true);
+            Persist.Load(copy, Persist.Save(this));
+            return copy;
+        }
+
         /// <summary>Copies objects of one database under owner id in another (a table for records, a block for
-        /// entities), with what they own; the records they use come along (same-named ones there are kept).
+        /// entities, a dictionary for the entries of a dictionary, under their keys there), with what they own; the records they use come along (same-named ones there are kept).
         /// cloning decides what happens to a listed record whose name is taken. Ids are always translated.
         /// The ids name the source and the owner the destination, so it may be called on either database.</summary>
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
@@ -41,7 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     internal sealed class Cloner
     {
-        sealed class Job { public DBObject From, To; public ObjectId Owner; public string Name; public List<ObjectId> Old; }
+        sealed class Job { public DBObject From, To; public ObjectId Owner; public string Name, Key; public List<ObjectId> Old; }
 
         readonly Database src, dst; readonly IdMapping map; readonly DuplicateRecordCloning drc;
         readonly List<Job> jobs = new List<Job>();
@@ -69,6 +77,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var p = id.Target;
             if (p == null || p.IsErased || map.map.ContainsKey(id)) return;
+            if (owner.Target is DBDictionary into && p.OwnerId.Target is DBDictionary from)
+            {
+                // A dictionary entry keeps its key; a taken key is kept or replaced as cloning says.
+                int i = from.values.IndexOf(id);
+                string key = i >= 0 ? from.keys[i] : "*A" + id.Handle;
+                if (into.Contains(key))
+                {
+                    if (drc != DuplicateRecordCloning.Replace) { Map(id, into.GetAt(key), false); return; }
+                    var old = into.GetAt(key).Target;
+                    into.Remove(key);
+                    old?.Erase();
+                }
+                New(p, owner, null);
+                jobs[jobs.Count - 1].Key = key;
+                return;
+            }
             if (!(p is SymbolTableRecord r) || !(owner.Target is SymbolTable table)) { New(p, owner, null); return; }
             string given = rename ?? r.Name, name = given;
             // Mangling renames every incoming record: $0$name, or $1$name when that is taken, and so on.
@@ -159,6 +183,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             dst.TransactionManager.TopTransaction?.NoteWrite(owner);
             if (owner is SymbolTable t) t.entries.Add(j.To.ObjectId);
             else if (owner is BlockTableRecord ob && j.To is Entity) ob.ents.Add(j.To.ObjectId);
+            else if (owner is DBDictionary od && j.Key != null) { od.keys.Add(j.Key); od.values.Add(j.To.ObjectId); }
         }
     }
 }
