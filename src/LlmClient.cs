@@ -24,7 +24,10 @@ namespace FentaLix;
 internal static class LlmClient
 {
     // Endpoint/version/model deliberately centralized here.
-    private const string AnthropicUrl = "https://api.anthropic.com/v1/messages";
+    private const string DefaultAnthropicUrl = "https://api.anthropic.com/v1/messages";
+    // MELBELIX_ANTHROPIC_URL points the direct lane at another Messages endpoint (the stand-in in tests).
+    private static string AnthropicUrl =>
+        Environment.GetEnvironmentVariable("MELBELIX_ANTHROPIC_URL") is { Length: > 0 } url ? url.Trim() : DefaultAnthropicUrl;
 
     // claude-sonnet-5 is the default. Any model id is still accepted via the
     // MELBELIX_LLM_MODEL env var or the HKCU LlmModel value for verification and per-machine
