@@ -48,7 +48,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
-            Scripts.Add(javaScript);
+            lock (Scripts) Scripts.Add(javaScript);
             ScriptOutput?.Invoke("[web] " + javaScript);
             return Task.FromResult("null");
         }
@@ -67,7 +67,9 @@ namespace Microsoft.Web.WebView2.WinForms
         /// <summary>The web views made so far, newest last (the host posts page messages to these).</summary>
         public static List<WebView2> Instances { get; } = new List<WebView2>();
 
-        public WebView2() { Instances.Add(this); }
+        // It renders nothing, so it stays hidden and never gets a window of its own: scripts reach the page
+        // from whichever thread runs them, with nothing to marshal to.
+        public WebView2() { Visible = false; Instances.Add(this); }
         public CoreWebView2 CoreWebView2 { get; private set; }
         public double ZoomFactor { get; set; } = 1.0;
 
