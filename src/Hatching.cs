@@ -71,10 +71,10 @@ namespace FentaLix
         }
 
         /// <summary>
-        /// One hatch per traced boundary, on the hatch layer, with the pattern's scale and angle.
-        /// Returns how many were made.
+        /// One hatch per traced boundary, on the hatch layer, with the pattern's scale and angle
+        /// (and a colour index when one is given). Returns how many were made.
         /// </summary>
-        internal static int HatchBounds(Transaction tr, Database db, DBObjectCollection bounds, string pattern, double scale, double angle)
+        internal static int HatchBounds(Transaction tr, Database db, DBObjectCollection bounds, string pattern, double scale, double angle, int color = 0)
         {
             LayerStandards.EnsureLayer(tr, db, Layer);
             int made = 0;
@@ -100,6 +100,7 @@ namespace FentaLix
                 var h = new Hatch();
                 h.SetDatabaseDefaults();
                 h.Layer = Layer;
+                if (color > 0) h.ColorIndex = color;
                 Txn.AppendToModelSpace(tr, db, h);
                 h.SetHatchPattern(HatchPatternType.PreDefined, pattern);
                 h.PatternScale = scale;

@@ -136,7 +136,7 @@ namespace FentaLix
         /// <summary>Overall footprint from the program's area totals (rooms + 35%,
         /// aspect 1.15), grown by the shell walls and rounded UP to 100 mm.
         /// Returns (width, depth).</summary>
-        internal static (double WidthMm, double DepthMm) DeriveFootprint(IList<ProgramRow> rows, double extWallMm)
+        internal static (double width, double depth) DeriveFootprint(IList<ProgramRow> rows, double extWallMm)
         {
             // Example: targets totalling 80 m² give 108 m² net; width √(108e6 × 1.15) ≈ 11145 mm
             // and depth ≈ 9690 mm; with 200 mm walls these round up to 11600 × 10100.

@@ -190,5 +190,22 @@ namespace FentaLix.Tests
             Assert.Contains(".carsonrules opened", said);
             Assert.Equal(ProjectRules.Template + "walls are 230 mm", File.ReadAllText(rules));
         }
+
+        [Fact]
+        public void CcRoom_over_a_floor_finds_the_floor_walls_and_is_stored_in_that_floor_file()
+        {
+            string dir = TwoFloorHost(out _);
+            Cad.Type("CCWALL", "40000,0", "44000,0", "44000,3000", "40000,3000", "40000,0", "");
+
+            string said = Cad.Type("CCROOM", "42000,1500", "Bedroom", "Guest");
+
+            Assert.Contains("Room created in Tower-L1.dwg: 10.64 m²", said);
+            using (var floor = new Database(false, true))
+            {
+                floor.ReadDwgFile(Path.Combine(dir, "Tower-L1.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
+                using (var tr = floor.TransactionManager.StartTransaction())
+                    Assert.Equal(new Point3d(100, 100, 0), RoomStore.LoadAll(tr, floor).Single().Boundary[0]);
+            }
+        }
     }
 }

@@ -24,6 +24,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (db == null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
             if (string.IsNullOrEmpty(value.Name)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "record has no name");
+            // an anonymous block ("*U") gets the next free *Un name, as AutoCAD gives it
+            if (value is BlockTableRecord && value.Name.Equals("*U", StringComparison.OrdinalIgnoreCase))
+                for (int n = 1; ; n++) if (!Has("*U" + n)) { value.name = "*U" + n; break; }
             if (!string.IsNullOrEmpty(value.Name) && Has(value.Name)) throw new Runtime.Exception(ErrorStatus.DuplicateKey, "duplicate record name " + value.Name);
             db.TransactionManager.TopTransaction?.NoteWrite(this);
             return AddRecord(value);

@@ -1,0 +1,50 @@
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Xunit;
+
+namespace FentaLix.Tests
+{
+    public class FurnishTests
+    {
+        static System.Collections.Generic.List<ComponentRecord> Components() => Cad.Read(tr => ComponentStore.LoadAll(tr, Cad.Db));
+
+        [Fact]
+        public void CcFurnish_asks_a_type_for_an_untyped_room_previews_and_writes_the_components_into_the_room()
+        {
+            string said = Cad.Run(RoomTests.Box(5000, 4500).Concat(new[] { "CCROOM", "2500,2000", "", "",
+                "CCFURNISH", "2500,2000", "Bedroom", "Next", "" }).ToArray());
+
+            var room = RoomTests.Rooms().Single();
+            Assert.Equal("bedroom", room.Type);
+            Assert.Contains("Furnished Bedroom: placed 5 item(s).", said);
+            var placed = Components();
+            Assert.Equal(5, placed.Count);
+            Assert.All(placed, c => Assert.Equal(room.Id, c.RoomId));
+            Assert.All(placed, c => Assert.True(RoomGeometry.Contains(room.Boundary, c.Position)));
+            Assert.Contains(placed, c => c.Family == "bed-double");
+        }
+
+        [Fact]
+        public void A_kitchen_gets_its_floor_tile_a_second_furnish_replaces_the_first_and_Cancel_writes_nothing()
+        {
+            Cad.Run(RoomTests.Box(3000, 2500).Concat(new[] { "CCROOM", "1500,1200", "Kitchen", "", "CCFURNISH", "1500,1200", "" }).ToArray());
+            int first = Components().Count;
+            string said = Cad.Type("CCFURNISH", "1500,1200", "", "CCFURNISH", "1500,1200", "Cancel");
+
+            Assert.Contains("+ floor tile", said);
+            Assert.Equal(first, Components().Count);
+            var tile = Cad.ModelSpace<Hatch>().Single(h => WallXData.Marker(h) == WallXData.FurnishMarker);
+            Assert.Equal("NET", tile.PatternName);
+            Assert.True(tile.NumberOfLoops > 1);   // the items are left out of the tile
+        }
+
+        [Fact]
+        public void A_room_too_small_for_an_item_leaves_it_out_and_says_so()
+        {
+            string said = Cad.Run(RoomTests.Box(1600, 1600).Concat(new[] { "CCROOM", "800,800", "Bedroom", "", "CCFURNISH", "800,800", "" }).ToArray());
+
+            Assert.Contains("Skipped (didn't fit): bed-double", said);
+            Assert.DoesNotContain(Components(), c => c.Family == "bed-double");
+        }
+    }
+}
