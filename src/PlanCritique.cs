@@ -185,7 +185,7 @@ namespace FentaLix
                 bool frontage = HasExteriorFrontage(m, r);
                 // A balcony is a valid daylight route: sliding door in the sheet + exterior
                 // window in the screen wall.
-                bool dayOk = frontage || balconies.Any(b => m.Openings.Any(o =>
+                bool dayOk = balconies.Any(b => m.Openings.Any(o =>
                     IsDoor(o) && Near(o.Center, r.Boundary) && Near(o.Center, b.Boundary)));
                 bool glazed = m.Openings.Any(o =>
                     string.Equals(o.Family, "window", StringComparison.OrdinalIgnoreCase)
