@@ -46,5 +46,19 @@ namespace FentaLix.Tests
             Assert.Contains("Skipped (didn't fit): bed-double", said);
             Assert.DoesNotContain(Components(), c => c.Family == "bed-double");
         }
+
+        [Fact]
+        public void CcLayoutTest_stages_the_solved_sample_plan_as_candidates_and_lists_them()
+        {
+            string said = Cad.Run("CCLAYOUTTEST");
+
+            Assert.Contains("INGEST CANDIDATES — generated layout — sample 2BHK (CCLAYOUTTEST)", said);
+            Assert.Contains("self-check: PASS", said);
+            var model = IngestSession.Current;
+            Assert.Equal(10, model.Items.Count(c => c.Kind == CandidateKind.Wall));
+            Assert.Contains(model.Items, c => c.Kind == CandidateKind.Room && c.Name == "Master Bedroom");
+            Assert.Contains("furniture 'bed-king'", said);
+            Assert.Contains("accepted · 0 pending · 0 rejected", said);
+        }
     }
 }

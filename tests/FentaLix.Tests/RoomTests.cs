@@ -66,9 +66,10 @@ namespace FentaLix.Tests
             Assert.Contains("All template components resolve to catalog entries.", said);
             Assert.Contains("P1  bed-double", said);
 
+            var tv = TypeCatalog.Get("tv", "procedural");
             TypeCatalog.Unregister("tv", "procedural");
             try { said = Cad.Type("CCTEMPLATE", ""); }
-            finally { ComponentCatalog.RegisterAll(); }
+            finally { TypeCatalog.Register(tv); }
             Assert.Contains("MISSING components: ", said);
             Assert.Contains("bedroom:tv", said);
         }
