@@ -55,9 +55,10 @@ namespace FentaLix
             HashSet<string> stale = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Files marked dirty count as stale even if their write time has not changed, because
             // edits in an open drawing are not on disk yet.
-            lock (Gate) foreach (string k in dirty.Keys) stale.Add(k);
+            List<string> members = MemberFiles(tr, hostDb);
+            lock (Gate) foreach (string k in dirty.Keys) if (members.Contains(k, StringComparer.OrdinalIgnoreCase)) stale.Add(k);
             Snapshot snap = current;
-            foreach (string f in MemberFiles(tr, hostDb))
+            foreach (string f in members)
             {
                 long t = SafeTicks(f);
                 long old;

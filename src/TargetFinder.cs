@@ -240,7 +240,7 @@ namespace FentaLix
 
             // Any feature word (corner, junction, endpoint) implies plural. Such requests never
             // trigger a "which one?" question.
-            plainParse.Plural = HasAny(s, "every ", "all ", "each ") || plainParse.Features.Count > 0
+            plainParse.Plural = HasAny(s, " every ", " all ", " each ") || plainParse.Features.Count > 0
                 || HasAny(s, "corners", "junctions", "columns", "doors", "windows", "walls", "rooms");
 
             // "section" also means a sectional CUT ("section through the stair"):
