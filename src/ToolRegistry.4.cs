@@ -42,7 +42,7 @@ namespace FentaLix
                 // M6-OXREF-2: the room might sit in a floor xref — find it by HOST point
                 // and write the tag back into that floor's own store
                 ProjectEdit.FloorHit fhOrNull = null;
-                Txn.Run((tr, db) => { fhOrNull = FloorReader.HitAt(tr, db, pt); });
+                Txn.Run((tr, db) => { fhOrNull = ProjectEdit.HitTest(tr, db, pt); });
                 if (fhOrNull != null)
                 {
                     // Floor files store coordinates in their own file space, so the host point is
@@ -112,7 +112,7 @@ namespace FentaLix
             ProjectEdit.FloorHit hit = null; var filePick = pt;
             if (room == null)
             {
-                Txn.Run((tr, db) => { hit = FloorReader.HitAt(tr, db, pt); });
+                Txn.Run((tr, db) => { hit = ProjectEdit.HitTest(tr, db, pt); });
                 if (hit != null)
                 {
                     filePick = pt - hit.Offset;
@@ -241,7 +241,7 @@ namespace FentaLix
             ProjectEdit.FloorHit hitOrNull = null;
             // Only the first corner decides the owning floor. Every other corner is translated by
             // that same floor's offset.
-            Txn.Run((tr, db) => { hitOrNull = FloorReader.HitAt(tr, db, corners[0]); });
+            Txn.Run((tr, db) => { hitOrNull = ProjectEdit.HitTest(tr, db, corners[0]); });
             if (hitOrNull != null)
             {
                 var hit = hitOrNull;
@@ -310,7 +310,7 @@ namespace FentaLix
                 ProjectEdit.FloorHit cHitOrNull = null;
                 // The first corner decides which floor gets the hatch. The whole polygon is then
                 // shifted into that floor's file space.
-                Txn.Run((tr, db) => { cHitOrNull = FloorReader.HitAt(tr, db, corners[0]); });
+                Txn.Run((tr, db) => { cHitOrNull = ProjectEdit.HitTest(tr, db, corners[0]); });
                 int made = 0;
                 if (cHitOrNull != null)
                 {
@@ -348,7 +348,7 @@ namespace FentaLix
                 return $"hatched room '{roomName}' with {pattern}{colorNote} on A-HATCH";
             // a room in a floor xref is not in the HOST store
             ProjectEdit.FloorHit fhOrNull = null;
-            Txn.Run((tr, db) => { fhOrNull = FloorReader.HitAt(tr, db, pt); });
+            Txn.Run((tr, db) => { fhOrNull = ProjectEdit.HitTest(tr, db, pt); });
             if (fhOrNull != null)
             {
                 var fh = fhOrNull;
