@@ -21,6 +21,7 @@ namespace FentaLix
             WallReactor.Start();
             RefEditFlow.Start();
             ProjectWatcher.Start();
+            IndexTracker.Start();
             SwapUi.Register();
         }
 

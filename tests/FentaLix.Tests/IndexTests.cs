@@ -60,7 +60,6 @@ namespace FentaLix.Tests
         public void An_index_update_rescans_the_floor_file_that_changed_and_the_host_edited_in_session()
         {
             string dir = Tower();
-            IndexTracker.Start();   // as the plug-in's start does
             Cad.Type("CCINDEX", "");
             // a drawing outside the project, edited in the same session, is none of its business
             Cad.Type("NEW", "SAVEAS " + Path.Combine(dir, "other.dwg"), "CCWALL", "0,0", "1000,0", "", "SWITCH " + Path.Combine(dir, "host.dwg"));
