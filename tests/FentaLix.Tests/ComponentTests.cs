@@ -65,6 +65,22 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void CcPresetImport_from_a_drawing_file_learns_its_model_space_as_a_block()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "SHOWER_TRAY_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg");
+            Cad.Run();
+            PlainWcBlock();
+            Cad.Type("SAVEAS " + file, "NEW");
+            string name = Path.GetFileNameWithoutExtension(file);
+            try
+            {
+                string said = Cad.Type("CCPRESETIMPORT", "File", file, "shower", "", "");
+                Assert.Contains($"Learned '{name}' → role 'shower': 400×680", said);
+            }
+            finally { TypeCatalog.Unregister("shower", name); File.Delete(file); }
+        }
+
+        [Fact]
         public void CcPresetRot_turns_a_placed_preset_for_good_and_is_refused_without_a_ui()
         {
             Cad.Run();
