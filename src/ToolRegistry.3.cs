@@ -185,7 +185,7 @@ namespace FentaLix
                 // The floor drawing has its own coordinate space, so every world point is shifted
                 // back by the xref's insertion offset before it is written there.
                 var filePts = pts.Select(p => p - hit.Offset).ToList();
-                if (!ProjectEdit.EditFloor(hit.AbsPath, (t, fdb) => WallCommands.CreateWallLine(t, fdb, filePts, width, hatch, role)))
+                if (!ProjectEdit.EditFloor(hit.AbsPath, (t, fdb) => { WallBuilder.CreateAxis(t, fdb, filePts, width, role, fill: hatch); WallHealer.HealAll(t, fdb); }))
                     return "error: wall creation in " + hit.File + " failed";
                 return $"wall drawn into {hit.File} ({role}, w {width:0.#}, {pts.Count} points); the xref reloads automatically";
             }
@@ -195,7 +195,7 @@ namespace FentaLix
             // done, but nothing's there" failure). We then heal from a separate transaction.
             Guid id = Guid.Empty;
             WallReactor.Suspend();
-            try { Txn.Run((tr, db) => id = WallCommands.CreateWallLine(tr, db, pts, width, hatch, role)); }
+            try { Txn.Run((tr, db) => id = WallBuilder.CreateAxis(tr, db, pts, width, role, fill: hatch)); }
             finally { WallReactor.Resume(); }
             // Healing runs only after the reactor is resumed and the creating transaction has
             // committed, so it sees the committed wall. Start then re-arms the reactor for later
