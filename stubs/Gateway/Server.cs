@@ -10,6 +10,7 @@
 //      the request's tools becomes a tool_use block with that object as its input;
 //   3. any other text ends the turn with a short reply saying there is no model here and listing the tools
 //      the request offered.
+// (A model put in place of the rule, as tests do, may also return {type:"error",message} to stream an error event.)
 // A request without credentials gets 401: /v1/messages needs an x-api-key or a bearer token; /v1/turn needs
 // a Google ID token this server issued (and, when a client id is set, issued for that client).
 //
@@ -214,6 +215,11 @@ namespace Gateway
             foreach (var b in blocks.OfType<JsonObject>())
             {
                 string type = b["type"]?.GetValue<string>();
+                if (type == "error")
+                {
+                    Event(new JsonObject { ["type"] = "error", ["error"] = new JsonObject { ["type"] = "api_error", ["message"] = b["message"]?.GetValue<string>() ?? "" } });
+                    continue;
+                }
                 if (type == "tool_use")
                 {
                     toolUse = true;
