@@ -442,12 +442,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Table : BlockReference
-    {
-        public Table() : base(Point3d.Origin, ObjectId.Null) { }
-    }
-
-    public abstract class Dimension : Entity
+    public abstract partial class Dimension : Entity
     {
         string dimText = ""; ObjectId dimStyle; Point3d textPosition;
         public string DimensionText { get => dimText; set => dimText = value ?? ""; }
@@ -488,8 +483,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Viewport : Entity
     {
-        Point3d center; double width, height, customScale = 1; bool locked;
+        Point3d center; double width, height, customScale = 1; bool locked, on; Point2d viewCenter;
         public Point3d CenterPoint { get => center; set => center = value; }
+        /// <summary>The model-space point shown at the viewport's centre.</summary>
+        public Point2d ViewCenter { get => viewCenter; set => viewCenter = value; }
+        public bool On { get => on; set => on = value; }
         public double Width { get => width; set => width = value; }
         public double Height { get => height; set => height = value; }
         public double CustomScale { get => customScale; set => customScale = value; }
