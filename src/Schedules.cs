@@ -21,8 +21,9 @@ namespace FentaLix
     /// The door, window and stair schedules of the drawing: one stack of tables at one anchor in
     /// model space, tallied from the stored openings and stairs (of the floor files too, on a
     /// project host). The anchor is kept in the named-object dictionary; a refresh rewrites the
-    /// tables only where their contents changed. Tables the user erased are not brought back:
-    /// with none left the anchor is forgotten, and the schedule stays deleted.
+    /// tables only where their contents changed. The stack is one object: a single table gone
+    /// is drawn again, but once the user has erased them all the anchor is forgotten and the
+    /// schedule stays deleted.
     /// </summary>
     public static class Schedules
     {
