@@ -374,7 +374,7 @@ namespace FentaLix
             return true;
         }
 
-        private static bool GetDouble(Editor ed, string what, double def, out double value)
+        internal static bool GetDouble(Editor ed, string what, double def, out double value)
         {
             value = def;
             var o = new PromptDoubleOptions($"\n{what} <{def:0.###}>: ")

@@ -82,6 +82,37 @@ namespace FentaLix.Tests
             Assert.True(WallXData.TryReadStair(br, out var inline) && inline.Risers == 18);
         }
 
+        [Fact]
+        public void CcSwap_on_a_stair_in_a_window_opens_the_stair_editor_with_a_live_riser_readout()
+        {
+            Cad.Run();
+            Shell();
+            Cad.Type("CCSTAIR", "3000", "1000", "Straight", "6000,100", "5000,100", "");
+            var br = Assert.Single(Cad.ModelSpace<BlockReference>());
+            int side = Cad.Read(tr => StairStore.LoadAll(tr, Cad.Db))[0].Side;
+            var readout = new List<string>();
+            AcStub.Session.HasWindow = true;
+            AcStub.Session.DialogShown = form =>
+            {
+                var controls = form.Controls.Cast<System.Windows.Forms.Control>().ToList();
+                var info = controls.OfType<System.Windows.Forms.Label>().Single(l => l.Text.StartsWith("N="));
+                readout.Add(info.Text);
+                controls.OfType<System.Windows.Forms.TextBox>().First().Text = "3300";
+                readout.Add(info.Text);
+                controls.OfType<System.Windows.Forms.CheckBox>().Single().Checked = true;
+                form.DialogResult = System.Windows.Forms.DialogResult.OK;
+            };
+            string said;
+            try { said = Cad.Type("CCSWAP", br.Handle.ToString()); }
+            finally { AcStub.Session.HasWindow = false; AcStub.Session.DialogShown = null; }
+
+            Assert.Equal(new[] { "N=17  R=176.5", "N=18  R=183.3" }, readout.Select(t => t.Substring(0, 13)));
+            Assert.Contains("stair updated: straight, 18 risers x 183.3 mm", said);
+            var rec = Cad.Read(tr => Assert.Single(StairStore.LoadAll(tr, Cad.Db)));
+            Assert.Equal((3300.0, -side), (rec.Height, rec.Side));
+            Assert.NotEqual(0, side);
+        }
+
         /// <summary>An 8000 x 6000 shell of exterior walls.</summary>
         static void Shell() => Cad.Write(tr => WallBuilder.CreateAxis(tr, Cad.Db, new List<Point3d>
             { new(0, 0, 0), new(8000, 0, 0), new(8000, 6000, 0), new(0, 6000, 0), new(0, 0, 0) }, 200, "EXT-WALLS"));

@@ -1,5 +1,5 @@
 // Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices): copying objects from another
-// database (Database.Insert, Database.WblockCloneObjects). Each object is copied with the stand-in's own
+// database (Database.Insert, Database.WblockCloneObjects) and the whole drawing (Database.Wblock). Each object is copied with the stand-in's own
 // encoding (Persist.cs) and every id it holds is translated through the IdMapping.
 using System;
 using System.Collections;
@@ -24,8 +24,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return mapping.map[ms];
         }
 
+        /// <summary>A new database holding a copy of the whole drawing; this one is left as it was.</summary>
+        public Database Wblock()
+        {
+            var copy = new Database(false, true);
+            Persist.Load(copy, Persist.Save(this));
+            return copy;
+        }
+
         /// <summary>Copies objects of one database under owner id in another (a table for records, a block for
-        /// entities), with what they own; the records they use come along (same-named ones there are kept).
+        /// entities, a dictionary for entries, which keep their keys), with what they own; the records they use come along (same-named ones there are kept).
         /// cloning decides what happens to a listed record whose name is taken. Ids are always translated.
         /// The ids name the source and the owner the destination, so it may be called on either database.</summary>
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
@@ -41,7 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     internal sealed class Cloner
     {
-        sealed class Job { public DBObject From, To; public ObjectId Owner; public string Name; public List<ObjectId> Old; }
+        sealed class Job { public DBObject From, To; public ObjectId Owner; public string Name, Key; public List<ObjectId> Old; }
 
         readonly Database src, dst; readonly IdMapping map; readonly DuplicateRecordCloning drc;
         readonly List<Job> jobs = new List<Job>();
@@ -69,6 +77,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var p = id.Target;
             if (p == null || p.IsErased || map.map.ContainsKey(id)) return;
+            if (owner.Target is DBDictionary dict && p.OwnerId.Target is DBDictionary from && from.values.Contains(id))
+            {
+                // A dictionary entry keeps its key; a key taken there is kept, or with Replace given the copy.
+                string key = from.keys[from.values.IndexOf(id)];
+                if (dict.Contains(key) && drc != DuplicateRecordCloning.Replace) { Map(id, dict.GetAt(key), false); return; }
+                New(p, owner, null);
+                jobs[jobs.Count - 1].Key = key;
+                return;
+            }
             if (!(p is SymbolTableRecord r) || !(owner.Target is SymbolTable table)) { New(p, owner, null); return; }
             string given = rename ?? r.Name, name = given;
             // Mangling renames every incoming record: $0$name, or $1$name when that is taken, and so on.
@@ -158,6 +175,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var owner = j.Owner.Target;
             dst.TransactionManager.TopTransaction?.NoteWrite(owner);
             if (owner is SymbolTable t) t.entries.Add(j.To.ObjectId);
+            else if (owner is DBDictionary d && j.Key != null)
+            {
+                int i = d.keys.FindIndex(k => string.Equals(k, j.Key, StringComparison.OrdinalIgnoreCase));
+                if (i < 0) { d.keys.Add(j.Key); d.values.Add(j.To.ObjectId); }
+                else { d.values[i].Target?.Erase(); d.values[i] = j.To.ObjectId; }
+            }
             else if (owner is BlockTableRecord ob && j.To is Entity) ob.ents.Add(j.To.ObjectId);
         }
     }
