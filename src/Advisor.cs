@@ -116,6 +116,8 @@ namespace FentaLix {
                          (dropped > 0 ? "\n(" + dropped + " candidate point(s) dropped — footprint does not " +
                                         "fit there; see score_placement for the full breakdown)" : "");
                 try {
+                    // The stars first: Show clears whatever is live, so the outlines go on after it.
+                    DryRunHighlight.Show(opts.Select(o => o.At + target.Shift).ToList(), GhostLifeMs);
                     foreach (var o in opts) {
                         // Ghosts are drawn in the displayed floor's frame, offset by target.Shift,
                         // while the session keeps unshifted points for building. Each outline is
@@ -123,7 +125,6 @@ namespace FentaLix {
                         var rect = PlacementGeometry.RectCorners(o.At + target.Shift, o.W, o.D, 0);
                         DryRunHighlight.ShowPath(rect.Concat(new[] { rect[0] }).ToList(), GhostLifeMs);
                     }
-                    DryRunHighlight.Show(opts.Select(o => o.At + target.Shift).ToList(), GhostLifeMs);
                 } catch { /* ghosts are best-effort */ }
             });
             return result;
