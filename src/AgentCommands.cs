@@ -48,7 +48,7 @@ namespace FentaLix {
                     string id = await GoogleAuth.GetIdTokenAsync(false);
                     return await MintEnterUrlAsync(LlmAuth.GatewayUrl, id);
                 }).GetAwaiter().GetResult();
-                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+                GoogleAuth.OpenInBrowser(url);
                 ed?.WriteMessage("\nOK: opened the admin dashboard in your browser.");
             } catch (Exception ex) { ed?.WriteMessage("\nerror: " + ex.Message); }
         }

@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Gateway;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace FentaLix.Tests
 {
@@ -40,5 +44,44 @@ namespace FentaLix.Tests
         }
 
         public static int Count(string request) { lock (Gateway.Requests) return Gateway.Requests.Count(r => r == request); }
+
+        /// <summary>The chat page, the palette opened first (CCAGENT) when it is not yet.</summary>
+        public static CoreWebView2 Page
+        {
+            get
+            {
+                if (!WebView2.Instances.Any(v => v.CoreWebView2 != null)) Cad.Type("CCAGENT");
+                return WebView2.Instances.Last(v => v.CoreWebView2 != null).CoreWebView2;
+            }
+        }
+
+        /// <summary>Types the lines and returns the events the page was sent meanwhile.</summary>
+        public static List<JsonObject> Say(params string[] lines)
+        {
+            var page = Page;
+            int seen;
+            lock (page.Scripts) seen = page.Scripts.Count;
+            Cad.Type(lines);
+            lock (page.Scripts)
+                return page.Scripts.Skip(seen).Select(js => (JsonObject)JsonNode.Parse(js.Substring("window.onBridge(".Length, js.Length - "window.onBridge(".Length - 1))).ToList();
+        }
+
+        /// <summary>The page's message as the host's :web line types it.</summary>
+        public static string Web(string type, string json = "{}")
+        {
+            var o = (JsonObject)JsonNode.Parse(json.Replace('\'', '"'));
+            o["type"] = type;
+            return ":web " + o.ToJsonString();
+        }
+
+        /// <summary>A chat message of tool lines ("name {json}", single quotes for double).</summary>
+        public static List<JsonObject> Chat(params string[] lines) =>
+            Say(":web " + new JsonObject { ["type"] = "chat", ["text"] = string.Join("\n", lines).Replace('\'', '"') }.ToJsonString());
+
+        public static string Type(JsonObject e) => e["type"]!.GetValue<string>();
+        public static IEnumerable<JsonObject> Of(this List<JsonObject> events, string type) => events.Where(e => Type(e) == type);
+        /// <summary>The tool chips: name → its results (ok, summary) in order.</summary>
+        public static List<(string Name, bool Ok, string Summary)> Tools(this List<JsonObject> events) => events.Of("tool")
+            .Select(e => (e["name"]!.GetValue<string>(), e["ok"]!.GetValue<bool>(), e["summary"]!.GetValue<string>())).ToList();
     }
 }
