@@ -16,7 +16,9 @@
 //
 // SIGN-IN. /o/oauth2/v2/auth answers the consent at once for the email the server is given, redirecting to
 // the caller's loopback redirect_uri with a code; /token exchanges the code (PKCE S256 checked) or a refresh
-// token for an unsigned ID token (header.claims.signature, claims as Google's) and a refresh token.
+// token for an ID token (header.claims.signature, claims as Google's) and a refresh token. Like Google's,
+// the tokens are checked by their signature (an HMAC with the stand-in's fixed key), so a sign-in stored on
+// this machine stays good when the stand-in is started again.
 //
 // GATEWAY. /admin/session/mint (ID token) gives a one-time code; /admin/enter?code= shows the admin page
 // once per code. /v1/update/latest announces the build in the update folder it is given (version, size,
@@ -41,8 +43,8 @@ namespace Gateway
         readonly HttpListener listener = new HttpListener();
         readonly object gate = new object();
         readonly Dictionary<string, (string Email, string Client, string Challenge, string Redirect)> codes = new Dictionary<string, (string, string, string, string)>();
-        readonly Dictionary<string, (string Email, string Client)> refreshTokens = new Dictionary<string, (string, string)>();
-        readonly Dictionary<string, (string Email, string Client, DateTime Expires)> idTokens = new Dictionary<string, (string, string, DateTime)>();
+        const string Key = "fentalix-gateway-stand-in";
+        long notBeforeMs;
         readonly Dictionary<string, string> adminCodes = new Dictionary<string, string>();
         int serial;
         string zipPath;
@@ -90,8 +92,8 @@ namespace Gateway
             });
         }
 
-        /// <summary>Forgets every ID token issued so far, as after a key rotation: they are refused until refreshed.</summary>
-        public void ForgetIdTokens() { lock (gate) idTokens.Clear(); }
+        /// <summary>Refuses every ID token issued so far, as after a key rotation: they are refused until refreshed.</summary>
+        public void ForgetIdTokens() { lock (gate) notBeforeMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1; }
 
         public void Dispose() { try { listener.Stop(); listener.Close(); } catch { } }
 
@@ -344,13 +346,14 @@ namespace Gateway
                     if (c.Client != client || c.Redirect != Get("redirect_uri") || (c.Challenge.Length > 0 && s256 != c.Challenge))
                         return Json(ctx, 400, new JsonObject { ["error"] = "invalid_grant", ["error_description"] = "code, client, redirect or PKCE verifier do not match" });
                     who = (c.Email, c.Client);
-                    refresh = "1//stub-" + Random(16);
-                    refreshTokens[refresh] = who;
+                    refresh = "1//stub." + Signed(new JsonObject { ["email"] = c.Email, ["client"] = c.Client });
                 }
                 else if (grant == "refresh_token")
                 {
-                    if (!refreshTokens.TryGetValue(Get("refresh_token") ?? "", out who) || who.Client != client)
+                    var r = Verified((Get("refresh_token") ?? "").StartsWith("1//stub.") ? Get("refresh_token").Substring(8) : "");
+                    if (r == null || r["client"]?.GetValue<string>() != client)
                         return Json(ctx, 400, new JsonObject { ["error"] = "invalid_grant" });
+                    who = (r["email"]?.GetValue<string>(), client);
                     refresh = null;
                 }
                 else return Json(ctx, 400, new JsonObject { ["error"] = "unsupported_grant_type" });
@@ -371,30 +374,50 @@ namespace Gateway
         string IssueIdToken(string email, string client)
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var claims = new JsonObject
+            return Signed(new JsonObject
             {
                 ["iss"] = "https://accounts.google.com", ["aud"] = client, ["azp"] = client,
                 ["sub"] = Math.Abs((long)(email ?? "").GetHashCode()).ToString(), ["email"] = email, ["email_verified"] = true,
-                ["iat"] = now, ["exp"] = now + 3600, ["jti"] = Random(8),
-            };
-            string token = B64(Encoding.UTF8.GetBytes("{\"alg\":\"none\",\"typ\":\"JWT\"}")) + "." +
-                           B64(Encoding.UTF8.GetBytes(claims.ToJsonString())) + "." + B64(Encoding.UTF8.GetBytes("stand-in"));
-            lock (gate) idTokens[token] = (email, client, DateTime.UtcNow.AddSeconds(3600));
-            return token;
+                ["iat"] = now, ["exp"] = now + 3600, ["iat_ms"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            });
         }
 
-        /// <summary>Null when the token is one this server issued and still honours; else why not.</summary>
+        /// <summary>Null when the token is a signed ID token still honoured; else why not.</summary>
         string CheckIdToken(string token, out string email)
         {
             email = null;
             if (string.IsNullOrEmpty(token)) return "missing Google ID token (Authorization: Bearer)";
-            lock (gate)
-            {
-                if (!idTokens.TryGetValue(token, out var t) || t.Expires < DateTime.UtcNow) return "invalid or expired Google ID token";
-                if (ClientId != null && t.Client != ClientId) return "Token has untrusted aud: " + t.Client;
-                email = t.Email;
-            }
+            var c = Verified(token);
+            long ms;
+            lock (gate) ms = notBeforeMs;
+            if (c == null || (c["exp"]?.GetValue<long>() ?? 0) < DateTimeOffset.UtcNow.ToUnixTimeSeconds() || (c["iat_ms"]?.GetValue<long>() ?? 0) < ms)
+                return "invalid or expired Google ID token";
+            string aud = c["aud"]?.GetValue<string>();
+            if (ClientId != null && aud != ClientId) return "Token has untrusted aud: " + aud;
+            email = c["email"]?.GetValue<string>();
             return null;
+        }
+
+        /// <summary>header.claims.signature, signed with the stand-in's key.</summary>
+        static string Signed(JsonObject claims)
+        {
+            string body = B64(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")) + "." + B64(Encoding.UTF8.GetBytes(claims.ToJsonString()));
+            using (var h = new HMACSHA256(Encoding.UTF8.GetBytes(Key))) return body + "." + B64(h.ComputeHash(Encoding.ASCII.GetBytes(body)));
+        }
+
+        /// <summary>The claims of a token this stand-in signed, or null.</summary>
+        static JsonObject Verified(string token)
+        {
+            var parts = (token ?? "").Split('.');
+            if (parts.Length != 3) return null;
+            using (var h = new HMACSHA256(Encoding.UTF8.GetBytes(Key)))
+                if (B64(h.ComputeHash(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]))) != parts[2]) return null;
+            try
+            {
+                string b = parts[1].Replace('-', '+').Replace('_', '/');
+                return JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b.PadRight(b.Length + (4 - b.Length % 4) % 4, '=')))) as JsonObject;
+            }
+            catch { return null; }
         }
 
         // ---- plumbing ----

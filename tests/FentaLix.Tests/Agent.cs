@@ -75,8 +75,11 @@ namespace FentaLix.Tests
         }
 
         /// <summary>A chat message of tool lines ("name {json}", single quotes for double).</summary>
-        public static List<JsonObject> Chat(params string[] lines) =>
-            Say(":web " + new JsonObject { ["type"] = "chat", ["text"] = string.Join("\n", lines).Replace('\'', '"') }.ToJsonString());
+        public static List<JsonObject> Chat(params string[] lines) => Say(ChatLine(lines));
+
+        /// <summary>The :web line of a chat message of tool lines.</summary>
+        public static string ChatLine(params string[] lines) =>
+            ":web " + new JsonObject { ["type"] = "chat", ["text"] = string.Join("\n", lines).Replace('\'', '"') }.ToJsonString();
 
         public static string Type(JsonObject e) => e["type"]!.GetValue<string>();
         public static IEnumerable<JsonObject> Of(this List<JsonObject> events, string type) => events.Where(e => Type(e) == type);

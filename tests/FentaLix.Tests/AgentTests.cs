@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -128,7 +130,9 @@ namespace FentaLix.Tests
             var tools = Agent.Gateway.Turns.Last(t => t["tools"] != null)["tools"]!.AsArray().Select(d => d!["name"]!.GetValue<string>()).ToList();
             Assert.Equal(48, tools.Count);
             Assert.Empty(tools.Except(reached.Select(r => r.Name)));
-            Assert.Empty(reached.Where(r => !r.Ok).Select(r => r.Name + ": " + r.Summary));
+            // Opening and switching drawings needs AutoCAD with its window: the interactive test does them.
+            Assert.Empty(reached.Where(r => !r.Ok && r.Name != "create_drawing" && r.Name != "switch_drawing").Select(r => r.Name + ": " + r.Summary));
+            Assert.All(reached.Where(r => r.Name == "create_drawing" || r.Name == "switch_drawing"), r => Assert.Contains("needs interactive AutoCAD", r.Summary));
         }
 
         [Fact]
@@ -172,6 +176,135 @@ namespace FentaLix.Tests
                 }
             }
             finally { Agent.Gateway.Model = Gateway.GatewayServer.Rule; }
+        }
+
+        static JsonObject Status(System.Collections.Generic.List<JsonObject> said) => said.Of("status").Last();
+        static string Text(JsonObject e, string key = "text") => e[key]!.GetValue<string>();
+
+        [Fact]
+        public void The_palette_messages_set_provider_mode_and_brain_reset_apply_reject_restore_sign_in_pick_run_commands_and_update()
+        {
+            Cad.Run();
+            Agent.ApiLane();
+            System.Environment.SetEnvironmentVariable("MELBELIX_LLM_PROVIDER", null);
+            Assert.Equal("subscription", Text(Status(Agent.Say(Agent.Web("provider", "{'value':'subscription'}"))), "provider"));
+            Assert.Equal("api", Text(Status(Agent.Say(Agent.Web("provider", "{'value':'api'}"))), "provider"));
+            try { Assert.Equal("thinking", Text(Status(Agent.Say(Agent.Web("mode", "{'value':'thinking'}"))), "mode")); }
+            finally { Agent.Say(Agent.Web("mode", "{'value':'quick'}")); }
+            var said = Agent.Say(Agent.Web("brain", "{'value':true}"));
+            Assert.StartsWith("Architect Brain ON", Text(said.Of("note").Single()));
+            Assert.True(Status(said)["brain"]!.GetValue<bool>());
+            Agent.Say(Agent.Web("brain", "{'value':false}"));
+            Assert.Single(Agent.Say(Agent.Web("reset")).Of("reset_done"));
+
+            // A reply that ends on a .lsp diff is offered for APPLY / REJECT.
+            Agent.Gateway.Model = req => new JsonArray(new JsonObject { ["type"] = "text", ["text"] =
+                req["messages"]!.AsArray().Count > 1 ? "applied" : "<<<<<<< SEARCH\n(a)\n=======\n(b)\n>>>>>>> REPLACE" });
+            try
+            {
+                Assert.Equal("lsp-diff", Text(Agent.Chat("edit the script").Of("plan").Single(), "kind"));
+                Assert.Equal("proposal discarded — nothing was drawn or changed", Text(Agent.Say(Agent.Web("reject")).Of("tool").Single(), "summary"));
+                Agent.Say(Agent.Web("reset"));
+                Agent.Chat("edit the script");
+                said = Agent.Say(Agent.Web("apply"));
+                Assert.Equal("applied", Text(said.Of("text").Single(), "content"));
+                Assert.StartsWith("Yes — apply the previewed .lsp edit now", Agent.Gateway.Turns.Last()["messages"]!.AsArray().Last()!["content"]!.AsArray()[0]!["text"]!.GetValue<string>());
+            }
+            finally { Agent.Gateway.Model = Gateway.GatewayServer.Rule; }
+
+            Agent.Chat("draw_wall {'points':[[0,0],[5000,0]]}");
+            Assert.StartsWith("restored checkpoint 'draw_wall'", Text(Agent.Say(Agent.Web("restore")).Of("note").Single()));
+            Assert.Empty(WallTests.Masters());
+
+            Agent.GatewayLane();
+            said = Agent.Say(Agent.Web("logout"));
+            Assert.Equal("Signed out of the Drariza gateway.", Text(said.Of("note").Single()));
+            Assert.Equal("", Text(Status(said), "account"));
+            said = Agent.Say(Agent.Web("login"));
+            Assert.Equal("Signed in as " + Agent.Email + ".", Text(said.Of("note").Last()));
+            Assert.Equal(Agent.Email, Text(Status(said), "account"));
+            Agent.ApiLane();
+
+            Assert.Equal("(2000,3000)", Text(Agent.Say(Agent.Web("pickpt"), "2000,3000").Of("pick").Single()));
+            Assert.Equal("rectangle (0,0) to (4000,2500)", Text(Agent.Say(Agent.Web("pickrect"), "4000,0", "0,2500").Of("pick").Single()));
+            Agent.Say(Agent.Web("command", "{'name':'CCWALL'}"), "0,0", "4000,0", "");
+            var wall = Assert.Single(WallTests.Masters());
+            string handle = Cad.Read(tr => tr.GetObject(wall.AxisId, OpenMode.ForRead).Handle.ToString());
+            Assert.Equal($"selected 1 entity(ies): axis handle {handle} @(2000,0)", Text(Agent.Say(Agent.Web("picksel"), handle).Of("pick").Single()));
+            Assert.Equal("unknown toolbox command: ERASE", Text(Agent.Say(Agent.Web("command", "{'name':'ERASE'}")).Of("error").Single(), "error"));
+
+            said = Agent.Say(Agent.Web("update"));
+            Assert.StartsWith("update failed: this is a dev NETLOAD build", Text(said.Of("note").Single()));
+            Assert.False(said.Of("update_done").Single()["ok"]!.GetValue<bool>());
+        }
+
+        /// <summary>
+        /// AutoCAD with its window (not the core console) started from an installed bundle folder, as a
+        /// process of its own: types the lines and returns what it printed.
+        /// </summary>
+        static string Acad(string bundle, bool gateway, params string[] lines)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bundle, "Contents", "AcadHost.exe") + "\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            if (gateway) psi.EnvironmentVariables["MELBELIX_GATEWAY_URL"] = Agent.Gateway.BaseUrl;
+            else psi.EnvironmentVariables.Remove("MELBELIX_GATEWAY_URL");
+            using (var p = Process.Start(psi))
+            {
+                p.ErrorDataReceived += (_, __) => { };
+                p.BeginErrorReadLine();
+                p.StandardInput.Write(string.Join("\n", lines) + "\nQUIT\n");
+                p.StandardInput.Close();
+                string said = p.StandardOutput.ReadToEnd();
+                p.WaitForExit(60000);
+                return said;
+            }
+        }
+
+        /// <summary>A bundle folder holding this build: the host, the plug-in and what they load.</summary>
+        static string Bundle(string root)
+        {
+            string from = Path.GetDirectoryName(new System.Uri(typeof(AgentTests).Assembly.CodeBase).LocalPath);
+            string contents = Path.Combine(root, "DrarizaCore.bundle", "Contents");
+            Directory.CreateDirectory(contents);
+            foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(contents, Path.GetFileName(f)), true);
+            return Path.Combine(root, "DrarizaCore.bundle");
+        }
+
+        [Fact]
+        public void In_AutoCAD_with_a_window_CcAdmin_opens_the_signed_in_dashboard_CcUpdate_installs_a_checked_build_and_drawings_open_and_switch()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "fentalix-acad-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
+            string bundle = Bundle(Path.Combine(dir, "installed"));
+            // The published build: the same files and a marker, in the zip the gateway serves.
+            string published = Bundle(Path.Combine(dir, "published"));
+            File.WriteAllText(Path.Combine(published, "Contents", "published.txt"), "v99");
+            Agent.Gateway.UpdateDir = Path.Combine(dir, "published");
+            Agent.Gateway.UpdateVersion = "99.0.0";
+            Agent.Gateway.AnnouncedSha256 = new string('0', 64);
+            int opened = Agent.Gateway.AdminPagesOpened.Count;
+
+            string said = Acad(bundle, true,
+                "SAVEAS " + Path.Combine(dir, "first.dwg"),
+                "CCADMIN",
+                "CCUPDATE",
+                "CCAGENT",
+                Agent.ChatLine("create_drawing {'folder':'" + dir + "','name':'second'}", "switch_drawing {'name':'first'}"));
+            Assert.Contains("OK: opened the admin dashboard in your browser.", said);
+            Assert.Equal(Agent.Email, Agent.Gateway.AdminPagesOpened.Skip(opened).Single());
+            Assert.Contains("error: the downloaded update failed its sha256 check", said);
+            Assert.Contains("created " + Path.Combine(dir, "second.dwg") + " and switched to it", said);
+            Assert.Contains("switched to first.dwg", said);
+
+            said = Acad(bundle, false, "CCADMIN", "CCUPDATE");
+            Assert.Contains("error: CCADMIN needs gateway mode", said);
+            Assert.Contains("error: updates come from the Drariza gateway", said);
+
+            Agent.Gateway.AnnouncedSha256 = null;
+            said = Acad(bundle, true, "CCUPDATE");
+            Assert.Contains("update v99.0.0 installed — RESTART AutoCAD", said);
+            Assert.Equal("v99", File.ReadAllText(Path.Combine(bundle, "Contents", "published.txt")));
         }
     }
 }
