@@ -23,6 +23,9 @@ namespace FentaLix
 
         public string Name { get { return "single-line network"; } }
 
+        // Exterior and interior wall thickness in real mm, given to every chain by its role.
+        internal SingleLineNetworkRule(double extMm, double intMm) { this.extMm = extMm; this.intMm = intMm; }
+
         public void Run(ClassifyContext ctx)
         {
             double f = ctx.MmPerUnit;                       // mm per drawing unit
