@@ -24,7 +24,7 @@ namespace FentaLix
             var openings = OpeningStore.LoadAll(tr, db);
             var rooms = RoomStore.LoadAll(tr, db);
             var comps = ComponentStore.LoadAll(tr, db);
-            var columns = ColumnSpots(tr, db);
+            var columns = ColumnCommands.Columns(tr, db);
 
             var pending = m.Items.Where(c => c.Status == CandidateStatus.Pending).ToList();
             int matched = 0;
@@ -71,7 +71,7 @@ namespace FentaLix
                     {
                         var at = S(c.Center);
                         double reach = Math.Max(Math.Max(c.SizeA, c.SizeB) * f / 2, 50.0);
-                        if (columns.Any(p => p.DistanceTo(at) <= reach)) what = "a column";
+                        if (columns.Any(col => col.Center.DistanceTo(at) <= reach)) what = "a column";
                         break;
                     }
                     default:
@@ -104,25 +104,6 @@ namespace FentaLix
                 if (i + 1 < path.Count)
                     yield return new Point3d((path[i].X + path[i + 1].X) / 2, (path[i].Y + path[i + 1].Y) / 2, 0);
             }
-        }
-
-        // Where the built columns stand: the centre of every entity the column builder marked.
-        static List<Point3d> ColumnSpots(Transaction tr, Database db)
-        {
-            var spots = new List<Point3d>();
-            var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-            var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-            foreach (ObjectId id in ms)
-            {
-                if (!(tr.GetObject(id, OpenMode.ForRead) is Entity e) || WallXData.Marker(e) != WallXData.ColMarker) continue;
-                try
-                {
-                    var ex = e.GeometricExtents;
-                    spots.Add(new Point3d((ex.MinPoint.X + ex.MaxPoint.X) / 2, (ex.MinPoint.Y + ex.MaxPoint.Y) / 2, 0));
-                }
-                catch { }
-            }
-            return spots;
         }
     }
 }

@@ -55,6 +55,16 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
+    /// <summary>An origin and two axes (their lengths count: an image's width and height).</summary>
+    public struct CoordinateSystem3d
+    {
+        public Point3d Origin { get; }
+        public Vector3d Xaxis { get; }
+        public Vector3d Yaxis { get; }
+        public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
+        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; }
+    }
+
     public struct Vector3d : IEquatable<Vector3d>
     {
         public double X { get; }
