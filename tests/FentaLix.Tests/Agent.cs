@@ -62,6 +62,9 @@ namespace FentaLix.Tests
             int seen;
             lock (page.Scripts) seen = page.Scripts.Count;
             Cad.Type(lines);
+            // The dry run's highlight goes when its WinForms timer fires, which never happens without a
+            // message loop: it is cleared here, as it would be seconds later.
+            DryRunHighlight.Clear();
             lock (page.Scripts)
                 return page.Scripts.Skip(seen).Select(js => (JsonObject)JsonNode.Parse(js.Substring("window.onBridge(".Length, js.Length - "window.onBridge(".Length - 1))).ToList();
         }

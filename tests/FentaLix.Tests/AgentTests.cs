@@ -115,12 +115,20 @@ namespace FentaLix.Tests
                 ["diff"] = "<<<<<<< SEARCH\n" + line + "\n=======\n" + line.Replace("(8 . \"AXIS\")", "(8 . \"A-ANNO\")") + "\n>>>>>>> REPLACE",
             }.ToJsonString()));
 
+            // The stand-in has no eyes: a request that carries an image gets the sample plan's reply.
+            string png = Path.Combine(dir, "plan.png");
+            using (var bmp = new System.Drawing.Bitmap(1200, (int)ImageSample.ImageHpx)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            Agent.Gateway.Model = req => req["messages"]!.AsArray().Last()!["content"] is JsonArray c && c.Any(b => b!["type"]!.GetValue<string>() == "image")
+                ? new JsonArray(new JsonObject { ["type"] = "text", ["text"] = ImageSample.Json })
+                : Gateway.GatewayServer.Rule(req);
+            try { all.AddRange(Agent.Chat("ingest_image_plan {'path':'" + png + "','base_x':100000,'base_y':0}")); }
+            finally { Agent.Gateway.Model = Gateway.GatewayServer.Rule; }
+
             all.AddRange(Agent.Chat(
-                "generate_layout {'bhk':2,'base_x':60000,'base_y':0}",
+                "generate_layout {'bhk':2,'base_x':60000,'base_y':0,'replace':true}",
                 "ingest_review {'action':'list'}",
                 "ingest_stage {'kind':'wall','points':[[60000,-2000],[64000,-2000]]}",
                 "ingest_build {'confirm':true}",
-                "ingest_image_plan {'path':'" + Path.Combine(dir, "plan.png") + "'}",
                 "export_sheets {}",
                 "setup_project {'floors':2}",
                 "create_drawing {'folder':'" + Path.Combine(dir, "sub") + "','name':'second'}",
