@@ -45,6 +45,18 @@ namespace FentaLix.Tests
             Assert.Equal(turns + 2, Agent.Count("POST /v1/turn 200"));
             Assert.Equal(2, WallTests.Masters().Count);
 
+            // The subscription lane sends the token the claude command line's sign-in stored.
+            string claude = Path.Combine(Path.GetTempPath(), "fentalix-claude-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(claude);
+            File.WriteAllText(Path.Combine(claude, ".credentials.json"), "{\"claudeAiOauth\":{\"accessToken\":\"sk-ant-oat-test\",\"expiresAt\":" +
+                System.DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds() + "}}");
+            Agent.ApiLane(key: "");
+            System.Environment.SetEnvironmentVariable("MELBELIX_LLM_PROVIDER", "subscription");
+            System.Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", claude);
+            try { Assert.True(Agent.Chat("read_drawing {}").Tools().Single().Ok); }
+            finally { System.Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", null); }
+            Assert.Equal(direct + 4, Agent.Count("POST /v1/messages 200"));
+
             Agent.ApiLane(key: "");
             said = Agent.Chat("draw_wall {'points':[[0,4000],[5000,4000]]}");
             Assert.StartsWith("no Anthropic API key", said.Of("error").Single()["error"]!.GetValue<string>());
