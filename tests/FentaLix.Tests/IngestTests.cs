@@ -142,16 +142,19 @@ namespace FentaLix.Tests
         public void CcIngest_shows_the_session_with_its_ghosts_and_CcIngestCancel_discards_both()
         {
             Assert.Contains("No ingest session.", Cad.Run("CCINGESTCANCEL", "CCINGEST"));
+            // what other commands left on screen (highlights that time out) is not this session's
+            var shown = Autodesk.AutoCAD.GraphicsInterface.TransientManager.CurrentTransientManager.Transients;
+            int before = shown.Count;
 
             string said = Cad.Type("CCINGESTTEST", "CCINGEST");
-            int ghosts = Autodesk.AutoCAD.GraphicsInterface.TransientManager.CurrentTransientManager.Transients.Count;
+            int ghosts = shown.Count - before;
 
             Assert.Equal(2, said.Split(new[] { "INGEST CANDIDATES — CCINGESTTEST" }, StringSplitOptions.None).Length - 1);
             Assert.True(ghosts >= 9);
             said = Cad.Type("CCINGESTCANCEL");
             Assert.Contains("Ingest session discarded — nothing was built", said);
             Assert.Null(Session);
-            Assert.Empty(Autodesk.AutoCAD.GraphicsInterface.TransientManager.CurrentTransientManager.Transients);
+            Assert.Equal(before, shown.Count);
         }
 
         [Fact]
