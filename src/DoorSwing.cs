@@ -20,7 +20,7 @@ namespace FentaLix
             Point3d center, Vector3d along, Vector3d across, double width,
             Point3d? swingHint, Point3d? hingeHint,
             IEnumerable<IList<Point3d>> rooms,
-            IEnumerable<Point3d> perpCorners)
+            IEnumerable<Point3d> perpCorners = null)
         {
             along = Flat(along);
             // A degenerate direction falls back to the X axis, and a degenerate across to its left
@@ -98,7 +98,7 @@ namespace FentaLix
         }
 
         private static bool HingeAtB(Point3d jambA, Point3d jambB,
-                                     IEnumerable<Point3d> perpCorners)
+                                     IEnumerable<Point3d> perpCorners = null)
         {
             double dA = double.MaxValue, dB = double.MaxValue;
             foreach (var c in perpCorners ?? System.Linq.Enumerable.Empty<Point3d>())

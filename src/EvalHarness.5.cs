@@ -334,7 +334,7 @@ namespace FentaLix {
                 MelbelixTypes.RegisterAll();
                 var orphans = FurnishingTemplates.Validate();
                 return Expect(orphans.Count == 0,
-                    "unresolvable template roles: " + string.Join(", ", orphans.Select(x => x.Room + "/" + x.Role)));
+                    "unresolvable template roles: " + string.Join(", ", orphans.Select(x => x.RoomType + "/" + x.Role)));
             });
 
             Case(r, "layout: doors hinge near corners — furniture walls stay unbroken", () => {

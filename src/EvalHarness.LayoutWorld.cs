@@ -45,7 +45,7 @@ namespace FentaLix
                 // A candidate is bad when it is accepted but has either no built id or a recorded
                 // error, which covers both a silent skip and a reported failure.
                 var bad = m.Items.Count(c => c.Status == CandidateStatus.Accepted && (c.BuiltId == System.Guid.Empty || c.BuildError.Length > 0));
-                bool walls = Txn.Run((tr, db) => m.Items.Where(c => c.Kind == CandidateKind.Wall).All(c => Melbelix.AutoCAD.Wall.WallBuilder.GetMaster(tr, db, c.BuiltId) != null));
+                bool walls = Txn.Run((tr, db) => m.Items.Where(c => c.Kind == CandidateKind.Wall).All(c => WallBuilder.GetMaster(tr, db, c.BuiltId) != null));
                 bool opens = Txn.Run((tr, db) => { var ids = new System.Collections.Generic.HashSet<System.Guid>(FentaLix.OpeningStore.LoadAll(tr, db).Select(o => o.Id)); return m.Items.Where(c => c.Kind == CandidateKind.Opening).All(c => ids.Contains(c.BuiltId)); });
                 bool rooms = Txn.Run((tr, db) => { var ids = new System.Collections.Generic.HashSet<System.Guid>(FentaLix.RoomStore.LoadAll(tr, db).Select(x => x.Id)); return m.Items.Where(c => c.Kind == CandidateKind.Room).All(c => ids.Contains(c.BuiltId)); });
                 int doors = m.Items.Count(c => c.Kind == CandidateKind.Opening && c.Family == "door");
@@ -85,12 +85,12 @@ namespace FentaLix
                     {
                         var boundary = new System.Collections.Generic.List<Point3d>
                             { new Point3d(240000,0,0), new Point3d(246000,0,0), new Point3d(246000,4000,0), new Point3d(240000,4000,0), new Point3d(240000,0,0) };
-                        Melbelix.AutoCAD.Wall.WallBuilder.CreateAxis(tr, db, boundary, 200, "EXT-WALLS", false);
-                        Melbelix.AutoCAD.Wall.WallBuilder.CreateAxis(tr, db, new System.Collections.Generic.List<Point3d>
+                        WallBuilder.CreateAxis(tr, db, boundary, 200, "EXT-WALLS", false);
+                        WallBuilder.CreateAxis(tr, db, new System.Collections.Generic.List<Point3d>
                             { new Point3d(243000,0,0), new Point3d(243000,4000,0) }, 150, "INT-WALLS", false);
                         // Healing joins the exterior ring and the interior wall before the rooms
                         // are saved, so the later edit_wall acts on a joined wall network.
-                        Melbelix.AutoCAD.Wall.WallHealer.HealAll(tr, db);
+                        WallHealer.HealAll(tr, db);
                         var rec = new FentaLix.RoomRecord { Id = roomId, Name = "Study A", Type = "study",
                             Seed = new Point3d(241000, 2000, 0), TagLoc = new Point3d(241000, 2000, 0), HasTag = true };
                         // The boundary is inset 100 from the exterior axis, half of the 200 wall,
@@ -149,7 +149,7 @@ namespace FentaLix
                 // 242050 proves the boundary followed the wall.
                 bool movedGeom = boundary1.Max(p => p.X) < 242050;
                 var defs = PresetRouting.Resolve("wardrobe");
-                bool wardrobeInside = Melbelix.AutoCAD.Components.PlacementGeometry.RectCorners(w0.Position, defs.Footprint.Width, defs.Footprint.Depth, w0.Rotation).All(p => Melbelix.AutoCAD.Rooms.RoomGeometry.Contains(boundary1, p));
+                bool wardrobeInside = PlacementGeometry.RectCorners(w0.Position, defs.Footprint.Width, defs.Footprint.Depth, w0.Rotation).All(p => RoomGeometry.Contains(boundary1, p));
                 // the lone piece was already clear of every wall: WHERE it
                 // stands is a human decision and the tool must leave it
                 bool bedStayed = b0.Position.DistanceTo(new Point3d(240900, 2000, 0)) < 1.0;

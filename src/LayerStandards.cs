@@ -86,7 +86,7 @@ namespace FentaLix
             foreach (var def in Standard) EnsureLayer(tr, db, def.Name);
         }
 
-        private static LayerDef FindDef(string name)
+        internal static LayerDef FindDef(string name)
         {
             foreach (var d in Standard)
                 if (string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase)) return d;
