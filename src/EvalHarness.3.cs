@@ -293,7 +293,7 @@ namespace FentaLix
                 // The report must contain "built and verified", so a build that succeeds without
                 // verification still fails.
                 return Expect(wallOk && colOk && doorOk && roomOk && report.Contains("built and verified"),
-                    $"wall={wallOk} col={colOk} door={doorOk} room={roomOk} ") + "report: " + Trunc(report);
+                    $"wall={wallOk} col={colOk} door={doorOk} room={roomOk} " + "report: " + Trunc(report));
             });
             Case(r, "ingest: rejected candidate leaves nothing behind", () =>
             {

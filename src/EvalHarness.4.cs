@@ -43,7 +43,7 @@ namespace FentaLix
                 bool doors = m.Items.Where(c => c.Kind == CandidateKind.Opening).All(c => c.BuiltId != Guid.Empty);
                 bool col = m.Items.Where(c => c.Kind == CandidateKind.Column).All(c => c.BuiltId != Guid.Empty);
                 return Expect(walls && rooms && doors && col && report.Contains("built and verified") && report.Contains("unclassified"),
-                    $"walls={walls} rooms={rooms} doors={doors} col={col} ") + "report: " + Trunc(report);
+                    $"walls={walls} rooms={rooms} doors={doors} col={col} " + "report: " + Trunc(report));
             });
             Case(r, "adopt 2BHK: re-running is idempotent (everything matches, nothing to build)", () =>
             {

@@ -37,16 +37,21 @@ namespace FentaLix
                 if (!room.HasTag) return;
                 string name = !string.IsNullOrWhiteSpace(room.Name) ? room.Name
                     : !string.IsNullOrWhiteSpace(room.Type) ? RoomTypes.Display(room.Type) : "Room";
-                var tag = new MText
+                // The title is the name alone; beneath it L x W for a rectangle, else the area, in
+                // plain ASCII and the drafting style (2.5 mm on paper at the annotation scale).
+                var b = room.Boundary;
+                bool rect = b.Count == 4 && Enumerable.Range(0, 4).All(i =>
+                    Math.Abs((b[(i + 1) % 4] - b[i]).GetNormal().DotProduct((b[(i + 2) % 4] - b[(i + 1) % 4]).GetNormal())) < 1e-6);
+                string size = rect ? $"{b[0].DistanceTo(b[1]) / 1000:0.00} x {b[1].DistanceTo(b[2]) / 1000:0.00} m" : $"{room.Area / 1e6:0.00} sq.m";
+                double h = 2.5 * Config.AnnotationScale;
+                foreach (var (text, dy) in new[] { (name, 0.8 * h), (size, -0.8 * h) })
                 {
-                    Location = room.TagLoc,
-                    Contents = name + "\\P" + (room.Area / 1e6).ToString("0.00") + " m²",
-                    // 2.5 mm on paper at the annotation scale
-                    TextHeight = 2.5 * Config.AnnotationScale,
-                    Layer = "A-ANNO",
-                };
-                tag.XData = WallXData.IdXData(WallXData.RoomTagMarker, room.Id);
-                Txn.AppendToModelSpace(tr, db, tag);
+                    var at = room.TagLoc + new Vector3d(0, dy, 0);
+                    var tag = new DBText { TextString = text, Height = h, TextStyleId = LayerStandards.EnsureAnnoStyle(tr, db), Layer = "A-ANNO",
+                        HorizontalMode = TextHorizontalMode.TextCenter, VerticalMode = TextVerticalMode.TextVerticalMid, Position = at, AlignmentPoint = at };
+                    tag.XData = WallXData.IdXData(WallXData.RoomTagMarker, room.Id);
+                    Txn.AppendToModelSpace(tr, db, tag);
+                }
             }
             finally { WallReactor.Resume(); LayerStandards.SetLocked(tr, db, AreaLayer, true); }
         }

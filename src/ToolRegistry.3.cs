@@ -243,7 +243,9 @@ namespace FentaLix
             WallReactor.Suspend();
             // The pick and the new points are used in world coordinates here, with no offset,
             // because the wall lives in the host drawing.
-            try { Txn.Run((tr, db) => hostError = SetWallCenterline(tr, db, pick, newPts, newWidth)); }
+            // The rooms to reflow are those along the wall's old and new centerlines.
+            var dirty = new List<Point3d>();
+            try { Txn.Run((tr, db) => { var id = FindWallAxisId(tr, db, pick); if (id != null) dirty.AddRange(WallXData.ReadCenterline((Entity)tr.GetObject(id.Value, OpenMode.ForRead))); hostError = SetWallCenterline(tr, db, pick, newPts, newWidth); }); }
             finally { WallReactor.Resume(); }
             if (hostError != null) return hostError;
             var notes = new List<string>();
@@ -254,7 +256,7 @@ namespace FentaLix
                 // already committed. Both run with the reactor suspended so neither pass
                 // re-triggers it.
                 Txn.Run((tr, db) => WallHealer.HealAll(tr, db, null));
-                Txn.Run((tr, db) => notes = WallStructures.ReflowAll(tr, db, null));    // re-add stud cavities / door frames around the edited wall
+                Txn.Run((tr, db) => notes = WallStructures.ReflowAll(tr, db, dirty.Concat(newPts).ToList()));    // re-add stud cavities / door frames around the edited wall
             }
             finally { WallReactor.Resume(); }
             WallReactor.Start();

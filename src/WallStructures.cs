@@ -8,14 +8,15 @@ namespace FentaLix
 {
     /// <summary>
     /// What stands on the walls and has to follow them when a wall is moved or reshaped (edit_wall):
-    /// the rooms traced from the walls are traced again, and a furnished room is furnished again from
-    /// its template, so its furniture follows the new walls. The heal redraws the walls themselves.
+    /// the rooms along the wall are traced again, and a piece of furniture the wall moved over slides
+    /// back inside its room. The heal redraws the walls themselves.
     /// </summary>
     internal static class WallStructures
     {
         /// <summary>
-        /// Reflows the rooms near the dirty points (every room when null) and returns a note for each room
-        /// that changed, naming the furniture that no longer fits and the rooms the walls no longer close.
+        /// Reflows the rooms near the dirty points, or near the path through them (every room when null),
+        /// and returns a note for each room that changed, naming the furniture re-placed or that no longer
+        /// fits and the rooms the walls no longer close.
         /// </summary>
         internal static List<string> ReflowAll(Transaction tr, Database db, List<Point3d> dirtyPoints)
         {
@@ -23,7 +24,7 @@ namespace FentaLix
             foreach (var room in RoomStore.LoadAll(tr, db))
             {
                 if (room.Boundary.Count < 3) continue;
-                if (dirtyPoints != null && !dirtyPoints.Any(p => Near(room.Boundary, p))) continue;
+                if (dirtyPoints != null && !dirtyPoints.Any(p => Near(room.Boundary, p)) && !room.Boundary.Any(p => Near(dirtyPoints, p))) continue;
                 string label = (room.Name.Length > 0 ? room.Name : "unnamed") + (room.Type.Length > 0 ? " (" + RoomTaxonomy.Display(room.Type) + ")" : "");
                 var loop = RoomDetect.FaceAt(tr, db, room.Seed) ?? RoomDetect.FaceAt(tr, db, RoomGeometry.Centroid(room.Boundary));
                 if (loop == null)
@@ -40,24 +41,29 @@ namespace FentaLix
                 RoomStore.Save(tr, db, room);
                 RoomBuilder.Draw(tr, db, room);
 
-                var furniture = ComponentStore.LoadAll(tr, db).Where(c => c.RoomId == room.Id).ToList();
-                string traced = $"room {label} re-traced to the walls ({room.Area / 1e6:0.00} m2)";
-                if (furniture.Count == 0) { notes.Add(traced); continue; }
-                if (FurnishingTemplates.Has(room.Type))
+                // The furniture stays where it stands; only a piece the walls now cut (its footprint
+                // no longer inside the room) slides back inside the shortest way, 1 mm clear — no
+                // re-furnish, so nobody's arrangement churns.
+                var moved = new List<string>();
+                var lost = new List<string>();
+                foreach (var c in ComponentStore.LoadAll(tr, db).Where(c => c.RoomId == room.Id).ToList())
                 {
-                    // The same request and commit as CCFURNISH, on the new boundary.
-                    var tmpl = FurnishingTemplates.For(room.Type);
-                    var res = FurnishingSolver.Solve(FurnishCommands.BuildRequest(tr, db, room, tmpl, new List<string>()), 0);
-                    FurnishCommands.Commit(tr, db, room, tmpl, res);
-                    notes.Add(traced + $"; its furniture followed ({res.Placed.Count} piece(s))" +
-                              (res.Skipped.Count > 0 ? "; could not fit: " + string.Join(", ", res.Skipped) : ""));
+                    var type = PresetRouting.Resolve(c.Family);
+                    if (type == null) continue;
+                    var fp = PlacementGeometry.RectCorners(c.Position, type.Footprint.Width, type.Footprint.Depth, c.Rotation);
+                    if (fp.All(p => RoomGeometry.Contains(boundary, p))) continue;
+                    double Shift(Func<Point3d, double> v) =>
+                        Math.Max(0, boundary.Min(v) + 1 - fp.Min(v)) + Math.Min(0, boundary.Max(v) - 1 - fp.Max(v));
+                    var by = new Vector3d(Shift(p => p.X), Shift(p => p.Y), 0);
+                    if (!fp.All(p => RoomGeometry.Contains(boundary, p + by))) { lost.Add(c.Family); continue; }
+                    c.Position += by;
+                    ComponentStore.Save(tr, db, c);
+                    ComponentBuilder.Draw(tr, db, c);
+                    moved.Add(c.Family);
                 }
-                else
-                {
-                    // No template to furnish it again: the pieces stay, and those now outside are named.
-                    var outside = furniture.Where(c => !RoomGeometry.Contains(boundary, c.Position)).Select(c => c.TypeKey).ToList();
-                    notes.Add(traced + (outside.Count > 0 ? "; these pieces no longer fit inside it: " + string.Join(", ", outside) : ""));
-                }
+                notes.Add($"room {label} re-traced to the walls ({room.Area / 1e6:0.00} m2)" +
+                          (moved.Count > 0 ? "; re-placed inside it: " + string.Join(", ", moved) : "") +
+                          (lost.Count > 0 ? "; these pieces no longer fit inside it: " + string.Join(", ", lost) : ""));
             }
             return notes;
         }

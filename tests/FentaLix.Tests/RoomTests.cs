@@ -37,9 +37,9 @@ namespace FentaLix.Tests
             Cad.Run(Box().Concat(new[] { "CCROOM", "3000,2000", "", "Lounge", "CCAREA", "1000,1000", "CCAREA", "3000,2000",
                 "CCROOMTYPE", "3000,2000", "Office", "Conference" }).ToArray());
 
-            var tag = Cad.ModelSpace<MText>().Single(t => WallXData.Marker(t) == WallXData.RoomTagMarker);
-            Assert.Equal("Lounge\n22.04 m²", tag.Text);
-            Assert.Equal(new Point3d(3000, 2000, 0), tag.Location);
+            var tag = Cad.ModelSpace<DBText>().Where(t => WallXData.Marker(t) == WallXData.RoomTagMarker).ToList();
+            Assert.Equal(new[] { "Lounge", "5.80 x 3.80 m" }, tag.Select(t => t.TextString));
+            Assert.Equal(new Point3d(3000, 2000, 0), tag[0].AlignmentPoint + (tag[1].AlignmentPoint - tag[0].AlignmentPoint) / 2);
             Assert.Equal(("office", "conference"), (Rooms().Single().Building, Rooms().Single().Type));
         }
 
