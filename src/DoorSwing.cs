@@ -98,7 +98,7 @@ namespace FentaLix
         }
 
         private static bool HingeAtB(Point3d jambA, Point3d jambB,
-                                     IEnumerable<Point3d> perpCorners = null)
+                                     IEnumerable<Point3d> perpCorners)
         {
             double dA = double.MaxValue, dB = double.MaxValue;
             foreach (var c in perpCorners ?? System.Linq.Enumerable.Empty<Point3d>())
