@@ -31,19 +31,7 @@ namespace FentaLix
     {
         public const string DictName = "MELBELIX_LEVELS";
 
-        private static DBDictionary GetDict(Transaction tr, Database db, bool create)
-        {
-            var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-            if (nod.Contains(DictName))
-                return (DBDictionary)tr.GetObject(nod.GetAt(DictName), create ? OpenMode.ForWrite : OpenMode.ForRead);
-            // Readers never add the dictionary to a drawing that has no levels.
-            if (!create) return null;
-            nod.UpgradeOpen();
-            var d = new DBDictionary();
-            nod.SetAt(DictName, d);
-            tr.AddNewlyCreatedDBObject(d, true);
-            return d;
-        }
+        private static DBDictionary GetDict(Transaction tr, Database db, bool create) => Txn.NamedDict(tr, db, DictName, create);
 
         /// <summary>The stored levels, lowest index first; empty when the drawing has none.</summary>
         public static List<Level> Load(Transaction tr, Database db)

@@ -472,7 +472,7 @@ namespace FentaLix
             }
         }
 
-        private static void EraseTagged(Transaction tr, Database db, string marker, Guid id)
+        internal static void EraseTagged(Transaction tr, Database db, string marker, Guid id)
         {
             BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             List<ObjectId> ids = new List<ObjectId>();

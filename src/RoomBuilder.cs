@@ -129,18 +129,8 @@ namespace FentaLix
 
         private static void Erase(Transaction tr, Database db, Guid id)
         {
-            var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-            var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-            foreach (ObjectId oid in ms.Cast<ObjectId>().ToList())
-            {
-                var e = (Entity)tr.GetObject(oid, OpenMode.ForRead);
-                if ((WallXData.TryReadId(e, WallXData.RoomMarker, out Guid rid) ||
-                     WallXData.TryReadId(e, WallXData.RoomTagMarker, out rid)) && rid == id)
-                {
-                    e.UpgradeOpen();
-                    e.Erase();
-                }
-            }
+            FurnishCommands.EraseTagged(tr, db, WallXData.RoomMarker, id);
+            FurnishCommands.EraseTagged(tr, db, WallXData.RoomTagMarker, id);
         }
     }
 }

@@ -43,20 +43,7 @@ namespace FentaLix
     {
         public const string DictName = "MELBELIX_SECTIONS";
 
-        private static DBDictionary GetDict(Transaction tr, Database db, bool create)
-        {
-            var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-            if (nod.Contains(DictName))
-                return (DBDictionary)tr.GetObject(nod.GetAt(DictName), create ? OpenMode.ForWrite : OpenMode.ForRead);
-            // Readers pass create false so that listing views never adds the dictionary to a
-            // drawing that has none.
-            if (!create) return null;
-            nod.UpgradeOpen();
-            var d = new DBDictionary();
-            nod.SetAt(DictName, d);
-            tr.AddNewlyCreatedDBObject(d, true);
-            return d;
-        }
+        private static DBDictionary GetDict(Transaction tr, Database db, bool create) => Txn.NamedDict(tr, db, DictName, create);
 
         public static void Save(Transaction tr, Database db, SectionView v)
         {

@@ -36,6 +36,10 @@ namespace AcStub
             return line;
         }
 
+        /// <summary>A typed point (`x,y`, `x,y,z` or `@dx,dy`), read as a point prompt reads it.</summary>
+        public static bool TryPoint(string s, out Autodesk.AutoCAD.Geometry.Point3d p) =>
+            Autodesk.AutoCAD.EditorInput.Editor.TryPoint((s ?? "").Trim(), out p);
+
         /// <summary>Text sent to the command line as if typed: a newline or a space ends an entry, as in AutoCAD.</summary>
         public static void Send(string text)
         {
