@@ -16,8 +16,9 @@ namespace FentaLix
             if (room.Boundary.Count < 3) return;
             WallXData.EnsureRegApp(tr, db);
             LayerStandards.EnsureLayer(tr, db, Hatching.Layer);
-            var h = new Hatch { Layer = Hatching.Layer };
+            var h = new Hatch();
             h.SetDatabaseDefaults();
+            h.Layer = Hatching.Layer;
             h.SetHatchPattern(HatchPatternType.PreDefined, pattern);
             h.PatternScale = scale;
             h.AppendLoop(HatchLoopTypes.Outermost, Loop(room.Boundary), new DoubleCollection());

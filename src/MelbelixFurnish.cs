@@ -213,6 +213,7 @@ namespace FentaLix
         {
             SolveRequest req = new SolveRequest
             {
+                Room = room,
                 Boundary = room.Boundary.Select(delegate(Point3d p) { return new Vec2(p.X, p.Y); }).ToList(),
                 GridGapX = tmpl.GridGapX,
                 GridGapY = tmpl.GridGapY

@@ -291,7 +291,9 @@ namespace FentaLix
                 if (side != old.Side) fold = -fold;
                 path = ShapePath(new List<Point3d> { edge, edge + u }, sol, w, side, true, fold);
             }
-            var why = StairPath.ValidatePath(path, w);
+            var walls = WallBuilder.EnumerateMasters(tr, db);
+            // The edited stair meets the site rules as a new one does, clear of every stair but itself.
+            var why = StairPath.ValidatePath(path, w) ?? SiteCheck(tr, db, walls, StairPath.Centerline(path, w, side), w, old.Id);
             if (why != null) return "error: " + why + " — the stair is unchanged";
 
             var rec = StairRecord.From(sol);
@@ -306,7 +308,7 @@ namespace FentaLix
             var br = (BlockReference)tr.GetObject(id, OpenMode.ForWrite);
             var def = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForWrite);
             foreach (ObjectId e in def) tr.GetObject(e, OpenMode.ForWrite).Erase();
-            int placed = DrawPlan(tr, def, rec, cl, WallBuilder.EnumerateMasters(tr, db));
+            int placed = DrawPlan(tr, def, rec, cl, walls);
             br.XData = WallXData.StairXData(rec);
             StairStore.Save(tr, db, rec);
             return Report(rec, sol, cl, placed).Replace("stair placed", "stair updated");
@@ -395,7 +397,7 @@ namespace FentaLix
         /// in, clear of every wall face and of the stairs already there, the entry has a clear
         /// square in front of it, and one long side runs along a wall.
         /// </summary>
-        private static string SiteCheck(Transaction tr, Database db, List<WallMaster> walls, List<Point3d> cl, double width)
+        private static string SiteCheck(Transaction tr, Database db, List<WallMaster> walls, List<Point3d> cl, double width, Guid self = default(Guid))
         {
             double half = width / 2;
             var body = Body(cl, half);
@@ -409,7 +411,7 @@ namespace FentaLix
                         }
 
             // Nor may it stand on a stair already there.
-            foreach (var other in StairStore.LoadAll(tr, db).Where(r => r.Path.Count >= 2))
+            foreach (var other in StairStore.LoadAll(tr, db).Where(r => r.Path.Count >= 2 && r.Id != self))
             {
                 var ob = Body(StairPath.Centerline(other.Path, other.Width, other.Side), other.Width / 2);
                 foreach (var q in body)

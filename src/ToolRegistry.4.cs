@@ -48,9 +48,8 @@ namespace FentaLix
                     // Floor files store coordinates in their own file space, so the host point is
                     // shifted by the xref offset before any containment test.
                     ProjectEdit.FloorHit fh = fhOrNull; Point3d fp = pt - fh.Offset;
-                    // The success message is returned only when EditFloor reports success. When
-                    // the floor holds no room at the point, the message still reports success with
-                    // an area of 0.00.
+                    // The success message is returned only when EditFloor reports success and the
+                    // floor holds a room at the point.
                     if (ProjectEdit.EditFloor(fh.AbsPath, (tr, db) =>
                     {
                         foreach (var r in RoomStore.LoadAll(tr, db))
@@ -62,7 +61,7 @@ namespace FentaLix
                                 area = RoomGeometry.Area(r.Boundary); found = true; return;
                             }
                         }
-                    })) return $"area tag added in {fh.File}: {area / 1e6:0.00} m2";
+                    }) && found) return $"area tag added in {fh.File}: {area / 1e6:0.00} m2";
                 }
                 return "error: no room at that point — create one with create_room first";
             }
@@ -81,14 +80,12 @@ namespace FentaLix
             foreach (var (abs, _) in files)
             {
                 int n = 0;
-                // The per-file counter is added to the total even when EditFloor fails, so a
-                // failed commit can still count rooms as tagged.
-                ProjectEdit.EditFloor(abs, (t, d) =>
+                // The per-file counter is added to the total only when EditFloor commits.
+                if (ProjectEdit.EditFloor(abs, (t, d) =>
                 {
                     foreach (var r in RoomStore.LoadAll(t, d))
                         if (r.Boundary.Count >= 3) { r.HasTag = true; r.TagLoc = RoomGeometry.Centroid(r.Boundary); RoomStore.Save(t, d, r); RoomBuilder.Draw(t, d, r); n++; }
-                });
-                tagged += n;
+                })) tagged += n;
             }
             return tagged > 0 ? $"{tagged} room(s) tagged with name + area" : "error: no rooms exist yet — create them with create_room";
         }
@@ -177,7 +174,7 @@ namespace FentaLix
                     }
                     foreach (var it in res.Placed)
                     {
-                        var rec = new ComponentRecord { Id = Guid.NewGuid(), Family = it.Family, TypeKey = it.TypeKey, Position = it.Position, Rotation = it.Rotation, Mirror = it.Mirror, Tail = it.Tail };
+                        var rec = new ComponentRecord { Id = Guid.NewGuid(), Family = it.Family, TypeKey = it.TypeKey, Position = it.Position, Rotation = it.Rotation, Mirror = it.Mirror, Tail = it.Tail, RoomId = room.Id };
                         ComponentStore.Save(tr, db, rec); ComponentBuilder.Draw(tr, db, rec);
                     }
                     // The room is saved and redrawn after the furniture, so the stored type and
@@ -193,7 +190,7 @@ namespace FentaLix
                 }
                 foreach (var it in res.Placed)
                 {
-                    var rec = new ComponentRecord { Id = Guid.NewGuid(), Family = it.Family, TypeKey = it.TypeKey, Position = it.Position, Rotation = it.Rotation, Mirror = it.Mirror, Tail = it.Tail };
+                    var rec = new ComponentRecord { Id = Guid.NewGuid(), Family = it.Family, TypeKey = it.TypeKey, Position = it.Position, Rotation = it.Rotation, Mirror = it.Mirror, Tail = it.Tail, RoomId = room.Id };
                     ComponentStore.Save(tr, db, rec); ComponentBuilder.Draw(tr, db, rec);
                 }
                 RoomStore.Save(tr, db, room); RoomBuilder.Draw(tr, db, room);

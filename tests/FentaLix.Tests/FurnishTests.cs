@@ -35,6 +35,7 @@ namespace FentaLix.Tests
             Assert.Equal(first, Components().Count);
             var tile = Cad.ModelSpace<Hatch>().Single(h => WallXData.Marker(h) == WallXData.FurnishMarker);
             Assert.Equal("NET", tile.PatternName);
+            Assert.Equal("A-HATCH", tile.Layer);
             Assert.True(tile.NumberOfLoops > 1);   // the items are left out of the tile
         }
 
@@ -45,6 +46,19 @@ namespace FentaLix.Tests
 
             Assert.Contains("Skipped (didn't fit): bed-double", said);
             Assert.DoesNotContain(Components(), c => c.Family == "bed-double");
+        }
+
+        [Fact]
+        public void Furnish_room_furnishes_a_second_room_and_replaces_a_furnished_one()
+        {
+            Cad.Run(RoomTests.Box().Concat(new[] { "CCWALL", "2000,0", "2000,4000", "", "CCROOM", "1000,2000", "Bedroom", "", "CCROOM", "4000,2000", "Bedroom", "" }).ToArray());
+            Agent.ApiLane();
+
+            var tools = Agent.Chat("furnish_room {'x':1000,'y':2000}", "furnish_room {'x':4000,'y':2000}", "furnish_room {'x':1000,'y':2000}").Tools();
+
+            Assert.All(tools, t => Assert.StartsWith("furnished Bedroom: placed", t.Summary));
+            Assert.Contains("REPLACED the room's", tools[2].Summary);
+            Assert.All(RoomTests.Rooms(), r => Assert.Contains(Components(), c => r.Contains(c.Position)));
         }
 
         [Fact]

@@ -106,6 +106,19 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void Tag_room_areas_tags_nothing_over_a_floor_without_a_room_or_in_a_floor_it_cannot_write()
+        {
+            string dir = TwoFloorHost(out _);
+            Cad.Type(RoomTests.Box().Concat(new[] { "CCROOM", "3000,2000", "", "" }).ToArray());
+            Agent.ApiLane();
+
+            Assert.Equal("error: no room at that point — create one with create_room first", Agent.Chat("tag_room_areas {'x':43000,'y':2000}").Tools().Single().Summary);
+            // Another program holds Tower-L0.dwg open, so its rooms can't be written back.
+            using (File.Open(Path.Combine(dir, "Tower-L0.dwg"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.StartsWith("error: no rooms exist yet", Agent.Chat("tag_room_areas {}").Tools().Single().Summary);
+        }
+
+        [Fact]
         public void CcWall_and_CcDoor_over_a_floor_land_in_that_floor_file()
         {
             string dir = TwoFloorHost(out _);

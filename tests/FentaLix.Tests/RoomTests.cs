@@ -59,6 +59,20 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void Create_room_on_a_detected_room_names_and_types_that_room()
+        {
+            Cad.Run(Box().Concat(new[] { "CCWALL", "3000,0", "3000,4000", "", "CCDETECTROOMS" }).ToArray());
+            Guid id = Rooms().Single(r => r.Contains(new Point3d(1500, 2000, 0))).Id;
+            Agent.ApiLane();
+
+            var tool = Agent.Chat("create_room {'x':1500,'y':2000,'name':'Study','room_type':'bedroom'}").Tools().Single();
+
+            Assert.StartsWith("room updated: Study (Bedroom)", tool.Summary);
+            Assert.Equal(2, Rooms().Count);
+            Assert.Equal(("Study", "bedroom"), Rooms().Where(r => r.Id == id).Select(r => (r.Name, r.Type)).Single());
+        }
+
+        [Fact]
         public void CcTemplate_lists_and_validates_the_templates_and_names_a_role_with_no_catalog_entry()
         {
             string said = Cad.Run("CCTEMPLATE", "", "CCTEMPLATE", "bedroom");

@@ -107,9 +107,10 @@ namespace FentaLix.Tests
             finally { AcStub.Session.HasWindow = false; AcStub.Session.DialogShown = null; }
 
             Assert.Equal(new[] { "N=17  R=176.5", "N=18  R=183.3" }, readout.Select(t => t.Substring(0, 13)));
-            Assert.Contains("stair updated: straight, 18 risers x 183.3 mm", said);
+            // Flipped, the flight would stand in the south wall: the site rules refuse it and the stair stays.
+            Assert.Contains("runs into a wall (EXT-WALLS) — keep it clear of every wall face — the stair is unchanged", said);
             var rec = Cad.Read(tr => Assert.Single(StairStore.LoadAll(tr, Cad.Db)));
-            Assert.Equal((3300.0, -side), (rec.Height, rec.Side));
+            Assert.Equal((3000.0, side), (rec.Height, rec.Side));
             Assert.NotEqual(0, side);
         }
 
