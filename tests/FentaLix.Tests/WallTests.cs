@@ -60,6 +60,19 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void Faces_mitre_at_a_135_degree_bend_and_stop_at_the_through_wall_at_a_45_degree_T()
+        {
+            Cad.Run("CCWALL", "0,0", "5000,0", "8000,3000", "", "CCWALL", "Interior", "2500,0", "4000,1500", "");
+
+            Assert.Equal(new[]
+            {
+                "0,-100-0,100", "0,-100-5041,-100", "0,100-2494,100",        // the far face whole up to the mitre
+                "2494,100-3947,1553", "2706,100-4053,1447", "2706,100-4959,100", "3947,1553-4053,1447",
+                "4959,100-7929,3071", "5041,-100-8071,2929", "7929,3071-8071,2929",
+            }, Faces());
+        }
+
+        [Fact]
         public void CcWallHeal_draws_the_faces_of_masters_written_without_them()
         {
             WallReactor.Suspend();
