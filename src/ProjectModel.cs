@@ -95,7 +95,8 @@ namespace FentaLix
             catch (Exception) { return null; }
         }
 
-        /// <summary>Writes the manifest into the host's NOD and, when the host is saved, the sidecar.
+        /// <summary>Writes the manifest into the host's NOD and, when the host is saved, the sidecar,
+        /// then has the project watcher take the host's members on afresh.
         /// A failed file write throws, so the caller's transaction drops the NOD copy too.</summary>
         public static void Save(Transaction tr, Database db, ProjectManifest m)
         {
@@ -115,6 +116,7 @@ namespace FentaLix
             }
             string path = ManifestPath(db);
             if (path != null) File.WriteAllText(path, json);
+            ProjectWatcher.NotifyManifestChanged();
         }
 
         /// <summary>Every xref block of the drawing whose file path can be worked out, with its inserts.

@@ -363,6 +363,10 @@ namespace FentaLix
 
         private static void Process()
         {
+            // An in-place reference edit's walls keep their opening records in the xref's own
+            // file, so a heal here would close their gaps and drop their doors; the pass waits
+            // until the edit is closed.
+            if (ProjectEdit.InRefEdit()) return;
             // Pending removals run even when no edit marked the reactor dirty.
             bool remove = pendingDeletes.Count > 0 || pendingStairDeletes.Count > 0 ||
                 pendingComponentDeletes.Count > 0 || pendingRoomDeletes.Count > 0;

@@ -158,6 +158,31 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void An_in_place_edit_saves_the_floor_back_with_its_doors_and_wall_gaps()
+        {
+            string floor = Path.Combine(TwoFloorHost(out _), "Tower-L1.dwg");
+            Cad.Type("CCWALL", "40000,0", "45000,0", "", "CCDOOR", "41500,0", "", "", "CCDOOR", "43500,0", "", "");
+            Func<string[]> drawn = () =>
+            {
+                using (var db = new Database(false, true))
+                {
+                    db.ReadDwgFile(floor, FileOpenMode.OpenForReadAndAllShare, false, null);
+                    using (var tr = db.TransactionManager.StartTransaction())
+                        return ModelSpaceOf(tr, db).Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
+                            .Select(e => e.GetType().Name + " " + WallXData.Marker(e)).OrderBy(t => t).ToArray();
+                }
+            };
+            var before = drawn();
+
+            Cad.Type(":dblclick 42000,100", "");
+            Cad.Write(tr => Txn.AppendToModelSpace(tr, Cad.Db, new Line(new Point3d(40000, 3000, 0), new Point3d(45000, 3000, 0))));
+            Cad.Type(":esc", "");
+
+            Assert.Equal(2, before.Count(t => t == "BlockReference OPSYM"));
+            Assert.Equal(before.Concat(new[] { "Line " }).OrderBy(t => t), drawn());
+        }
+
+        [Fact]
         public void A_floor_drawing_changed_and_switched_away_from_is_saved_and_the_host_reloads_it()
         {
             string dir = TwoFloorHost(out _);
@@ -172,6 +197,18 @@ namespace FentaLix.Tests
             Assert.Contains("1 xref(s) reloaded", said);
             var floor = Cad.ModelSpace<BlockReference>().Single(b => b.Position.X == 40000);
             Assert.Equal(40000 + 3000, floor.GeometricExtents.MaxPoint.X, 6);
+        }
+
+        [Fact]
+        public void A_project_set_up_in_this_session_is_watched_without_opening_the_host_again()
+        {
+            string dir = TwoFloorHost(out _);
+            Cad.Type("OPEN " + Path.Combine(dir, "Tower-L1.dwg"), "CCWALL", "0,0", "3000,0", "");
+
+            string said = Cad.Type("SWITCH " + Path.Combine(dir, "host.dwg"), "");
+
+            Assert.Contains("[project] auto-saved Tower-L1.dwg.", said);
+            Assert.Contains("1 xref(s) reloaded", said);
         }
 
         [Fact]
