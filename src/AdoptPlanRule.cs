@@ -97,7 +97,8 @@ namespace FentaLix
                     placed.Add(CenterlineNet.GapOpening(ctx, mid, gap, be.Src, role));
                     continue;
                 }
-                op.Center = mid; op.Width = gap;
+                // Centred on the gap, not on its hinge: the swing's ends go, or the build shifts it half a width again.
+                op.Center = mid; op.Width = gap; op.Path.Clear();
                 op.Confidence = Math.Min(0.9, op.Confidence + 0.15);
                 op.Note += $" · set in the {ctx.Mm(gap):0} mm face gap";
                 if (!op.SourceIds.Contains(be.Src)) op.SourceIds.Add(be.Src);
@@ -162,15 +163,20 @@ namespace FentaLix
         }
 
         // Face lines the pair rule left over beside a wall (its face cut at a junction, or a face
-        // piece with no partner) are that wall's: the wall is lengthened over them.
+        // piece with no partner) are that wall's: the wall is lengthened over them. On a wall-ish
+        // layer the single-line rule took such a piece for a wall of its own (its one line as drawn),
+        // which goes once its line is folded in.
         static void AbsorbFaces(ClassifyContext ctx, List<Candidate> pairs)
         {
-            foreach (var s in ctx.Free.Where(s => s.Kind == "line" || s.Kind == "polyline").ToList())
+            var single = pairs.Where(w => w.SourceIds.Count == 1
+                                          && ctx.Shapes.Any(s => s.Id == w.SourceIds[0] && s.Pts.SequenceEqual(w.Path))).ToList();
+            foreach (var s in ctx.Free.Concat(ctx.Shapes.Where(s => single.Any(w => w.SourceIds[0] == s.Id)))
+                                 .Where(s => s.Kind == "line" || s.Kind == "polyline").ToList())
             {
                 var segs = IngestClassifier.Segments(s);
                 if (segs.Count != 1) continue;
                 var g = segs[0];
-                foreach (var w in pairs.Where(w => w.Path.Count == 2))
+                foreach (var w in pairs.Where(w => w.Path.Count == 2 && !single.Contains(w)).ToList())
                 {
                     Point3d a = w.Path[0], b = w.Path[1];
                     double len = a.DistanceTo(b);
@@ -187,6 +193,8 @@ namespace FentaLix
                     w.Path = new List<Point3d> { a + u * Math.Min(0, t0), a + u * Math.Max(len, t1) };
                     w.SourceIds.Add(s.Id);
                     ctx.Consume(s);
+                    var taken = single.FirstOrDefault(o => o.SourceIds[0] == s.Id);
+                    if (taken != null) { pairs.Remove(taken); ctx.Model.Items.Remove(taken); }
                     break;
                 }
             }

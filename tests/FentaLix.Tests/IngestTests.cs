@@ -80,6 +80,39 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void CcIngestBuild_sets_each_adopted_door_on_its_drawn_gap()
+        {
+            Cad.Run("CCADOPTTEST", "CCINGESTREVIEW", "All", "CCINGESTBUILD", "Yes");
+
+            var masters = WallTests.Masters();
+            var built = Cad.Read(tr => OpeningStore.LoadAll(tr, Cad.Db)).Select(o =>
+            {
+                WallBuilder.PointAtDist(masters.Single(ms => ms.Id == o.HostId).Centerline, o.PosDist, out var p, out _);
+                return p;
+            }).ToList();
+            Assert.All(Of(CandidateKind.Opening), c => Assert.Contains(built, p => p.DistanceTo(c.Center) < 1));
+        }
+
+        [Fact]
+        public void CcAdopt_reads_a_double_line_plan_on_a_wall_layer_as_on_any_other()
+        {
+            Cad.Run();
+            Cad.Write(tr => LayerStandards.EnsureLayer(tr, Cad.Db, "WALLS"));
+            Entity L(double x0, double y0, double x1, double y1) => new Line(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0)) { Layer = "WALLS" };
+            Plain(L(0, 0, 8000, 0), L(8000, 0, 8000, 5000), L(8000, 5000, 0, 5000), L(0, 5000, 0, 0),
+                  L(250, 250, 3940, 250), L(4060, 250, 7750, 250), L(7750, 250, 7750, 4750),
+                  L(7750, 4750, 4060, 4750), L(3940, 4750, 250, 4750), L(250, 4750, 250, 250),
+                  L(3940, 250, 3940, 4750), L(4060, 250, 4060, 4750),
+                  new DBText { TextString = "LIVING", Position = new Point3d(2000, 2500, 0) },
+                  new DBText { TextString = "KITCHEN", Position = new Point3d(6000, 2500, 0) });
+
+            Cad.Type("CCADOPT", "CCINGESTREVIEW", "All", "CCINGESTBUILD", "Yes");
+
+            Assert.Equal(new[] { 120.0, 250, 250, 250, 250 }, WallTests.Masters().Select(w => Math.Round(w.Width)).OrderBy(w => w));
+            Assert.Equal(2, Cad.Read(tr => RoomStore.LoadAll(tr, Cad.Db)).Count);
+        }
+
+        [Fact]
         public void CcAdopt_takes_a_drawing_file_at_its_coordinates_or_only_the_selection()
         {
             string file = Path.Combine(Path.GetTempPath(), "fentalix-adopt-" + Guid.NewGuid().ToString("N") + ".dwg");
