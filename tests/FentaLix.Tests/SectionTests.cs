@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -7,8 +8,12 @@ using Xunit;
 
 namespace FentaLix.Tests
 {
-    public class SectionTests
+    public class SectionTests : IDisposable
     {
+        string dir;
+
+        public void Dispose() { if (dir != null) Directory.Delete(dir, true); }
+
         static SectionView View() => Cad.Read(tr => SectionStore.LoadAll(tr, Cad.Db)).Single();
 
         static long PlanHash() => Cad.Read(tr => SectionStore.ContentHash(tr, Cad.Db));
@@ -144,6 +149,44 @@ namespace FentaLix.Tests
             Assert.Equal(PlanHash(), View().Hash);
             Assert.DoesNotContain(Output(View().Id), e => drawn.Contains(e.Handle));
             Assert.Equal(new[] { "400,-10000-600,-7000" }, Fills(View().Id));
+        }
+
+        [Fact]
+        public void A_section_and_an_elevation_of_a_project_show_every_floor_from_its_file()
+        {
+            dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fentalix-sections-" + Guid.NewGuid().ToString("N"))).FullName;
+            Cad.Run("SAVEAS " + Path.Combine(dir, "host.dwg"));
+            ProjectScaffold.Run("Tower", 2, "", 3000, 0, 0, 40000);
+            // Each wall and the door go into the file of the floor under them; the first floor's xref sits 40 m east.
+            Cad.Type("CCWALL", "0,0", "8000,0", "", "CCWALL", "40000,0", "48000,0", "", "CCDOOR", "46000,0", "", "");
+
+            Cad.Type("CCSECTION", "2000,-1000", "2000,1000", "East", "0,-10000", "CCELEVATION", "South", "", "0,-20000");
+
+            var views = Cad.Read(tr => SectionStore.LoadAll(tr, Cad.Db));
+            // The cut through both floors, one above the other.
+            Assert.Equal(new[] { "900,-10000-1100,-7000", "900,-7000-1100,-4000" }, Fills(views.Single(x => !x.Elevation).Id));
+            var outlines = Output(views.Single(x => x.Elevation).Id).OfType<Polyline>().Select(Box).OrderBy(s => s, StringComparer.Ordinal);
+            Assert.Equal(new[] { "1100,-17000-9100,-14000", "1100,-20000-9100,-17000", "6650,-17000-7550,-14900" }, outlines);
+        }
+
+        [Fact]
+        public void A_cut_fills_the_column_beam_slab_and_stair_it_crosses()
+        {
+            // The stair runs east against the wall, its axis on the cut line at y = 1400.
+            Cad.Run("CCWALL", "0,2000", "8000,2000", "", "CCSTAIR", "3000", "1000", "Straight", "2000,1900", "3000,1900", "",
+                "CCCOL", "300", "", "", "", "6000,1400", "", "CCBEAM", "0", "230", "450", "7000,0", "7000,3000", "",
+                "CCSLAB", "0", "150", "4000,0", "5000,0", "5000,1800", "4000,1800", "",
+                "CCSECTION", "0,1400", "8000,1400", "North", "0,-10000");
+
+            // Looking north the viewer's right is east: x is drawn x along from the placement.
+            var fills = Output(View().Id).OfType<Hatch>().ToLookup(h => h.Layer, Box);
+            Assert.Equal(new[] { "5850,-10000-6150,-7000" }, fills["COLS"]);      // floor to level height
+            Assert.Equal(new[] { "6885,-10450-7115,-10000" }, fills["S-BEAM"]);   // hung under the floor
+            Assert.Equal(new[] { "4000,-10150-5000,-10000" }, fills["S-SLAB"]);
+            // The stair: its flight climbing the storey, and the floor slabs at its foot and head.
+            var stair = Output(View().Id).OfType<Hatch>().Where(h => h.Layer == "A-SECT")
+                .Select(h => (Math.Round(h.GeometricExtents.MinPoint.Y), Math.Round(h.GeometricExtents.MaxPoint.Y))).OrderBy(z => z);
+            Assert.Equal(new[] { (-10265.0, -10000.0), (-10265.0, -7000.0), (-7265.0, -7000.0) }, stair);
         }
     }
 }
