@@ -261,8 +261,8 @@ namespace FentaLix
             var kwo = new PromptKeywordOptions($"\nBuild {n} accepted candidate(s) as CC objects? A checkpoint is taken first [Yes/No] <Yes>: ");
             kwo.Keywords.Add("Yes"); kwo.Keywords.Add("No"); kwo.Keywords.Default = "Yes"; kwo.AllowNone = true;
             var kw = ed.GetKeywords(kwo);
-            // Only an explicit No cancels; Enter, or a failed prompt, goes on to build.
-            if (kw.Status == PromptStatus.OK && kw.StringResult == "No")
+            // No or Esc cancels; Enter (or Yes) goes on to build.
+            if (kw.Status == PromptStatus.Cancel || (kw.Status == PromptStatus.OK && kw.StringResult == "No"))
             { ed.WriteMessage("\nBuild cancelled — the session is untouched."); return; }
 
             ed.WriteMessage("\n" + IngestBuilder.Build(model, true));

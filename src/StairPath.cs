@@ -900,6 +900,8 @@ namespace FentaLix {
                     // the section draws shorter treads. A single-tread leg uses a full going in
                     // the direction it runs.
                     double step = count > 1 ? (x1 - x0) / (count - 1) : xAfter >= xBefore ? going : -going;
+                    // The first riser stands at the path's start, one going before the first tread line.
+                    if (gi == 0) x0 -= step;
                     double x = x0;
                     double zStart = z;
                     var pts = new List<Point3d> { new Point3d(x, z, 0) };

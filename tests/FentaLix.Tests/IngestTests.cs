@@ -210,12 +210,12 @@ namespace FentaLix.Tests
         }
 
         [Fact]
-        public void CcIngestBuild_No_keeps_the_session_Yes_builds_the_accepted_and_leaves_a_rejected_one_out()
+        public void CcIngestBuild_No_or_Esc_keeps_the_session_Yes_builds_the_accepted_and_leaves_a_rejected_one_out()
         {
             Cad.Run("CCINGESTTEST", "CCINGESTREVIEW", "", "Reject", "All");
 
-            string said = Cad.Type("CCINGESTBUILD", "No");
-            Assert.Contains("Build cancelled — the session is untouched.", said);
+            string said = Cad.Type("CCINGESTBUILD", "No", "CCINGESTBUILD", "*cancel*");
+            Assert.Equal(3, said.Split(new[] { "Build cancelled — the session is untouched." }, StringSplitOptions.None).Length);
             Assert.Empty(WallTests.Masters());
 
             said = Cad.Type("CCINGESTBUILD", "Yes");

@@ -186,6 +186,8 @@ namespace FentaLix.Tests
             // The stair: its flight climbing the storey, and the floor slabs at its foot and head.
             var stair = Output(View().Id).OfType<Hatch>().Where(h => h.Layer == "A-SECT")
                 .Select(h => (Math.Round(h.GeometricExtents.MinPoint.Y), Math.Round(h.GeometricExtents.MaxPoint.Y))).OrderBy(z => z);
+            // The flight stands over its plan: from the entry at x 2000, 16 goings of 267.1 mm.
+            Assert.Contains(Output(View().Id).OfType<Hatch>(), h => h.Layer == "A-SECT" && Box(h) == "2000,-10265-6273,-7000");
             Assert.Equal(new[] { (-10265.0, -10000.0), (-10265.0, -7000.0), (-7265.0, -7000.0) }, stair);
         }
     }
