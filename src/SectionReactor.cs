@@ -225,6 +225,9 @@ namespace FentaLix
             // every idle tick.
             try { Application.Idle -= OnIdle; } catch { }
             idleHooked = false;
+            // Not while an in-place reference edit is open: what is drawn then joins its working
+            // set and would be saved into the xref's file. The next mark (the edit closing) runs it.
+            if (ProjectEdit.InRefEdit()) return;
             if (!dirty) return;
             dirty = false;
             try { Regenerate(false); } catch { }

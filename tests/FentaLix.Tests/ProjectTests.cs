@@ -174,7 +174,8 @@ namespace FentaLix.Tests
         public void An_in_place_edit_saves_the_floor_back_with_its_doors_and_wall_gaps()
         {
             string floor = Path.Combine(TwoFloorHost(out _), "Tower-L1.dwg");
-            Cad.Type("CCWALL", "40000,0", "45000,0", "", "CCDOOR", "41500,0", "", "", "CCDOOR", "43500,0", "", "");
+            Cad.Type("CCWALL", "40000,0", "45000,0", "", "CCDOOR", "41500,0", "", "", "CCDOOR", "43500,0", "", "",
+                "CCSECTION", "39000,0", "46000,0", "North", "40000,-30000");
             Func<string[]> drawn = () =>
             {
                 using (var db = new Database(false, true))
