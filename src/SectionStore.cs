@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -130,9 +131,11 @@ namespace FentaLix
                   .Append(N(s.Riser)).Append(N(s.Going)).Append(s.Risers).Append(',').Append(s.Side);
                 foreach (var p in s.Path) sb.Append(N(p.X)).Append(N(p.Y));
             }
-            foreach (var l in BuildingModel.Load(tr, db).OrderBy(l => l.Index))
+            // A floor file's content is read from the file, so a save of it counts as a change.
+            foreach (var l in SectionGenerator.Levels(tr, db))
                 sb.Append("|L").Append(l.Index).Append(l.Name).Append(N(l.FFL)).Append(N(l.Height))
-                  .Append(N(l.PlanOrigin.X)).Append(N(l.PlanOrigin.Y)).Append(l.SourceFile);
+                  .Append(N(l.PlanOrigin.X)).Append(N(l.PlanOrigin.Y)).Append(l.SourceFile)
+                  .Append(ProjectModel.Resolve(db, l.SourceFile) is string f ? File.GetLastWriteTimeUtc(f).Ticks : 0);
             // FNV-1a over the text.
             ulong h = 14695981039346656037UL;
             foreach (char c in sb.ToString()) { h ^= c; h *= 1099511628211UL; }

@@ -167,6 +167,10 @@ namespace FentaLix.Tests
             Assert.Equal(new[] { "900,-10000-1100,-7000", "900,-7000-1100,-4000" }, Fills(views.Single(x => !x.Elevation).Id));
             var outlines = Output(views.Single(x => x.Elevation).Id).OfType<Polyline>().Select(Box).OrderBy(s => s, StringComparer.Ordinal);
             Assert.Equal(new[] { "1100,-17000-9100,-14000", "1100,-20000-9100,-17000", "6650,-17000-7550,-14900" }, outlines);
+
+            // A wall written into a floor file later: the section follows.
+            Cad.Type("OPEN " + Path.Combine(dir, "Tower-L0.dwg"), "CCWALL", "1000,600", "3000,600", "", "SWITCH host.dwg");
+            Assert.Equal(3, Fills(views.Single(x => !x.Elevation).Id).Count());
         }
 
         [Fact]
