@@ -169,7 +169,7 @@ namespace FentaLix.Tests
             Assert.Equal(new[] { "1100,-17000-9100,-14000", "1100,-20000-9100,-17000", "6650,-17000-7550,-14900" }, outlines);
 
             // A wall written into a floor file later: the section follows.
-            Cad.Type("OPEN " + Path.Combine(dir, "Tower-L0.dwg"), "CCWALL", "1000,600", "3000,600", "", "SWITCH host.dwg");
+            Cad.Type("OPEN " + Path.Combine(dir, "Tower-L0.dwg"), "CCWALL", "1000,600", "3000,600", "", "SWITCH " + Path.Combine(dir, "host.dwg"));
             Assert.Equal(3, Fills(views.Single(x => !x.Elevation).Id).Count());
         }
 
