@@ -13,10 +13,12 @@ namespace FentaLix.Tests
 
         public void Dispose() { if (dir != null) Directory.Delete(dir, true); }
 
-        /// <summary>A new drawing saved as host.dwg in a fresh folder, set up with two floors 40 m apart.</summary>
-        string TwoFloorHost(out string report)
+        string TwoFloorHost(out string report) => dir = NewTwoFloorHost(out report);
+
+        /// <summary>A new drawing saved as host.dwg in a fresh folder, set up with two floors 40 m apart; returns the folder.</summary>
+        internal static string NewTwoFloorHost(out string report)
         {
-            dir = Path.Combine(Path.GetTempPath(), "fentalix-project-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "fentalix-project-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Cad.Run("SAVEAS " + Path.Combine(dir, "host.dwg"));
             report = ProjectScaffold.Run("Tower", 2, "Ground,First", 3000, 0, 0, 40000);

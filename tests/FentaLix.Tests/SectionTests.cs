@@ -154,9 +154,7 @@ namespace FentaLix.Tests
         [Fact]
         public void A_section_and_an_elevation_of_a_project_show_every_floor_from_its_file()
         {
-            dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fentalix-sections-" + Guid.NewGuid().ToString("N"))).FullName;
-            Cad.Run("SAVEAS " + Path.Combine(dir, "host.dwg"));
-            ProjectScaffold.Run("Tower", 2, "", 3000, 0, 0, 40000);
+            dir = ProjectTests.NewTwoFloorHost(out _);
             // Each wall and the door go into the file of the floor under them; the first floor's xref sits 40 m east.
             Cad.Type("CCWALL", "0,0", "8000,0", "", "CCWALL", "40000,0", "48000,0", "", "CCDOOR", "46000,0", "", "");
 
