@@ -334,6 +334,7 @@ Be concise; plain text only (no markdown); this is a narrow side panel.";
                     case "reset":
                         // Clears only the model history. Pending proposals and the attached-image
                         // file are left as they are.
+                        if (busy) { Push(new JsonObject { ["type"] = "error", ["error"] = "wait for the current turn to finish before resetting" }); break; }
                         history.Clear();
                         Push(new JsonObject { ["type"] = "reset_done" });
                         PushStatus();
