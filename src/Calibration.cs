@@ -94,7 +94,7 @@ namespace FentaLix
             // stays millimetres.
             if (t.IndexOf('\'') < 0 && t.IndexOf('"') < 0) return false;
             // feet ' [inches "]   |   inches "  — values like 13.5 / 11.5 are legal; inches ≥ 12 is rejected.
-            var m = Regex.Match(t, @"^\s*(?:([0-9]+(?:\.[0-9]+)?)\s*')?\s*[-–\s]?\s*(?:([0-9]+(?:\.[0-9]+)?)\s*"")?\s*$");
+            var m = Regex.Match(t, @"^\s*(?:([0-9]+(?:\.[0-9]+)?)\s*')?\s*[-–\s]?\s*(?:([0-9]+(?:\.[0-9]+)?)\s*""?)?\s*$");
             if (!m.Success || (!m.Groups[1].Success && !m.Groups[2].Success)) return false;
             double feet = m.Groups[1].Success
                 ? double.Parse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture) : 0.0;

@@ -149,6 +149,9 @@ namespace FentaLix.Tests
             var dim = Plain(new AlignedDimension(new Point3d(0, 0, 0), new Point3d(400, 0, 0), new Point3d(200, -100, 0), "", Cad.Db.Dimstyle));
             said = Cad.Type("CCCALIBRATE", "Dimension", dim[0], "12ft");
             Assert.Contains("CALIBRATED: 1 source unit = 9.144 mm (set by dimension)", said);
+            // Feet then inches without the inch mark.
+            said = Cad.Type("CCCALIBRATE", "Dimension", dim[0], "12'6");
+            Assert.Contains("CALIBRATED: 1 source unit = 9.525 mm (set by dimension)", said);
 
             said = Cad.Type("CCCALIBRATE", "Clear", "CCCALIBRATE", "Show");
             Assert.Contains("Calibration cleared", said);
