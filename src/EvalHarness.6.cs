@@ -193,7 +193,7 @@ namespace FentaLix
                 if (room.Status != CandidateStatus.Rejected)
                     return "review reject did not take: " + Trunc(rejected);
                 ToolRegistry.Execute("ingest_review",
-                    new JsonObject { ["action"] = "accept", ["label"] = room.Label });
+                    new JsonObject { ["action"] = "reject", ["label"] = room.Label });
 
                 // Build without confirm is a visible no-op refusal.
                 var refused = ToolRegistry.Execute("ingest_build", new JsonObject());
