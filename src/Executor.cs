@@ -132,7 +132,19 @@ namespace FentaLix
                               " Either ask the user to choose, or run resolve_target with the missing detail filled in — " +
                               "an unambiguous resolve_target unblocks execution within this turn.";
                     else
+                    {
+                        // The gate can open mid-batch, so the checkpoint is also taken here,
+                        // before the first mutating tool that actually runs.
+                        if (!checkpointed && ToolRegistry.IsMutating(name))
+                        {
+                            checkpointed = true;
+                            string cp;
+                            try { cp = MainThread.Invoke(() => Checkpoints.Take(name)); }
+                            catch (Exception e) { cp = "checkpoint failed: " + e.Message; }
+                            onEvent(new JsonObject { ["type"] = "note", ["text"] = cp });
+                        }
                         res = SafeExecute(name, input);
+                    }
                     // Error detection is purely textual. Any result whose trimmed text starts with
                     // "error", in any case, counts as a failure, and this convention covers every
                     // tool and the gate message.

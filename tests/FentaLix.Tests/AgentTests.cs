@@ -161,15 +161,18 @@ namespace FentaLix.Tests
             Cad.Run("CCWALL", "0,0", "6000,0", "", "CCWALL", "0,3000", "6000,3000", "");
             Agent.ApiLane();
             // "the wall" with two walls drawn: the dry run asks which.
-            var tools = Agent.Chat(
+            var said = Agent.Chat(
                 "move the wall",
                 "add_tag {'x':0,'y':0,'text':'A'}",
                 "resolve_target {'request':'every wall'}",
-                "add_tag {'x':0,'y':0,'text':'B'}").Tools();
+                "add_tag {'x':0,'y':0,'text':'B'}");
+            var tools = said.Tools();
 
             Assert.StartsWith("error: blocked — the target is still ambiguous: Which wall? [1]", tools[0].Summary);
             Assert.True(tools[1].Ok);
             Assert.Equal((true, "tag 'B' added at (0,0)"), (tools[2].Ok, tools[2].Summary));
+            // The gate opened mid-batch: the checkpoint is still taken before the tag is added.
+            Assert.Contains(said.Of("note"), e => e["text"]!.GetValue<string>().StartsWith("checkpoint 'add_tag' taken"));
         }
 
         [Fact]
