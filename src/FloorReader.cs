@@ -63,6 +63,7 @@ public static class FloorReader
         if (spec.Length == 0) { error = "empty floor reference"; return null; }
         // explicit level references first, then file or level name fragments
         var lvls = LevelRefs(spec, all);
+        if (int.TryParse(spec, out int bareLevel)) lvls.Add(bareLevel);
         // Explicit level references win. Fragment matching runs only when no level index matched,
         // so "2" never also picks up a file named "plan2".
         var hits = all.Where(t => lvls.Contains(t.Level)).ToList();
