@@ -94,8 +94,9 @@ namespace FentaLix
 					if (!Geo2.RectInside(rect, poly)) continue;
 
 					// Only the candidate is inflated; placed items are stored uninflated, so the
-					// gap is at least DefaultGap, e.g. 75 even with Clearance 0.
-					double gap = Math.Max(item.Clearance, DefaultGap);
+					// gap is at least DefaultGap, e.g. 75 even with Clearance 0. Counter-run units
+					// are butted, and touching counts as overlap, so theirs shrinks by half a unit.
+					double gap = item.Rule == PlacementRule.CounterRun ? -0.5 : Math.Max(item.Clearance, DefaultGap);
 					var inflated = Geo2.Rect(center, item.W / 2 + gap, item.D / 2 + gap, rot);
 					if (obstacles.Any(o => Geo2.ConvexOverlap(inflated, o))) continue;
 

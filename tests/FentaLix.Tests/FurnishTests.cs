@@ -37,6 +37,9 @@ namespace FentaLix.Tests
             Assert.Equal("NET", tile.PatternName);
             Assert.Equal("A-HATCH", tile.Layer);
             Assert.True(tile.NumberOfLoops > 1);   // the items are left out of the tile
+            // The base units of the counter run butt one against the next.
+            var bases = Components().Where(c => c.Family == "kitchen-base").ToList();
+            Assert.Contains(bases, a => bases.Any(b => System.Math.Abs(a.Position.DistanceTo(b.Position) - 600) < 1));
         }
 
         [Fact]
