@@ -256,7 +256,7 @@ namespace FentaLix
                         var mapping = new IdMapping();
                         // Replace overwrites same-named block definitions already in the drawing
                         // with the library's version.
-                        db.WblockCloneObjects(
+                        src.WblockCloneObjects(
                             toImport, db.BlockTableId, mapping,
                             DuplicateRecordCloning.Replace, false);
                     }

@@ -52,7 +52,7 @@ namespace AcStub
         static List<ObjectId> CopyInto(List<ObjectId> ids, BlockTableRecord owner)
         {
             var map = new IdMapping();
-            owner.Database.WblockCloneObjects(new ObjectIdCollection(ids.ToArray()), owner.ObjectId, map, DuplicateRecordCloning.Ignore, false);
+            if (ids.Count > 0) ids[0].Database.WblockCloneObjects(new ObjectIdCollection(ids.ToArray()), owner.ObjectId, map, DuplicateRecordCloning.Ignore, false);
             var pairs = map.Cast<IdPair>().ToDictionary(p => p.Key, p => p.Value);
             return ids.Where(pairs.ContainsKey).Select(i => pairs[i]).ToList();
         }

@@ -41,8 +41,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (identifiers == null || identifiers.Count == 0) return;
             var src = identifiers[0].Database;
             var dst = id.Database;
-            if (src == null || dst == null || src == dst || id.Target == null)
-                throw new Runtime.Exception(ErrorStatus.InvalidInput, "WblockCloneObjects copies from one database to an owner in another");
+            if (src != this || dst == null || src == dst || id.Target == null)
+                throw new Runtime.Exception(ErrorStatus.InvalidInput, "WblockCloneObjects copies from this database to an owner in another");
             new Cloner(src, dst, mapping ?? new IdMapping(), cloning).Run(identifiers.Cast<ObjectId>(), id, null);
         }
     }
