@@ -129,7 +129,7 @@ namespace FentaLix
                 {
                     // Dbl-click on EMPTY canvas inside the session = close-save-back. A click
                     // on an entity falls through to vanilla.
-                    if (emptyClick) pendingClose = true;            // drain on Idle
+                    if (emptyClick && sessionOurs) pendingClose = true;            // drain on Idle
                     return;
                 }
                 // Only a single-object pre-selection is treated as a request to edit a reference.
@@ -162,6 +162,7 @@ namespace FentaLix
                 if (e.Message.wParam.ToInt64() != 27) return;                         // VK_ESCAPE
                 // A session ended by other means drops ownership here, so ESC goes back to normal.
                 if (!ProjectEdit.InRefEdit()) { sessionOurs = false; return; }        // session ended elsewhere
+                if (!sessionOurs) return;                                             // session not started by us
                 var doc = AcApplication.DocumentManager.MdiActiveDocument;
                 if (doc == null || !string.IsNullOrEmpty(doc.CommandInProgress)) return; // ESC belongs to a command
                 var pre = doc.Editor.SelectImplied();
@@ -278,7 +279,7 @@ namespace FentaLix
         static class AutoDismiss
         {
             const int WH_CBT = 5, HCBT_ACTIVATE = 5;
-            const uint WM_COMMAND = 0x0111, TDM_CLICK_BUTTON = 0x046E;   // Enter on the dialog's default push button
+            const uint WM_COMMAND = 0x0111, TDM_CLICK_BUTTON = 0x0466;   // Enter on the dialog's default push button
             const int TimeoutMs = 8000;
             delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
             /// <summary>

@@ -173,6 +173,19 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void Esc_and_a_double_click_leave_an_in_place_edit_the_user_began_with_Refedit_open()
+        {
+            TwoFloorHost(out _);
+            Cad.Type("CCWALL", "40000,0", "45000,0", "");
+
+            string said = Cad.Type("-REFEDIT", "42000,100", "", "", "", ":esc", ":dblclick 30000,5000", "");
+
+            Assert.DoesNotContain("saved back", said);
+            Assert.True(ProjectEdit.InRefEdit());
+            Cad.Type("REFCLOSE", "Discard");
+        }
+
+        [Fact]
         public void An_in_place_edit_saves_the_floor_back_with_its_doors_and_wall_gaps()
         {
             string floor = Path.Combine(TwoFloorHost(out _), "Tower-L1.dwg");
