@@ -173,10 +173,9 @@ namespace FentaLix
             room.Building = building;
             room.Type = type;
             bool ok;
-            // A room found in the floor file has its boundary in file coordinates, so the
-            // unshifted pick normally falls outside it; that is how a floor-file room is told
-            // apart from a local one here.
-            if (ahit != null && !RoomGeometry.Contains(room.Boundary, pp.Value))
+            // A floor hit is only kept when no local room contained the pick and the room was
+            // then read from the floor file, so a non-null hit marks a floor-file room.
+            if (ahit != null)
             {
                 ok = ProjectEdit.EditFloor(ahit.AbsPath, (t, d) =>
                 {

@@ -273,5 +273,23 @@ namespace FentaLix.Tests
                     Assert.Equal(new Point3d(100, 100, 0), RoomStore.LoadAll(tr, floor).Single().Boundary[0]);
             }
         }
+
+        [Fact]
+        public void CcRoomType_over_the_floor_at_the_origin_types_the_room_in_that_floor_file()
+        {
+            string dir = TwoFloorHost(out _);
+            Cad.Type("CCWALL", "0,0", "4000,0", "4000,3000", "0,3000", "0,0", "", "CCROOM", "2000,1500", "", "");
+
+            string said = Cad.Type("CCROOMTYPE", "2000,1500", "Office", "Conference");
+
+            Assert.Contains("(saved into Tower-L0.dwg", said);
+            Assert.Empty(RoomTests.Rooms());
+            using (var floor = new Database(false, true))
+            {
+                floor.ReadDwgFile(Path.Combine(dir, "Tower-L0.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
+                using (var tr = floor.TransactionManager.StartTransaction())
+                    Assert.Equal("conference", RoomStore.LoadAll(tr, floor).Single().Type);
+            }
+        }
     }
 }
