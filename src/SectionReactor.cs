@@ -131,9 +131,9 @@ namespace FentaLix
 
         private static void OnDocumentToBeDestroyed(object sender, DocumentCollectionEventArgs e)
         {
-            // Always unbinds, even when the destroyed document is not the bound one; the next
-            // activation binds again.
-            Disable();
+            // Unbinds only when the destroyed document is the bound one; the next activation
+            // binds again.
+            if (e?.Document == boundDoc) Disable();
         }
 
         // Undo/Redo fire many object events for a single user step; those are ignored

@@ -142,10 +142,19 @@ namespace FentaLix.Tests
             Assert.Equal(hash, View().Hash);
             Assert.Equal(drawn, Output(View().Id).Select(e => e.Handle));
 
+            // Another drawing is opened, and its tab is closed while this one is active.
+            var dm = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            var here = dm.MdiActiveDocument;
+            Cad.Type("NEW");
+            var other = dm.MdiActiveDocument;
+            dm.MdiActiveDocument = here;
+            other.CloseAndDiscard();
+
             MoveWall(500);
             Assert.NotEqual(hash, PlanHash());
             Cad.Type();   // the next idle
 
+            Assert.Contains("0,400-8000,400", WallTests.Faces());
             Assert.Equal(PlanHash(), View().Hash);
             Assert.DoesNotContain(Output(View().Id), e => drawn.Contains(e.Handle));
             Assert.Equal(new[] { "400,-10000-600,-7000" }, Fills(View().Id));
