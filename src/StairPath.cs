@@ -431,7 +431,7 @@ namespace FentaLix {
             var runAxis = MainAxis(centerline);
             var dirs = new List<int>();
             for (int i = 0; i < isFlight.Length; i++)
-                if (isFlight[i])
+                if (isFlight[i] && collapsed.Contains(seg[i]))
                     dirs.Add((centerline[i + 1] - centerline[i]).DotProduct(runAxis) >= 0 ? 1 : -1);
             int fd = 0;
             foreach (var r in runs)
