@@ -222,11 +222,12 @@ namespace FentaLix
 
             // Matching is by substring. Plurals like "walls" or "doors" match, and "staircase" is
             // listed before "stair" only so the type is added once. Types keep this list's order,
-            // and ObjectTypes[0] is later treated as the main target.
+            // and ObjectTypes[0] is later treated as the main target. "section" must start a word
+            // or follow a hyphen ("cross-section"), so "intersection" is no section.
             var objs = new[] { ("staircase", "stair"), ("stairs", "stair"), ("stair", "stair"),
                 ("column", "column"), ("pillar", "column"), ("door", "door"), ("window", "window"),
                 ("wall", "wall"), ("beam", "beam"), ("slab", "slab"), ("parapet", "parapet"),
-                ("room", "room"), ("section", "section"), ("elevation", "elevation") };
+                ("room", "room"), (" section", "section"), ("-section", "section"), ("elevation", "elevation") };
             foreach (var (word, ty) in objs)
                 if (s.Contains(word) && !plainParse.ObjectTypes.Contains(ty)) plainParse.ObjectTypes.Add(ty);
 
@@ -279,6 +280,8 @@ namespace FentaLix
             // "add a kitchen" / "create a room" → the verb's object IS the thing to BUILD.
             if (plainParse.Action == "create" && plainParse.NewType.Length == 0 && plainParse.ObjectTypes.Count > 0)
                 plainParse.NewType = plainParse.ObjectTypes[0];
+            else if (plainParse.Action == "create" && plainParse.NewType.Length == 0 && plainParse.RoomWord.Length > 0)
+                plainParse.NewType = "room";
             return plainParse;
         }
 

@@ -156,6 +156,20 @@ namespace FentaLix.Tests
         }
 
         [Fact]
+        public void Resolve_target_takes_wall_intersections_as_points_and_a_room_word_as_a_room_to_create()
+        {
+            Cad.Run(RoomTests.Box().Concat(new[] { "CCWALL", "3000,0", "3000,4000", "" }).ToArray());
+            Agent.ApiLane();
+
+            var tools = Agent.Chat(
+                "resolve_target {'request':'place columns at every intersection of the walls'}",
+                "resolve_target {'request':'add a kitchen'}").Tools();
+
+            Assert.Contains("2 walls -> 4 corner(s) + 2 T-junction(s)", tools[0].Summary);
+            Assert.Contains("No existing kitchen room in the searched floor(s) — nothing blocks creating one", tools[1].Summary);
+        }
+
+        [Fact]
         public void A_mutating_tool_waits_while_the_dry_run_asks_which_and_a_decisive_resolve_target_lets_it_run()
         {
             Cad.Run("CCWALL", "0,0", "6000,0", "", "CCWALL", "0,3000", "6000,3000", "");
