@@ -116,9 +116,9 @@ namespace FentaLix
             foreach (Document d in dm) open.Add(d);
             string list = string.Join(", ", open.Select(d => System.IO.Path.GetFileName(d.Name)));
             if (name.Length == 0) return "error: pass name — a fragment of an open tab's file name, or a full .dwg path to open. Open tabs: " + list;
-            // Matching is a case-insensitive substring test on the file name only. A fragment that
-            // matches one tab switches to it even if it also looks like a path.
-            var hits = open.Where(d => System.IO.Path.GetFileName(d.Name).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            // Matching is a case-insensitive substring test on the file name, or an exact match on
+            // the full path. A fragment that matches one tab switches to it even if it also looks like a path.
+            var hits = open.Where(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase) || System.IO.Path.GetFileName(d.Name).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             if (hits.Count == 1) { dm.MdiActiveDocument = hits[0]; return "switched to " + System.IO.Path.GetFileName(hits[0].Name) + " — it is now the ACTIVE drawing; all further work lands here"; }
             if (hits.Count > 1) return "error: several open tabs match '" + name + "': " + string.Join(", ", hits.Select(d => System.IO.Path.GetFileName(d.Name))) + " — pass a longer fragment";
             // A path is opened only after no tab matched, so a full path of an already-open

@@ -327,12 +327,14 @@ namespace FentaLix.Tests
                 "CCADMIN",
                 "CCUPDATE",
                 "CCAGENT",
-                Agent.ChatLine("create_drawing {'folder':'" + dir + "','name':'second'}", "switch_drawing {'name':'first'}"));
+                Agent.ChatLine("create_drawing {'folder':'" + dir + "','name':'second'}", "switch_drawing {'name':'first'}",
+                    "switch_drawing {'name':'" + Path.Combine(dir, "second.dwg") + "'}"));
             Assert.Contains("OK: opened the admin dashboard in your browser.", said);
             Assert.Equal(Agent.Email, Agent.Gateway.AdminPagesOpened.Skip(opened).Single());
             Assert.Contains("error: the downloaded update failed its sha256 check", said);
             Assert.Contains("created " + Path.Combine(dir, "second.dwg") + " and switched to it", said);
             Assert.Contains("switched to first.dwg", said);
+            Assert.Contains("switched to second.dwg", said);
 
             said = Acad(bundle, false, "CCADMIN", "CCUPDATE");
             Assert.Contains("error: CCADMIN needs gateway mode", said);
