@@ -177,9 +177,10 @@ namespace FentaLix
 
         private static void OnDocumentToBeDestroyed(object sender, DocumentCollectionEventArgs e)
         {
-            // Any destroyed document unbinds whichever document is currently bound; the next
+            // Only the destruction of the bound document unbinds it; the next
             // activation binds again. Queued IDs and points are not cleared here.
-            Disable();
+            if (e?.Document == null || e.Document == boundDoc)
+                Disable();
         }
 
         // The command's global name tells whether an undo/redo is replaying.
