@@ -209,11 +209,7 @@ namespace FentaLix
             if (cand == null) return "error: no staged candidate '" + label + "' — use the labels from ingest_review action=list (W=wall, O=opening, R=room, C=column, F=furniture + number)";
             switch (action)
             {
-                case "accept":
-                    // A rejection stands, as in accept_all and CCINGESTREVIEW (which walks the pending ones only).
-                    if (cand.Status == CandidateStatus.Rejected)
-                        return $"error: {cand.Label} was rejected in review and stays out of the build — ingest_stage it again to bring it back";
-                    cand.Status = CandidateStatus.Accepted; break;
+                case "accept": cand.Status = CandidateStatus.Accepted; break;
                 case "reject": cand.Status = CandidateStatus.Rejected; break;
                 case "fix":
                     var changes = new List<string>();
