@@ -1,6 +1,0 @@
-namespace FentaLix
-{
-    internal static partial class ToolRegistry
-    {
-    }
-}
