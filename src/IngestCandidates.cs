@@ -12,7 +12,7 @@ using Autodesk.AutoCAD.Geometry;
 namespace FentaLix
 {
     /// <summary>One classified source shape. Plain data — copied out of native entities during the
-    /// read phase so classification never keeps the database open (ground rule 7).</summary>
+    /// read phase so classification never keeps the database open.</summary>
     public sealed class SourceShape
     {
         public string Id = "";       // owning entity handle (string) or trace synthetic id
@@ -29,7 +29,7 @@ namespace FentaLix
         public double Measurement;   // dimension value in file units
         public Point3d Anchor;       // representative point
 
-        /// <summary>Extract plain data from a native entity. Returns null for marked (pass-3 review)
+        /// <summary>Extract plain data from a native entity. Returns null for marked
         /// or empty entities. Never mutates.</summary>
         public static SourceShape From(Transaction tr, Entity ent)
         {
@@ -197,14 +197,14 @@ namespace FentaLix
         }
     }
 
-    /// <summary>All bookkeeping for one classification session (pass 2) and through review/build.</summary>
+    /// <summary>All bookkeeping for one classification session and through review/build.</summary>
     public sealed class CandidateModel
     {
         public Calibration Cal = new Calibration();
         public string SourceDesc = "";     // "modelspace", block name, "external: a.dwg + b.dwg"
-        public int DimsRead;               // Phase 0 readings available for CCCALIBRATE cross-checks
+        public int DimsRead;               // dimension readings available for CCCALIBRATE cross-checks
         public List<Candidate> Items = new List<Candidate>();
-        public List<SourceShape> Unclassified = new List<SourceShape>();   // pass-3 review: listed, never deleted
+        public List<SourceShape> Unclassified = new List<SourceShape>();   // listed for review, never deleted
         public List<string> Notes = new List<string>();    // session-level notes (schedule findings…)
         private int nextSeq;
 
@@ -277,7 +277,7 @@ namespace FentaLix
         }
     }
 
-    /// <summary>Session-scoped holder for the current classification (ground rule 5 §29.5): no database
+    /// <summary>Session-scoped holder for the current classification: no database
     /// marks, no on-disk cache. Survives across commands within the drawing session.</summary>
     public static class IngestSession
     {

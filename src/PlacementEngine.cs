@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace FentaLix
 {
-    // Recommendation scoring (CORE_EVOLUTION_STATUS §§4–5). One row per
+    // Recommendation scoring. One row per
     // candidate with the weighted breakdown, ordered by percent.
     internal static class PlacementEngine
     {
