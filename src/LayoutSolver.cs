@@ -206,7 +206,7 @@ namespace FentaLix
                 extLoop = AddWall(plan, ExtWallMm, "EXT-WALLS",
                     P(extC, extC), P(frontage - extC, extC), P(frontage - extC, depth - extC), P(extC, depth - extC), P(extC, extC));
             }
-            // WallAt2 and the hub opening rely on the seam being a single two-point horizontal
+            // HorizontalWallAt and the hub opening rely on the seam being a single two-point horizontal
             // wall spanning the full frontage.
             int seamWall = AddWall(plan, IntWallMm, "INT-WALLS", P(extC, seamY), P(frontage - extC, seamY));
 
@@ -350,11 +350,11 @@ namespace FentaLix
                         AddWall(plan, IntWallMm, "INT-WALLS", P(wetX0 - IntWallMm / 2, vtop + IntWallMm / 2), P(wetX1 + IntWallMm / 2, vtop + IntWallMm / 2));
                     double dt = (cu0 + vtop) / 2;
                     if (ReferenceEquals(ctList[k1], masterSuite))
-                        AddDoor(plan, WallAt(plan, wetX0 - IntWallMm / 2), P(wetX0 - IntWallMm / 2, dt), 750, master.Name, ctList[k1].Name,
+                        AddDoor(plan, VerticalWallAt(plan, wetX0 - IntWallMm / 2), P(wetX0 - IntWallMm / 2, dt), 750, master.Name, ctList[k1].Name,
                             P(wetX0 + 400, dt), P(wetX0 - IntWallMm / 2, Math.Min(vtop + IntWallMm / 2, dt + 375 + Jamb)),
                             "en-suite from the master bedroom", "");
                     else if (!ReferenceEquals(ctList[k1], commonToilet))
-                        AddDoor(plan, WallAt(plan, wetX1 + IntWallMm / 2), P(wetX1 + IntWallMm / 2, dt), 750, "Bedroom 2", ctList[k1].Name,
+                        AddDoor(plan, VerticalWallAt(plan, wetX1 + IntWallMm / 2), P(wetX1 + IntWallMm / 2, dt), 750, "Bedroom 2", ctList[k1].Name,
                             P(wetX1 - 400, dt), P(wetX1 + IntWallMm / 2, Math.Min(vtop + IntWallMm / 2, dt + 375 + Jamb)),
                             "en-suite from bedroom 2", "");
                     cu0 = vtop + IntWallMm;
@@ -413,7 +413,7 @@ namespace FentaLix
             double hubX0 = dining != null ? colX[1] : livX0;
             double hubX1 = dining != null ? colX[1] + xs[1] : livX1;
             if (dining != null)
-                AddDoor(plan, WallAt(plan, livX1 + IntWallMm / 2), P(livX1 + IntWallMm / 2, (livY0 + livTop) / 2), 1500, living.Name, dining.Name,
+                AddDoor(plan, VerticalWallAt(plan, livX1 + IntWallMm / 2), P(livX1 + IntWallMm / 2, (livY0 + livTop) / 2), 1500, living.Name, dining.Name,
                     null, null, "cased opening — living opens to the dining", "opening");
 
             // The hub-to-corridor opening must sit where the hub and corridor overlap in x. It
@@ -432,21 +432,21 @@ namespace FentaLix
             // The kitchen door is set 500 mm plus a jamb below the seam, near the top of the
             // public band, and is hinged at the jamb.
             double kitDoorY = livTop - Jamb - 500;
-            AddDoor(plan, WallAt(plan, kitX0 - IntWallMm / 2), P(kitX0 - IntWallMm / 2, kitDoorY), 1000, hub.Name, kitchen.Name,
+            AddDoor(plan, VerticalWallAt(plan, kitX0 - IntWallMm / 2), P(kitX0 - IntWallMm / 2, kitDoorY), 1000, hub.Name, kitchen.Name,
                 P(kitX0 + 400, kitDoorY), P(kitX0 - IntWallMm / 2, livTop - Jamb),
                 dining != null ? "kitchen off the dining hub" : "kitchen off the living/dining room", "");
 
             double corrMidY = corrY0 + corridor / 2;
-            AddDoor(plan, WallAt(plan, pl1 + IntWallMm / 2), P(pl1 + IntWallMm / 2, corrMidY), 900, "Corridor", master.Name,
+            AddDoor(plan, VerticalWallAt(plan, pl1 + IntWallMm / 2), P(pl1 + IntWallMm / 2, corrMidY), 900, "Corridor", master.Name,
                 P(pl1 - 400, corrMidY), P(pl1 + IntWallMm / 2, corrY0 + corridor + IntWallMm / 2 - Jamb), master.Name + " off the corridor", "");
             if (endRoom.HasValue)
-                AddDoor(plan, WallAt(plan, corrX1 + IntWallMm / 2), P(corrX1 + IntWallMm / 2, corrMidY), 900, "Corridor", endRoom.Value.row.Name,
+                AddDoor(plan, VerticalWallAt(plan, corrX1 + IntWallMm / 2), P(corrX1 + IntWallMm / 2, corrMidY), 900, "Corridor", endRoom.Value.row.Name,
                     P(corrX1 + IntWallMm + 400, corrMidY), P(corrX1 + IntWallMm / 2, corrY0 + corridor + IntWallMm / 2 - Jamb), endRoom.Value.row.Name + " off the corridor", "");
             foreach (var side in aboveCorridor)
-                AddDoor(plan, WallAt2(plan, corrWallY, true), P(side.x0 + Jamb + 450, corrWallY), 900, "Corridor", side.row.Name,
+                AddDoor(plan, HorizontalWallAt(plan, corrWallY, true), P(side.x0 + Jamb + 450, corrWallY), 900, "Corridor", side.row.Name,
                     P(side.x0 + Jamb + 450, corrWallY + 400), P(side.x0 + Jamb, corrWallY), side.row.Name + " off the corridor", "");
             if (commonToilet != null)
-                AddDoor(plan, WallAt2(plan, corrWallY, true), P(wetX0 + Jamb + 375, corrWallY), 750, "Corridor", commonToilet.Name,
+                AddDoor(plan, HorizontalWallAt(plan, corrWallY, true), P(wetX0 + Jamb + 375, corrWallY), 750, "Corridor", commonToilet.Name,
                     P(wetX0 + Jamb + 375, corrWallY + 400), P(wetX0 + Jamb, corrWallY), "common toilet off the corridor", "");
 
             // Windows are added before Transform, so their exterior-edge tests run in the
@@ -747,7 +747,7 @@ namespace FentaLix
         /// This finds the first two-point vertical wall within 1 mm of x. Every vertical partition
         /// must be drawn as exactly two points for doors to find it.
         /// </summary>
-        private static int WallAt(LayoutPlan plan, double x)
+        private static int VerticalWallAt(LayoutPlan plan, double x)
         {
             for (int i = 0; i < plan.Walls.Count; i++)
             {
@@ -758,7 +758,7 @@ namespace FentaLix
             throw new InvalidOperationException(string.Format("solver defect: no vertical wall at x={0:0}", x));
         }
 
-        private static int WallAt2(LayoutPlan plan, double y, bool horizontal)
+        private static int HorizontalWallAt(LayoutPlan plan, double y, bool horizontal)
         {
             for (int i = 0; i < plan.Walls.Count; i++)
             {
