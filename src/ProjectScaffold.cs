@@ -82,7 +82,7 @@ namespace FentaLix
                     var below = existing.Where(l => l.Index < i).OrderByDescending(l => l.Index).FirstOrDefault();
                     // A floor that EXISTS as a dwg but was never registered is attached as it is,
                     // never overwritten.
-                    string fileName = $"{San(manifest.Project)}-L{i}.dwg";
+                    string fileName = $"{SafeName(manifest.Project)}-L{i}.dwg";
                     string abs = ProjectModel.Resolve(db, fileName);
                     if (lvl == null)
                     {
@@ -135,7 +135,7 @@ namespace FentaLix
             });
             return sb.ToString();
         }
-        static string San(string s)
+        static string SafeName(string s)
         {
             var b = new System.Text.StringBuilder(s.Length);
             // Every character other than letters, digits, '-' and '_' becomes '-', e.g. "My Tower"
