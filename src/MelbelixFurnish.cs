@@ -280,12 +280,12 @@ namespace FentaLix
                 else
                 {
                     Guid cid;
-                    Vec2[] rect2;
+                    Vec2[] rect;
                     // Only components outside this room are obstacles; an entity with a COMP
                     // marker but no readable id is ignored.
-                    if (marker == "COMP" && WallXData.TryReadId(ent, "COMP", out cid) && !ownIds.Contains(cid) && TryExtents(ent, out rect2))
+                    if (marker == "COMP" && WallXData.TryReadId(ent, "COMP", out cid) && !ownIds.Contains(cid) && TryExtents(ent, out rect))
                     {
-                        obs.Add(rect2);
+                        obs.Add(rect);
                     }
                 }
             }
