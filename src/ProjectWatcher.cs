@@ -342,13 +342,13 @@ namespace FentaLix
             try
             {
                 var db = doc.Database;
-                var name = ProjectModel.ManifestPath(db);
-                if (name == null) return null;
+                var path = ProjectModel.ManifestPath(db);
+                if (path == null) return null;
                 // The sidecar JSON file is preferred; if it is missing, unparseable or parses to
                 // null, the manifest is read from the host's named-object dictionary.
-                if (File.Exists(name)) // hot path: sidecar straight from disk, no DWG open
+                if (File.Exists(path)) // hot path: sidecar straight from disk, no DWG open
                 {
-                    try { var m = ManifestJson.Parse(File.ReadAllText(name)); if (m != null) return m; }
+                    try { var m = ManifestJson.Parse(File.ReadAllText(path)); if (m != null) return m; }
                     catch { }
                 }
                 using (doc.LockDocument()) // fallback: rebuild from the host NOD once
