@@ -367,13 +367,13 @@ namespace FentaLix
 
         private static string PromptType(Editor ed, string family, string current)
         {
-            var keys = new List<IObjectType>(TypeCatalog.ForFamily(family));
+            var types = new List<IObjectType>(TypeCatalog.ForFamily(family));
             // With no catalog types, the current key, which may be null, is returned without
             // prompting.
-            if (keys.Count == 0) return current;
+            if (types.Count == 0) return current;
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var pko = new PromptKeywordOptions($"\n{family} type") { AllowNone = true };
-            foreach (var o in keys)
+            foreach (var o in types)
             {
                 var kw = Keyword(o.Key);
                 // The map translates the capitalised keyword back to the catalog key; two keys
@@ -382,7 +382,7 @@ namespace FentaLix
                 pko.Keywords.Add(kw);
             }
             // An opening with no current type falls back to the first catalog entry.
-            var def = current ?? keys[0].Key;
+            var def = current ?? types[0].Key;
             pko.Keywords.Default = Keyword(def);
             var r = ed.GetKeywords(pko);
             // Pressing Enter or cancelling keeps the default key instead of returning null.
