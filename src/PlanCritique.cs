@@ -324,8 +324,8 @@ namespace FentaLix
             if (p == null || p.Count < 3) return 0;
             // This is the longer side of the axis-aligned bounding box. A rotated room therefore
             // measures its box, not its true long edge.
-            double w = p.Min(x => x.X), e2 = p.Max(x => x.X), s = p.Min(x => x.Y), n = p.Max(x => x.Y);
-            return Math.Max(e2 - w, n - s);
+            double w = p.Min(x => x.X), e = p.Max(x => x.X), s = p.Min(x => x.Y), n = p.Max(x => x.Y);
+            return Math.Max(e - w, n - s);
         }
 
         /// Room kind for the per-type standards: the mapped program kind when there is one
