@@ -97,7 +97,7 @@ namespace FentaLix
 
         private static long SafeTicks(string f)
         {
-            try { DateTime t = File.GetLastWriteTimeUtc(f); return t.Ticks; }
+            try { return File.GetLastWriteTimeUtc(f).Ticks; }
             catch { return 0; }
         }
     }
