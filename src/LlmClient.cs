@@ -213,9 +213,6 @@ internal static class LlmClient
             }
         }
 
-        // Captured after the retries so the finally disposes whichever response was kept,
-        // including the one created by the auth retry.
-        HttpResponseMessage scope = response;
         try
         {
             if (!response.IsSuccessStatusCode)
@@ -299,7 +296,7 @@ internal static class LlmClient
         }
         finally
         {
-            scope.Dispose();
+            response.Dispose();
         }
     }
 
