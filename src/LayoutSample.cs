@@ -36,10 +36,10 @@ namespace FentaLix
             var program = ResidentialProgram.Synthesize(b);
             double width = b.WidthMm, depth = b.DepthMm;
             // A zero or negative width or depth in the brief means the footprint is derived from
-            // the program, with 230 passed as the wall allowance.
+            // the program, with the solver's exterior wall thickness as the wall allowance.
             if (width <= 0 || depth <= 0)
             {
-                var fp = ResidentialProgram.DeriveFootprint(program, 230);
+                var fp = ResidentialProgram.DeriveFootprint(program, LayoutSolver.ExtWallMm);
                 width = fp.width;
                 depth = fp.depth;
             }
