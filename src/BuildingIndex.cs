@@ -10,15 +10,15 @@ using Autodesk.AutoCAD.Geometry;
 namespace FentaLix
 {
     /// <summary>
-    /// The project semantic index (§K1). One denormalized, self-describing record per
-    /// significant entity across the whole project, derived from the X-records authored in
-    /// C3/C4 — never a second copy of truth. AI-facing by design: flat lines for exact
+    /// The project semantic index. One denormalized, self-describing record per
+    /// significant entity across the whole project, derived from the X-records the plug-in
+    /// authors — never a second copy of truth. AI-facing by design: flat lines for exact
     /// queries, natural-language descriptions and a deterministic 128-dim hashed-token
     /// embedding for semantic similarity (local-only; no ONNX dependency).
     ///
     /// The scan reads only X-records + GeometricExtents per entity in the member files
     /// (host + floors + components). Only files whose write-time changed since the last
-    /// build are rescanned (§K5.5), and the cache lives in the project folder.
+    /// build are rescanned, and the cache lives in the project folder.
     /// </summary>
     public static class BuildingIndex
     {
@@ -49,7 +49,7 @@ namespace FentaLix
             }
         }
 
-        /// <summary>Member files that are dirty or whose write time changed since the cache (§K5.5).</summary>
+        /// <summary>Member files that are dirty or whose write time changed since the cache.</summary>
         public static List<string> StaleFiles(Transaction tr, Database hostDb)
         {
             HashSet<string> stale = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -77,7 +77,7 @@ namespace FentaLix
         // ---------------- build ----------------
         /// <summary>Scan the project (host + floors + components) and (re)build the index.
         /// <paramref name="full"/> rebuilds everything; otherwise only stale member files are
-        /// rescanned and their old records replaced (§K5.5). Returns (record count, files
+        /// rescanned and their old records replaced. Returns (record count, files
         /// actually scanned).</summary>
         public static (int records, int filesScanned) Build(Transaction tr, Database hostDb, bool full)
         {
@@ -389,7 +389,7 @@ namespace FentaLix
                 pending.Add((r, pHost, true));
             }
 
-            // section / elevation views (§M6)
+            // section / elevation views
             foreach (SectionView sv in SectionStore.LoadAll(t, d))
             {
                 Point3d pHost = sv.Placement + shift;
@@ -588,7 +588,7 @@ namespace FentaLix
             catch { }
         }
 
-        // ===================================================================== query side (C8)
+        // ===================================================================== query side
 
         public static int Count => current?.Records.Count ?? 0;
         public static IEnumerable<IGrouping<string, IndexRecord>> ByType() => (current?.Records ?? new List<IndexRecord>()).GroupBy(r => r.Type);
@@ -639,7 +639,7 @@ namespace FentaLix
             return s;
         }
 
-        // ===================================================================== embeddings (§K1)
+        // ===================================================================== embeddings
 
         /// <summary>Deterministic local embedding: hashed word tokens into a fixed 128-dim unit
         /// vector (FNV-1a, sign from a disjoint hash bit). No ONNX dependency; similar text maps
