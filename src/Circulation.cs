@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.Geometry;
 namespace FentaLix
 {
     // ============================================================
-    // Gate 2 — the CIRCULATION ANALYZER (FentaLix.md Part 5.8).
+    // The CIRCULATION ANALYZER.
     //
     // Builds an adjacency graph from READ model data only (rooms + openings
     // + walls — never the device layers), then proves the plan works:
@@ -41,9 +41,8 @@ namespace FentaLix
         internal static bool IsPrivateType(string type)
             => PrivateTypes.Contains(type);
 
-        // Case-insensitive type resolution — the study's room-1 "Toilet is
-        // BEDROOM" case: an unknown/absent TYPE is re-derived from the
-        // NAME before taxonomy classification.
+        // Case-insensitive type resolution: an unknown/absent TYPE is
+        // re-derived from the NAME before taxonomy classification.
         internal static string EffectiveType(string type, string name)
         {
             // A declared type is kept only when the taxonomy knows it; otherwise the name decides.
@@ -387,7 +386,7 @@ namespace FentaLix
                 // width is -1 for an unreached node; clamping shows 0 instead.
                 rep.StairNarrowestMm = Math.Max(0, width[g.StairIndex]);
                 if (g.Degree(g.StairIndex) == 0)
-                    // no traced room covers the stair (study case 2):
+                    // no traced room covers the stair:
                     // unknown != unreachable — never a data violation
                     rep.StairNote = "the stair stands in space no traced "
                         + "room covers — its reachability is UNKNOWN "

@@ -43,7 +43,7 @@ namespace FentaLix
                     if (floors.Count == 0)
                         floors.Add(new FloorTarget());
                 }
-                // multi-storey (mirrors the engine — INTEGRATION_SPEC Gate 2):
+                // multi-storey (mirrors the engine):
                 // analyze EVERY selected floor, then require a reachable
                 // stair on each — floors stack vertically through stairs.
                 int reachableStairs = 0;
@@ -80,7 +80,7 @@ namespace FentaLix
 
     public class CirculationCommands
     {
-        /// <summary>CCCIRC (Gate 2): analyzes the plan's circulation, lists
+        /// <summary>CCCIRC: analyzes the plan's circulation, lists
         /// the rule violations and highlights the fail points.</summary>
         [Autodesk.AutoCAD.Runtime.CommandMethod("CCCIRC")]
         public void CcCirc()

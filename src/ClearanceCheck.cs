@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace FentaLix
 {
-    // Deep-check category C: clearances (CORE_EVOLUTION_STATUS §6). Door
+    // Deep check of the clearances. Door
     // swings clear 90° on at least one hinge/side, parallel walls keep a
     // material band, walls stay off the site lines, and furniture keeps
     // walking clearance from each other. Findings are prefixed with the KB
@@ -223,7 +223,7 @@ namespace FentaLix
         }
 
         // ---------------------------------------------------------------
-        // CLR-03 (+ the placed half of CORE-05) — every pair of placed
+        // CLR-03 — every pair of placed
         // furniture blocks keeps the walking gap: a companion set stands
         // together; pairs under 5 mm touch/overlap, pairs tighter than
         // min_gap_mm name the measured gap.

@@ -11,7 +11,7 @@ using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 namespace FentaLix
 {
     /// <summary>Transient dry-run highlight — nothing is added to the drawing or its undo
-    /// (the bug-032 contract for dry runs). Targets draw as red stars, erased after
+    /// (a dry run never changes the drawing). Targets draw as red stars, erased after
     /// CCFINDCLEAR or 5 s.</summary>
     public static class DryRunHighlight
     {

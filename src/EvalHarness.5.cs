@@ -478,7 +478,7 @@ namespace FentaLix {
                 return Expect(tableOk && resynced && wasOff && rehidden, $"table={tableOk} resynced={resynced} bornHidden={wasOff} rehidden={rehidden} n={changed}");
             });
 
-            // ----------------------------------- 11. deliverable pt.2: corrections + library + bespoke
+            // ----------------------------------- 11. corrections + library + bespoke
             Case(r, "furnish: back-to-wall convention — WC faces the room, chairs face the table", () => {
                 MelbelixTypes.RegisterAll();
                 var wallReq = new SolveRequest {

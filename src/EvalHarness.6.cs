@@ -224,7 +224,7 @@ namespace FentaLix
 
         // ── Brain package cases (v0.29.0): the rules knowledge base + the brain
         // toggle's prompt contract — everything here runs with no AutoCAD and no
-        // network (preflight #3, #4, #5).
+        // network.
 
         private static void BrainPureCases(Result r)
         {

@@ -11,7 +11,7 @@ namespace FentaLix
     internal static partial class EvalHarness
     {
         // The app's questions answered ON A REAL BUILT PLAN: a 6x4m plan built through the normal
-        // stores (walls, doors, rooms) and read back through the Stage-16 reader. It has an exterior
+        // stores (walls, doors, rooms) and read back through the floor reader. It has an exterior
         // 1000 door into the lounge and an internal 900 door into the bedroom. Does the entrance
         // reading name the right door, and is the bedroom reached through the internal door?
         private static void CirculationBuildCase(Result r)

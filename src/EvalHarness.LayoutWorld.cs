@@ -8,7 +8,7 @@ namespace FentaLix
 {
     internal static partial class EvalHarness
     {
-        // ---- deterministic layout -> build (Pass 88) ----
+        // ---- deterministic layout -> build ----
         // The instant house: one tool spans wall-insert -> room-draw ->
         // furnish -> quality gate, end to end. The replace guard and the
         // resulting model ARE the contract, so both are exercised.
