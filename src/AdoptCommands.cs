@@ -241,7 +241,7 @@ namespace FentaLix
                 double[] l = SingleLineSample.Lines[k];
                 // The offset is half the thickness on each side; a 230 run gives faces 115 either
                 // side of the centerline, a 115 run gives 57.5.
-                double off = (k < 4 ? 230.0 : 115.0) / 2;
+                double off = (k < SingleLineSample.OuterLineCount ? 230.0 : 115.0) / 2;
                 Point3d lp = At(l[0], l[1]), lq = At(l[2], l[3]);
                 // Rotating the unit direction by 90° gives the face normal; a zero-length run
                 // would have no defined normal, so the sample lines must have distinct endpoints.
