@@ -199,8 +199,7 @@ namespace FentaLix
                     rec = ComponentStore.Load(tr, db, id);
             });
             if (rec == null) { ed.WriteMessage("\nNot a Drariza component."); return; }
-            var t0 = TypeCatalog.Get(rec.Family, rec.TypeKey);
-            var preset = t0 as PresetBlockType;
+            var preset = TypeCatalog.Get(rec.Family, rec.TypeKey) as PresetBlockType;
             if (preset == null)
             {
                 ed.WriteMessage($"\n'{rec.TypeKey}' is a procedural symbol — those already follow the back-to-wall convention; to turn ONE instance use CCSWAP.");
