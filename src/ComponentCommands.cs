@@ -25,17 +25,17 @@ namespace FentaLix
             // A blank answer reuses the last role, so pressing Enter repeats the previous
             // placement.
             string role = string.IsNullOrWhiteSpace(roleRes.StringResult) ? lastRole : roleRes.StringResult.Trim();
-            var tr0 = PresetRouting.Resolve(role);     // preset-preferring resolver
-            if (tr0 == null)
+            var type = PresetRouting.Resolve(role);     // preset-preferring resolver
+            if (type == null)
             {
                 ed.WriteMessage($"\nNo component for role '{role}'. Known roles: {string.Join(", ", PresetRouting.AllRoles())}");
                 return;
             }
             // Stores the resolved family rather than the typed text, so an alias typed once is
             // remembered in its canonical form.
-            lastRole = tr0.Family;   // remember the canonical family for the next CCPLACE
+            lastRole = type.Family;   // remember the canonical family for the next CCPLACE
 
-            var pr = ed.GetPoint($"\nInsertion point for {tr0.Display}: ");
+            var pr = ed.GetPoint($"\nInsertion point for {type.Display}: ");
             if (pr.Status != PromptStatus.OK) return;
             var ang = new PromptAngleOptions("\nRotation <0>: ")
             { UseBasePoint = true, BasePoint = pr.Value, DefaultValue = 0.0, UseDefaultValue = true };
@@ -44,8 +44,8 @@ namespace FentaLix
             // radians, as AutoCAD returns it.
             double rot = ar.Status == PromptStatus.OK ? ar.Value : 0;
 
-            var rec = new ComponentRecord { Id = Guid.NewGuid(), Family = tr0.Family, TypeKey = tr0.Key,
-                                             Position = pr.Value, Rotation = rot, Layer = tr0.FurnitureLayer };
+            var rec = new ComponentRecord { Id = Guid.NewGuid(), Family = type.Family, TypeKey = type.Key,
+                                             Position = pr.Value, Rotation = rot, Layer = type.FurnitureLayer };
             // The record is saved before it is drawn, both in one transaction, so a failure leaves
             // neither the record nor the geometry behind.
             Txn.Run((tr, db) =>
@@ -53,8 +53,8 @@ namespace FentaLix
                 ComponentStore.Save(tr, db, rec);
                 ComponentBuilder.Draw(tr, db, rec);
             });
-            Doc.Editor.WriteMessage($"\nPlaced {tr0.Family} ({(tr0.IsPreset ? "preset block" : "procedural")}): " +
-                                    $"{tr0.Display}, {tr0.Footprint.Width:0}×{tr0.Footprint.Depth:0} on {tr0.FurnitureLayer}.");
+            Doc.Editor.WriteMessage($"\nPlaced {type.Family} ({(type.IsPreset ? "preset block" : "procedural")}): " +
+                                    $"{type.Display}, {type.Footprint.Width:0}×{type.Footprint.Depth:0} on {type.FurnitureLayer}.");
         }
 
         /// <summary>CCPRESETIMPORT - learn an inserted block (or file) into a PresetBlockType, so
