@@ -136,9 +136,9 @@ namespace FentaLix {
 
             Case(r, "layout: toilets stack back-to-back in ONE wet column, a plumbing hop from the kitchen", () => {
                 var plan = LayoutSample.Solve(LayoutSample.Brief2Bhk(), 0, 0);
-                var common = Am(plan, "Common Toilet");
-                var master = Am(plan, "Master Toilet");
-                var kitchen = Am(plan, "Kitchen");
+                var common = RoomBounds(plan, "Common Toilet");
+                var master = RoomBounds(plan, "Master Toilet");
+                var kitchen = RoomBounds(plan, "Kitchen");
                 // The two shafts share one column instead of sitting side by side.
                 bool sameColumn = Math.Abs(common.xMin - master.xMin) < 1 && Math.Abs(common.xMax - master.xMax) < 1;
                 // One shaft starts 115 mm past the other's end, on either side.

@@ -58,7 +58,7 @@ namespace FentaLix
         // ----------------------------------------------------------------- layout case helpers
 
         /// <summary>The named room's bounding box in the plan.</summary>
-        private static (double xMin, double xMax, double yMin, double yMax) Am(LayoutPlan plan, string room)
+        private static (double xMin, double xMax, double yMin, double yMax) RoomBounds(LayoutPlan plan, string room)
         {
             var b = plan.Rooms.First(x => x.Name == room).Boundary;
             return (b.Min(q => q.X), b.Max(q => q.X), b.Min(q => q.Y), b.Max(q => q.Y));
