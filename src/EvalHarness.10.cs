@@ -235,7 +235,7 @@ namespace FentaLix
             /// Set by Build; the query methods compare against it, so they are meaningful only
             /// after Build has run.
             /// </summary>
-            public Guid intId;
+            public Guid InteriorWallId;
 
             internal void Build(Transaction tr, Database db)
             {
@@ -249,14 +249,14 @@ namespace FentaLix
                 }, 200, "EXT-WALLS", false);
                 // The interior wall at x 193600 splits the loop and hosts the door at 2500 along
                 // its 5000 length, its midpoint.
-                intId = WallBuilder.CreateAxis(tr, db, new List<Point3d>
+                InteriorWallId = WallBuilder.CreateAxis(tr, db, new List<Point3d>
                 {
                     new Point3d(193600, 0, 0), new Point3d(193600, 5000, 0)
                 }, 150, "INT-WALLS", false);
                 OpeningStore.Save(tr, db, new OpeningRecord
                 {
                     Id = Guid.NewGuid(), Family = "door", TypeKey = "single-swing",
-                    HostId = intId, PosDist = 2500, Width = 900, Hand = 0
+                    HostId = InteriorWallId, PosDist = 2500, Width = 900, Hand = 0
                 });
                 // Healing runs last so the checks can see whether the interior wall and its hosted
                 // door survive it.
@@ -272,7 +272,7 @@ namespace FentaLix
 
             internal bool HasInteriorWall(Transaction tr, Database db)
             {
-                return WallBuilder.EnumerateMasters(tr, db).Any(w => w.Id == intId);
+                return WallBuilder.EnumerateMasters(tr, db).Any(w => w.Id == InteriorWallId);
             }
 
             internal int HostedOpeningCount()
@@ -282,7 +282,7 @@ namespace FentaLix
 
             internal int CountHostedOpenings(Transaction tr, Database db)
             {
-                return OpeningStore.LoadAll(tr, db).Count(o => o.HostId == intId);
+                return OpeningStore.LoadAll(tr, db).Count(o => o.HostId == InteriorWallId);
             }
         }
     }

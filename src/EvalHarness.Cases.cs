@@ -114,7 +114,7 @@ namespace FentaLix
                 // A point on the interior wall, 1000 from the door: "any" must leave the wall alone.
                 JsonArray At() => new JsonArray(new JsonArray(193600, 1000));
                 string any = ToolRegistry.Execute("delete_objects", new JsonObject { ["points"] = At() });
-                bool kept = HasWallMaster(fx.intId) && fx.HostedOpeningCount() == 1;
+                bool kept = HasWallMaster(fx.InteriorWallId) && fx.HostedOpeningCount() == 1;
                 string named = ToolRegistry.Execute("delete_objects", new JsonObject { ["points"] = At(), ["kind"] = "wall" });
                 bool gone = !fx.InteriorWallExists() && fx.HostedOpeningCount() == 0;
                 // The exterior loop the interior wall met stays.
