@@ -123,13 +123,13 @@ namespace FentaLix
             Case(r, "circ: 800mm corridor under the KB minimum [CIRC-02]; dead-end corridor [CIRC-03]", () =>
             {
                 var narrow = Circulation.Analyze(CirculationSample.NarrowCorridor(), CircKb());
-                var hotel = narrow.Rooms.FirstOrDefault(f => f.Room == "Room B");
+                var roomB = narrow.Rooms.FirstOrDefault(f => f.Room == "Room B");
                 // Room B's narrowest width must be the 800 corridor, the tightest point on its
                 // route, while it stays reachable.
-                if (hotel == null || !hotel.Reachable || Math.Abs(hotel.NarrowestMm - 800) > 0.5)
+                if (roomB == null || !roomB.Reachable || Math.Abs(roomB.NarrowestMm - 800) > 0.5)
                 {
-                    return $"Room B behind the 800 corridor: reachable={hotel?.Reachable} " +
-                           $"narrowest={hotel?.NarrowestMm:0} (expected reachable, 800 — the corridor binds)";
+                    return $"Room B behind the 800 corridor: reachable={roomB?.Reachable} " +
+                           $"narrowest={roomB?.NarrowestMm:0} (expected reachable, 800 — the corridor binds)";
                 }
                 if (!narrow.Violations.Any(v => v.Contains("CIRC-02") && v.Contains("800")))
                 {
