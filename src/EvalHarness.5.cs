@@ -342,11 +342,10 @@ namespace FentaLix {
                 foreach (string name in new[] { "Master Bedroom", "Bedroom 2", "Common Toilet" }) {
                     var b = plan.Rooms.First(x => x.Name == name).Boundary;
                     var door = plan.Openings.First(o => o.Family == "door" && o.ToRoom == name);
-                    // Despite its name, cornerMax holds the distance from the door centre to the
-                    // nearest boundary vertex.
-                    double cornerMax = b.Min(q => q.DistanceTo(door.Center));
-                    if (cornerMax > 1000) {
-                        return $"'{name}' door is {cornerMax:0} mm from its nearest room corner (mid-wall again)";
+                    // The distance from the door centre to the nearest boundary vertex.
+                    double cornerDist = b.Min(q => q.DistanceTo(door.Center));
+                    if (cornerDist > 1000) {
+                        return $"'{name}' door is {cornerDist:0} mm from its nearest room corner (mid-wall again)";
                     }
                     if (door.HingeHint == null) {
                         return $"'{name}' door carries no hinge hint";
