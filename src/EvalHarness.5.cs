@@ -570,7 +570,7 @@ namespace FentaLix {
                 var baseline = FurnishingTemplates.EffectiveItems(tpl);
                 // Without a counter preset, the kitchen template must list the itemised pieces,
                 // including sink and hob.
-                bool sellable = baseline.All(i => i.Role != "kitchen-counter") &&
+                bool baselineItemized = baseline.All(i => i.Role != "kitchen-counter") &&
                                 baseline.Any(i => i.Role == "sink") && baseline.Any(i => i.Role == "hob");
                 // A library kitchen-counter preset swaps the itemized run out.
                 TypeCatalog.Register(new PresetBlockType("kitchen-counter", "EVAL_KITCHEN_RUN", "eval kitchen",
@@ -581,15 +581,15 @@ namespace FentaLix {
                 try { swapped = FurnishingTemplates.EffectiveItems(tpl); }
                 finally { TypeCatalog.Unregister("kitchen-counter", "EVAL_KITCHEN_RUN"); }
                 // The fridge stays even when the counter replaces the run.
-                bool itemized = swapped.Any(i => i.Role == "kitchen-counter") &&
+                bool counterSwapped = swapped.Any(i => i.Role == "kitchen-counter") &&
                                 swapped.All(i => i.Role != "sink" && i.Role != "hob" &&
                                                  i.Role != "kitchen-base" && i.Role != "kitchen-overhead") &&
                                 swapped.Any(i => i.Role == "fridge");
                 // Validate runs after the preset is removed, and must still not flag the
                 // kitchen-counter role as unresolvable.
                 bool noOrphan = !FurnishingTemplates.Validate().Any(b => b.Role == "kitchen-counter");
-                return Expect(sellable && itemized && noOrphan,
-                    $"baseline={sellable} swapped={itemized} validateExempt={noOrphan}");
+                return Expect(baselineItemized && counterSwapped && noOrphan,
+                    $"baseline={baselineItemized} swapped={counterSwapped} validateExempt={noOrphan}");
             });
 
             Case(r, "presets: the library path is remembered machine-wide and vanishes honestly", () => {
