@@ -105,7 +105,7 @@ namespace FentaLix
                 var copy = ToolRegistry.Execute("copy_objects", copyArgs);
                 if (copy.StartsWith("error")) return "copy failed: " + Trunc(copy);
 
-                bool urlWallMasterCopy = Txn.Run((tr, db) =>
+                bool wallMasterCopy = Txn.Run((tr, db) =>
                 {
                     var newMasters = WallBuilder.EnumerateMasters(tr, db);
                     // Every centerline vertex must lie inside 261500..267000. That accepts only
@@ -116,7 +116,7 @@ namespace FentaLix
                 var copyRoom = Txn.Run((tr, db) =>
                     RoomStore.LoadAll(tr, db).FirstOrDefault(x =>
                         x.Name == "Copy Room" && x.Seed.X > 261000));
-                bool urlFurnCopy = Txn.Run((tr, db) =>
+                bool furnCopy = Txn.Run((tr, db) =>
                     ComponentStore.LoadAll(tr, db).Any(c => c.Family == "sofa" &&
                         c.Position.X > 263000 && c.Position.X < 266000));
                 // The door reconstructed on the destination copy's host, near x ~ 263000.
@@ -147,9 +147,9 @@ namespace FentaLix
 
                 // All seven flags plus the "source untouched" phrase in the tool reply must hold.
                 // The message lists each flag so that a failure shows which part broke.
-                return Expect(refusedOk && urlWallMasterCopy && copyRoom != null && urlFurnCopy &&
+                return Expect(refusedOk && wallMasterCopy && copyRoom != null && furnCopy &&
                     copyOpening && sourceKept && compLinksCopy && copy.Contains("source untouched"),
-                    $"refused={refusedOk} walls={urlWallMasterCopy} room={copyRoom != null} furn={urlFurnCopy} " +
+                    $"refused={refusedOk} walls={wallMasterCopy} room={copyRoom != null} furn={furnCopy} " +
                     $"opening={copyOpening} srcKept={sourceKept} link={compLinksCopy}: {Trunc(copy)}");
             });
         }
