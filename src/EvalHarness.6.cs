@@ -164,24 +164,24 @@ namespace FentaLix
                 // Start from a fresh candidate model so that items staged by other cases cannot be
                 // picked up by the First() lookups below.
                 IngestSession.Current = new CandidateModel { SourceDesc = "eval tool session" };
-                var staged = ToolRegistry.Execute("ingest_stage", new JsonObject
+                var stagedWall = ToolRegistry.Execute("ingest_stage", new JsonObject
                 {
                     ["kind"] = "wall",
                     ["points"] = new JsonArray(new JsonArray(80000, 0), new JsonArray(86000, 0)),
                     ["width_mm"] = 230, ["role"] = "EXT-WALLS"
                 });
-                var dst = ToolRegistry.Execute("ingest_stage", new JsonObject
+                var stagedOpening = ToolRegistry.Execute("ingest_stage", new JsonObject
                 {
                     ["kind"] = "opening", ["x"] = 83000, ["y"] = 0, ["width_mm"] = 900
                 });
-                var str = ToolRegistry.Execute("ingest_stage", new JsonObject
+                var stagedRoom = ToolRegistry.Execute("ingest_stage", new JsonObject
                 {
                     ["kind"] = "room", ["name"] = "Tool room", ["room_type"] = "store",
                     ["points"] = new JsonArray(new JsonArray(80100, 100), new JsonArray(85900, 100),
                                                new JsonArray(85900, 3900), new JsonArray(80100, 3900))
                 });
-                if (staged.StartsWith("error") || dst.StartsWith("error") || str.StartsWith("error"))
-                    return "staging failed: " + Trunc(staged) + " | " + Trunc(dst) + " | " + Trunc(str);
+                if (stagedWall.StartsWith("error") || stagedOpening.StartsWith("error") || stagedRoom.StartsWith("error"))
+                    return "staging failed: " + Trunc(stagedWall) + " | " + Trunc(stagedOpening) + " | " + Trunc(stagedRoom);
 
                 var model = IngestSession.Current;
                 var room = model.Items.First(c => c.Kind == CandidateKind.Room);
