@@ -256,12 +256,12 @@ namespace FentaLix
                     f.Nodes.Add(fromNode);
                     f.EdgeIdx.Add(curEdge);
 
-                    var benches = star[toNode];
-                    int pos = benches.FindIndex(t => t.E == curEdge && t.To == fromNode);
+                    var toStar = star[toNode];
+                    int pos = toStar.FindIndex(t => t.E == curEdge && t.To == fromNode);
                     // Taking the entry just before the reverse ray in CCW order turns to the next
                     // clockwise edge; at a dead end (one entry) this goes back along the same
                     // edge, so both sides of a dangling edge join one face.
-                    var next = benches[(pos - 1 + benches.Count) % benches.Count];
+                    var next = toStar[(pos - 1 + toStar.Count) % toStar.Count];
                     curEdge = next.E;
                     curSide = net.Edges[curEdge].A == toNode ? 0 : 1;
                     if (curEdge == e0 && curSide == side) break;
