@@ -297,11 +297,11 @@ namespace FentaLix
         {
             // An edge is exterior only when its two sides bound faces of opposite sign; an edge
             // with both sides in one face, or between two rooms, counts as interior.
-            bool int_ = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed < 0) ||
+            bool outerSide = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed < 0) ||
                         (e.FaceBA >= 0 && net.Faces[e.FaceBA].Signed < 0);
-            bool ext = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed > 0) ||
+            bool roomSide = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed > 0) ||
                        (e.FaceBA >= 0 && net.Faces[e.FaceBA].Signed > 0);
-            if (int_ && ext) return "EXT-WALLS";
+            if (outerSide && roomSide) return "EXT-WALLS";
             return "INT-WALLS";
         }
 
