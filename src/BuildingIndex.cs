@@ -297,20 +297,20 @@ namespace FentaLix
                         }
                     case "COMP":
                         {
-                            Guid cid2;
-                            if (!WallXData.TryReadId(ent, "COMP", out cid2)) break;
-                            string ck2 = "comp:" + cid2.ToString("N");
+                            Guid compId;
+                            if (!WallXData.TryReadId(ent, "COMP", out compId)) break;
+                            string compKey = "comp:" + compId.ToString("N");
                             // The first entity seen for a guid keeps the handle, so a later
                             // duplicate does not change which one the record points to.
-                            if (!handleByGuid.ContainsKey(ck2)) handleByGuid[ck2] = ent.Handle.ToString();
+                            if (!handleByGuid.ContainsKey(compKey)) handleByGuid[compKey] = ent.Handle.ToString();
                             break;
                         }
                     case "OPSYM":
                         Guid opSymId;
                         if (WallXData.TryReadSymbolId(ent, out opSymId))
                         {
-                            string ok = "op:" + opSymId.ToString("N");
-                            if (!handleByGuid.ContainsKey(ok)) handleByGuid[ok] = ent.Handle.ToString();
+                            string opKey = "op:" + opSymId.ToString("N");
+                            if (!handleByGuid.ContainsKey(opKey)) handleByGuid[opKey] = ent.Handle.ToString();
                         }
                         break;
                     default: break;
