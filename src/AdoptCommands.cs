@@ -182,8 +182,8 @@ namespace FentaLix
             var basePt = new Point3d(30000, -15000, 0);
             if (!MelbelixApp.Headless)
             {
-                var ppo2 = new PromptPointOptions("\nSample base point <30000,-15000>: ") { AllowNone = true };
-                PromptPointResult ppr = ed.GetPoint(ppo2);
+                var ppo = new PromptPointOptions("\nSample base point <30000,-15000>: ") { AllowNone = true };
+                PromptPointResult ppr = ed.GetPoint(ppo);
                 if (ppr.Status == PromptStatus.OK) basePt = ppr.Value;
                 else if (ppr.Status != PromptStatus.None) return;
             }
