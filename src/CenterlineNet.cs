@@ -256,12 +256,12 @@ namespace FentaLix
                     f.Nodes.Add(fromNode);
                     f.EdgeIdx.Add(curEdge);
 
-                    var benches = star[toNode];
-                    int pos = benches.FindIndex(t => t.E == curEdge && t.To == fromNode);
+                    var toStar = star[toNode];
+                    int pos = toStar.FindIndex(t => t.E == curEdge && t.To == fromNode);
                     // Taking the entry just before the reverse ray in CCW order turns to the next
                     // clockwise edge; at a dead end (one entry) this goes back along the same
                     // edge, so both sides of a dangling edge join one face.
-                    var next = benches[(pos - 1 + benches.Count) % benches.Count];
+                    var next = toStar[(pos - 1 + toStar.Count) % toStar.Count];
                     curEdge = next.E;
                     curSide = net.Edges[curEdge].A == toNode ? 0 : 1;
                     if (curEdge == e0 && curSide == side) break;
@@ -297,11 +297,11 @@ namespace FentaLix
         {
             // An edge is exterior only when its two sides bound faces of opposite sign; an edge
             // with both sides in one face, or between two rooms, counts as interior.
-            bool int_ = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed < 0) ||
+            bool outerSide = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed < 0) ||
                         (e.FaceBA >= 0 && net.Faces[e.FaceBA].Signed < 0);
-            bool ext = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed > 0) ||
+            bool roomSide = (e.FaceAB >= 0 && net.Faces[e.FaceAB].Signed > 0) ||
                        (e.FaceBA >= 0 && net.Faces[e.FaceBA].Signed > 0);
-            if (int_ && ext) return "EXT-WALLS";
+            if (outerSide && roomSide) return "EXT-WALLS";
             return "INT-WALLS";
         }
 

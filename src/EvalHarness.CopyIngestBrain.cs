@@ -105,7 +105,7 @@ namespace FentaLix
                 var copy = ToolRegistry.Execute("copy_objects", copyArgs);
                 if (copy.StartsWith("error")) return "copy failed: " + Trunc(copy);
 
-                bool urlWallMasterCopy = Txn.Run((tr, db) =>
+                bool wallMasterCopy = Txn.Run((tr, db) =>
                 {
                     var newMasters = WallBuilder.EnumerateMasters(tr, db);
                     // Every centerline vertex must lie inside 261500..267000. That accepts only
@@ -116,7 +116,7 @@ namespace FentaLix
                 var copyRoom = Txn.Run((tr, db) =>
                     RoomStore.LoadAll(tr, db).FirstOrDefault(x =>
                         x.Name == "Copy Room" && x.Seed.X > 261000));
-                bool urlFurnCopy = Txn.Run((tr, db) =>
+                bool furnCopy = Txn.Run((tr, db) =>
                     ComponentStore.LoadAll(tr, db).Any(c => c.Family == "sofa" &&
                         c.Position.X > 263000 && c.Position.X < 266000));
                 // The door reconstructed on the destination copy's host, near x ~ 263000.
@@ -147,9 +147,9 @@ namespace FentaLix
 
                 // All seven flags plus the "source untouched" phrase in the tool reply must hold.
                 // The message lists each flag so that a failure shows which part broke.
-                return Expect(refusedOk && urlWallMasterCopy && copyRoom != null && urlFurnCopy &&
+                return Expect(refusedOk && wallMasterCopy && copyRoom != null && furnCopy &&
                     copyOpening && sourceKept && compLinksCopy && copy.Contains("source untouched"),
-                    $"refused={refusedOk} walls={urlWallMasterCopy} room={copyRoom != null} furn={urlFurnCopy} " +
+                    $"refused={refusedOk} walls={wallMasterCopy} room={copyRoom != null} furn={furnCopy} " +
                     $"opening={copyOpening} srcKept={sourceKept} link={compLinksCopy}: {Trunc(copy)}");
             });
         }
@@ -164,24 +164,24 @@ namespace FentaLix
                 // Start from a fresh candidate model so that items staged by other cases cannot be
                 // picked up by the First() lookups below.
                 IngestSession.Current = new CandidateModel { SourceDesc = "eval tool session" };
-                var staged = ToolRegistry.Execute("ingest_stage", new JsonObject
+                var stagedWall = ToolRegistry.Execute("ingest_stage", new JsonObject
                 {
                     ["kind"] = "wall",
                     ["points"] = new JsonArray(new JsonArray(80000, 0), new JsonArray(86000, 0)),
                     ["width_mm"] = 230, ["role"] = "EXT-WALLS"
                 });
-                var dst = ToolRegistry.Execute("ingest_stage", new JsonObject
+                var stagedOpening = ToolRegistry.Execute("ingest_stage", new JsonObject
                 {
                     ["kind"] = "opening", ["x"] = 83000, ["y"] = 0, ["width_mm"] = 900
                 });
-                var str = ToolRegistry.Execute("ingest_stage", new JsonObject
+                var stagedRoom = ToolRegistry.Execute("ingest_stage", new JsonObject
                 {
                     ["kind"] = "room", ["name"] = "Tool room", ["room_type"] = "store",
                     ["points"] = new JsonArray(new JsonArray(80100, 100), new JsonArray(85900, 100),
                                                new JsonArray(85900, 3900), new JsonArray(80100, 3900))
                 });
-                if (staged.StartsWith("error") || dst.StartsWith("error") || str.StartsWith("error"))
-                    return "staging failed: " + Trunc(staged) + " | " + Trunc(dst) + " | " + Trunc(str);
+                if (stagedWall.StartsWith("error") || stagedOpening.StartsWith("error") || stagedRoom.StartsWith("error"))
+                    return "staging failed: " + Trunc(stagedWall) + " | " + Trunc(stagedOpening) + " | " + Trunc(stagedRoom);
 
                 var model = IngestSession.Current;
                 var room = model.Items.First(c => c.Kind == CandidateKind.Room);
@@ -224,7 +224,7 @@ namespace FentaLix
 
         // ── Brain package cases (v0.29.0): the rules knowledge base + the brain
         // toggle's prompt contract — everything here runs with no AutoCAD and no
-        // network (preflight #3, #4, #5).
+        // network.
 
         private static void BrainPureCases(Result r)
         {

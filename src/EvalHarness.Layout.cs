@@ -136,9 +136,9 @@ namespace FentaLix {
 
             Case(r, "layout: toilets stack back-to-back in ONE wet column, a plumbing hop from the kitchen", () => {
                 var plan = LayoutSample.Solve(LayoutSample.Brief2Bhk(), 0, 0);
-                var common = Am(plan, "Common Toilet");
-                var master = Am(plan, "Master Toilet");
-                var kitchen = Am(plan, "Kitchen");
+                var common = RoomBounds(plan, "Common Toilet");
+                var master = RoomBounds(plan, "Master Toilet");
+                var kitchen = RoomBounds(plan, "Kitchen");
                 // The two shafts share one column instead of sitting side by side.
                 bool sameColumn = Math.Abs(common.xMin - master.xMin) < 1 && Math.Abs(common.xMax - master.xMax) < 1;
                 // One shaft starts 115 mm past the other's end, on either side.
@@ -342,11 +342,10 @@ namespace FentaLix {
                 foreach (string name in new[] { "Master Bedroom", "Bedroom 2", "Common Toilet" }) {
                     var b = plan.Rooms.First(x => x.Name == name).Boundary;
                     var door = plan.Openings.First(o => o.Family == "door" && o.ToRoom == name);
-                    // Despite its name, cornerMax holds the distance from the door centre to the
-                    // nearest boundary vertex.
-                    double cornerMax = b.Min(q => q.DistanceTo(door.Center));
-                    if (cornerMax > 1000) {
-                        return $"'{name}' door is {cornerMax:0} mm from its nearest room corner (mid-wall again)";
+                    // The distance from the door centre to the nearest boundary vertex.
+                    double cornerDist = b.Min(q => q.DistanceTo(door.Center));
+                    if (cornerDist > 1000) {
+                        return $"'{name}' door is {cornerDist:0} mm from its nearest room corner (mid-wall again)";
                     }
                     if (door.HingeHint == null) {
                         return $"'{name}' door carries no hinge hint";
@@ -478,7 +477,7 @@ namespace FentaLix {
                 return Expect(tableOk && resynced && wasOff && rehidden, $"table={tableOk} resynced={resynced} bornHidden={wasOff} rehidden={rehidden} n={changed}");
             });
 
-            // ----------------------------------- 11. deliverable pt.2: corrections + library + bespoke
+            // ----------------------------------- 11. corrections + library + bespoke
             Case(r, "furnish: back-to-wall convention — WC faces the room, chairs face the table", () => {
                 MelbelixTypes.RegisterAll();
                 var wallReq = new SolveRequest {
@@ -571,7 +570,7 @@ namespace FentaLix {
                 var baseline = FurnishingTemplates.EffectiveItems(tpl);
                 // Without a counter preset, the kitchen template must list the itemised pieces,
                 // including sink and hob.
-                bool sellable = baseline.All(i => i.Role != "kitchen-counter") &&
+                bool baselineItemized = baseline.All(i => i.Role != "kitchen-counter") &&
                                 baseline.Any(i => i.Role == "sink") && baseline.Any(i => i.Role == "hob");
                 // A library kitchen-counter preset swaps the itemized run out.
                 TypeCatalog.Register(new PresetBlockType("kitchen-counter", "EVAL_KITCHEN_RUN", "eval kitchen",
@@ -582,15 +581,15 @@ namespace FentaLix {
                 try { swapped = FurnishingTemplates.EffectiveItems(tpl); }
                 finally { TypeCatalog.Unregister("kitchen-counter", "EVAL_KITCHEN_RUN"); }
                 // The fridge stays even when the counter replaces the run.
-                bool itemized = swapped.Any(i => i.Role == "kitchen-counter") &&
+                bool counterSwapped = swapped.Any(i => i.Role == "kitchen-counter") &&
                                 swapped.All(i => i.Role != "sink" && i.Role != "hob" &&
                                                  i.Role != "kitchen-base" && i.Role != "kitchen-overhead") &&
                                 swapped.Any(i => i.Role == "fridge");
                 // Validate runs after the preset is removed, and must still not flag the
                 // kitchen-counter role as unresolvable.
                 bool noOrphan = !FurnishingTemplates.Validate().Any(b => b.Role == "kitchen-counter");
-                return Expect(sellable && itemized && noOrphan,
-                    $"baseline={sellable} swapped={itemized} validateExempt={noOrphan}");
+                return Expect(baselineItemized && counterSwapped && noOrphan,
+                    $"baseline={baselineItemized} swapped={counterSwapped} validateExempt={noOrphan}");
             });
 
             Case(r, "presets: the library path is remembered machine-wide and vanishes honestly", () => {
