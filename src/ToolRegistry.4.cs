@@ -39,7 +39,7 @@ namespace FentaLix
                 // Boundary coordinates are in mm, so dividing the area by 1e6 gives square metres.
                 // For example, 12,500,000 mm² is reported as 12.50 m2.
                 if (found) return $"area tag added: {area / 1e6:0.00} m2";
-                // M6-OXREF-2: the room might sit in a floor xref — find it by HOST point
+                // The room might sit in a floor xref — find it by HOST point
                 // and write the tag back into that floor's own store
                 ProjectEdit.FloorHit fhOrNull = null;
                 Txn.Run((tr, db) => { fhOrNull = ProjectEdit.HitTest(tr, db, pt); });
@@ -72,7 +72,7 @@ namespace FentaLix
                 foreach (var r in RoomStore.LoadAll(tr, db))
                     if (r.Boundary.Count >= 3) { r.HasTag = true; r.TagLoc = RoomGeometry.Centroid(r.Boundary); RoomStore.Save(tr, db, r); RoomBuilder.Draw(tr, db, r); tagged++; }
             });
-            // M6-OXREF-2: also every floor xref's rooms
+            // Also every floor xref's rooms
             var files = new List<(string abs, string rel)>();
             // Several xrefs can point at the same floor file. Deduplicating on the absolute path,
             // ignoring case, makes each file get opened and tagged only once.
@@ -130,7 +130,7 @@ namespace FentaLix
             if (!FurnishingTemplates.Has(room.Type))
                 return $"error: room type '{room.Type}' has no furnishing template — pass room_type. Templated types: {string.Join(", ", FurnishingTemplates.RoomTypes)}";
             var tmpl = FurnishingTemplates.For(room.Type);
-            // M4.5-ROOMTAX: type override is written back into the room's store so the drawn tag
+            // Type override is written back into the room's store so the drawn tag
             // text and any later furnish_room calls see the corrected type
             if (rt.Length > 0)
             {
@@ -200,7 +200,7 @@ namespace FentaLix
             var skipped = new List<string>(res.Skipped); skipped.AddRange(unresolved.Select(u => u + " (no catalog entry)"));
             return $"furnished {RoomTaxonomy.Display(room.Type)}: placed {res.Placed.Count} item(s)"
                    + (hit != null ? $" in {hit.File}" : "")
-                   // M5-REPL: re-furnishing replaces the room's old items — say so up front
+                   // Re-furnishing replaces the room's old items — say so up front
                    + (replaced > 0 ? $" — REPLACED the room's {replaced} existing item(s) (furnish_room redraws a furnished room in place; entity counts may not change and that is expected)" : "")
                    + (skipped.Count > 0 ? "; skipped (didn't fit): " + string.Join(", ", skipped) : "")
                    + (note.Length > 0 ? "\n" + note : "");
@@ -213,7 +213,7 @@ namespace FentaLix
         private static string DrawStair(J a)
         {
             var corners = Pts(a, "corners");
-            // M4.5-STAIR-MENU: an empty corner list places the default U stair along an exterior wall
+            // An empty corner list places the default U stair along an exterior wall
             if (corners.Count == 0)
             {
                 var h = Num(a, "floor_height", Config.FloorToFloorHeight);
@@ -234,7 +234,7 @@ namespace FentaLix
             var side = Int(a, "side", 0);
             var shape = Str(a, "shape", "");
             if (shape.Length == 0) shape = "U";
-            // M6-OXREF-2: corners in host space -> the floor that owns them
+            // Corners in host space -> the floor that owns them
             ProjectEdit.FloorHit hitOrNull = null;
             // Only the first corner decides the owning floor. Every other corner is translated by
             // that same floor's offset.
@@ -286,23 +286,23 @@ namespace FentaLix
         private static string HatchArea(J a)
         {
             var pt = new Point3d(Num(a, "x", 0), Num(a, "y", 0), 0);
-            // M4.5-SVG-FILL: pattern may be an alias ("concrete") or sloppy casing —
+            // Pattern may be an alias ("concrete") or sloppy casing —
             // normalize before the name is reported back
             var pattern = Str(a, "pattern", "ANSI31").Trim().ToUpperInvariant();
             // The pattern is upper-cased before the alias check, so "concrete" in any casing maps
             // to AR-CONC.
             if (pattern == "CONCRETE") pattern = "AR-CONC";
             double scale = Num(a, "scale", Config.AnnotationScale);
-            // M4.5-SUBLAYER: optional colour; no color argument keeps the plain hatch
+            // Optional colour; no color argument keeps the plain hatch
             var color = Hatching.ColorIndexFor(Str(a, "color", ""));
             // A colour index of 0 or less means no recognised colour, so nothing about colour is
             // reported.
             string colorNote = color > 0 ? $", colour {Str(a, "color", "").Trim().ToLowerInvariant()}" : "";
-            // M4-HATCH-B: an explicit boundary — hatch mid-field with NO walls
+            // An explicit boundary — hatch mid-field with NO walls
             var corners = Pts(a, "corners");
             if (corners.Count >= 3)
             {
-                // M6-OXREF-2: place the hatch the same way the user picked the boundary — a click in
+                // Place the hatch the same way the user picked the boundary — a click in
                 // a floor xref's space lands in that floor's own file, NOT among host entities
                 ProjectEdit.FloorHit cHitOrNull = null;
                 // The first corner decides which floor gets the hatch. The whole polygon is then
@@ -327,7 +327,7 @@ namespace FentaLix
                 if (made <= 0) return "error: the hatch could not be built from those corners";
                 return $"hatched the given {corners.Count}-corner boundary with {pattern}{colorNote} on A-HATCH";
             }
-            // M4.5-HATCH-ROOM: a room's own boundary is a natural hatch boundary; it is checked
+            // A room's own boundary is a natural hatch boundary; it is checked
             // before the wall-loop trace
                 int roomMade = 0; string roomName = "";
                 Txn.Run((tr, db) =>
@@ -358,7 +358,7 @@ namespace FentaLix
                 });
                 if (roomMade > 0) return $"hatched room '{roomName}' with {pattern}{colorNote} in {fh.File}";
             }
-            // M6-OXREF-2: clicks inside a floor xref must hatch THAT floor (from its own file space)
+            // Clicks inside a floor xref must hatch THAT floor (from its own file space)
             if (fhOrNull != null)
             {
                 ProjectEdit.FloorHit fh = fhOrNull; var fp = pt - fh.Offset; int made = 0;
@@ -401,7 +401,7 @@ namespace FentaLix
             Txn.Run((tr, db) => { Annotation.ApplyDimVars(db); LayerStandards.EnsureLayer(tr, db, "A-DIMS"); Annotation.AddAligned(tr, db, p1, p2, loc); });
             return $"dimension added: {p1.DistanceTo(p2):0} mm";
         }
-        // M4-NOTE-C: plain tag/callout — text + leader, distinct from the room Tag tool and from
+        // Plain tag/callout — text + leader, distinct from the room Tag tool and from
         // dimensions (so the LLM stops picking add_dimension for "note this" requests)
         private static string AddTag(J a)
         {

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace FentaLix
 {
-    /// <summary>One wall keyed by the bug-032 key: handle (human-facing) + PropertyData
+    /// <summary>One wall keyed by handle (human-facing) + PropertyData
     /// UUID (machine-stable, survives handle drift). Centerline polyline + thickness.</summary>
     public sealed class WallInfo
     {
