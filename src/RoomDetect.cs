@@ -111,11 +111,11 @@ namespace FentaLix
             var tinyLoops = new List<string>();
             int alreadyCovered = 0;                      // re-detect: idempotent no-op
             int corridors = 0;
-            var corridorNames = new List<string>();
+            var createdLines = new List<string>();
             // Loops are fetched down to 0.4 m² so that pockets between 0.4 and 1.5 m² can be
             // reported. Larger ones become rooms.
-            var span = LoopsWithAreas(tr, db, MinPointedLoopMm2);
-            foreach (var (boundary, loopArea) in span)
+            var loops = LoopsWithAreas(tr, db, MinPointedLoopMm2);
+            foreach (var (boundary, loopArea) in loops)
             {
                 var cen = RoomGeometry.Centroid(boundary);
                 // Coverage is tested both ways: the loop centroid inside a room, or a room
@@ -147,7 +147,7 @@ namespace FentaLix
                 RoomStore.Save(tr, db, r);
                 RoomBuilder.Draw(tr, db, r);
                 created++;
-                corridorNames.Add("  '" + r.Name + "'" + (corridor ? " (corridor-shaped — retype if wrong)" : "")
+                createdLines.Add("  '" + r.Name + "'" + (corridor ? " (corridor-shaped — retype if wrong)" : "")
                     + $": {r.Area / 1e6:0.0} m2, {r.Doors.Count} door(s), centre ({cen.X:0},{cen.Y:0})");
             }
             string tiny = tinyLoops.Count == 0 ? "" : $"\n{tinyLoops.Count} enclosed loop(s) " +
@@ -169,7 +169,7 @@ namespace FentaLix
             var sb = new System.Text.StringBuilder();
             sb.AppendLine($"{created} room(s) created from the walls' enclosed loops" +
                           (alreadyCovered > 0 ? $" ({alreadyCovered} loop(s) already had rooms)" : "") + ":");
-            foreach (var l in corridorNames) sb.AppendLine(l);
+            foreach (var l in createdLines) sb.AppendLine(l);
             sb.Append("Names/types are defaults — set real ones per room with create_room " +
                       "(same corners, name/room_type) or ask the user; corridor typing " +
                       "feeds the circulation checks. Next: add_door for missing doors, " +
