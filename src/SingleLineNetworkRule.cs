@@ -86,7 +86,7 @@ namespace FentaLix
             // Area scales with the square of the unit; with f = 10, the 1.5e6 mm² threshold
             // becomes 15000 square units.
             double roomMinArea = MinRoomAreaMm2 / (f * f);
-            int namedFaces = 0;
+            int unnamedFaces = 0;
             // Only faces whose signed area is above the threshold become rooms, which drops small
             // closed scraps; loops with non-positive signed area are skipped as well.
             foreach (var face in net.Faces.Where(fc => fc.Signed > roomMinArea))
@@ -136,11 +136,11 @@ namespace FentaLix
                     textShapes.Remove(txt);
                     ctx.Consume(txt);
                 }
-                else namedFaces++;
+                else unnamedFaces++;
             }
-            if (namedFaces > 0)
+            if (unnamedFaces > 0)
                 ctx.Model.Notes.Add(string.Format(
-                    "{0} enclosed loop(s) have no label inside — the room(s) ", namedFaces) +
+                    "{0} enclosed loop(s) have no label inside — the room(s) ", unnamedFaces) +
                     "stay unnamed (fix in review or after build)");
 
             // Bridged gaps become openings on the wall they interrupt.
