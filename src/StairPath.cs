@@ -417,14 +417,14 @@ namespace FentaLix {
             }
 
             // Risers per flight from the tread walk, when it matches the flights.
-            var cornerTreads = FlightTreadCounts(centerline, going, width, System.Math.Max(1, totalRisers - 1));
+            var flightTreads = FlightTreadCounts(centerline, going, width, System.Math.Max(1, totalRisers - 1));
             int stairFlights = 0;
             foreach (var r in runs)
                 if (!r.Landing) stairFlights++;
-            if (cornerTreads.Count == stairFlights && stairFlights > 0) {
+            if (flightTreads.Count == stairFlights && stairFlights > 0) {
                 int fi = 0;
                 foreach (var r in runs)
-                    if (!r.Landing) r.Risers = System.Math.Max(1, cornerTreads[fi++] + 1);
+                    if (!r.Landing) r.Risers = System.Math.Max(1, flightTreads[fi++] + 1);
             }
 
             // Each flight climbs the way its leg runs along the run axis.
@@ -438,23 +438,23 @@ namespace FentaLix {
                 if (!r.Landing) r.Dir = fd < dirs.Count ? dirs[fd++] : 1;
 
             // Treads on connector legs: the rise the flights leave over goes on a landing.
-            var turnAxis = ConnectorTreadCount(centerline, going, width, System.Math.Max(1, totalRisers)) <= 0
+            var turnLanding = ConnectorTreadCount(centerline, going, width, System.Math.Max(1, totalRisers)) <= 0
                 ? null
                 : InteriorSplitLanding(runs) ?? InteriorLanding(runs);
-            if (turnAxis != null) {
+            if (turnLanding != null) {
                 int claimed = 0;
                 foreach (var r in runs)
                     if (!r.Landing) claimed += r.Risers;
-                int basementRisers = totalRisers - claimed;
+                int turnSteps = totalRisers - claimed;
                 // If the flights already claim the whole rise or more, the longest flight gives up
                 // enough that the landing keeps exactly one step. For example, with totalRisers 17
-                // and 18 claimed, basementRisers is -1, the flight loses 2 and the landing takes
+                // and 18 claimed, turnSteps is -1, the flight loses 2 and the landing takes
                 // 1, which totals 17.
-                if (basementRisers < 1) {           // claimed the whole rise: rob the flights
-                    AddToLongestFlight(runs, basementRisers - 1);
-                    basementRisers = 1;
+                if (turnSteps < 1) {           // claimed the whole rise: rob the flights
+                    AddToLongestFlight(runs, turnSteps - 1);
+                    turnSteps = 1;
                 }
-                turnAxis.Steps = basementRisers;
+                turnLanding.Steps = turnSteps;
             } else {
                 int claimed = 0;
                 foreach (var r in runs)
@@ -993,11 +993,11 @@ namespace FentaLix {
 
         private static void AddFloorSlab(FoldedResult res, Point3d at, int dir, double fl,
                                          double slabT, bool hatch, bool toward) {
-            // ey is an x coordinate, the far end of the slab along the section.
-            double ey = at.X + fl * dir;
+            // The far end of the slab along the section.
+            double endX = at.X + fl * dir;
             res.Boundaries.Add(new StairBoundary(
-                new[] { new Point3d(at.X, at.Y, 0), new Point3d(ey, at.Y, 0),
-                        new Point3d(ey, at.Y - slabT, 0),
+                new[] { new Point3d(at.X, at.Y, 0), new Point3d(endX, at.Y, 0),
+                        new Point3d(endX, at.Y - slabT, 0),
                         new Point3d(at.X, at.Y - slabT, 0) }, hatch || toward, hatch, "Floor"));
         }
 
