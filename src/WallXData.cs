@@ -187,7 +187,7 @@ namespace FentaLix
                     return true;
                 }
                 // back-compat: the full-record payload WITH the leading 1011 point.
-                if (v.Length >= 10 && v[3].Value is Point3d bc6id)
+                if (v.Length >= 10 && v[3].Value is Point3d leadingCenter)
                 {
                     rec = new OpeningRecord
                     {
@@ -199,7 +199,7 @@ namespace FentaLix
                         Width = Convert.ToDouble(v[8].Value),
                         Hand = Convert.ToInt16(v[9].Value)
                     };
-                    center = bc6id;
+                    center = leadingCenter;
                     return true;
                 }
                 // A short legacy payload (id plus point only) carries no record fields, so it is
