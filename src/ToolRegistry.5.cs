@@ -377,11 +377,11 @@ namespace FentaLix
                 // intact.
                 IngestSession.Current = model;
                 IngestOverlay.Show(model, -1);
-                string mriss = (imported.Length > 0 ? imported + "\n" : "") + model.Listing() +
+                string report = (imported.Length > 0 ? imported + "\n" : "") + model.Listing() +
                     "\nNOTHING is built yet — the ghosts show the solved layout (rooms are staged too, detect_rooms is NOT needed). " +
                     "Walk the user through the rooms and sizes above, adjust with ingest_review/ingest_stage if asked, and ONLY after their explicit go-ahead call ingest_build confirm=true. " +
                     "After building, run critique_plan and fix any FAIL findings before presenting.";
-                return mriss;
+                return report;
             }
             catch (InvalidOperationException ex)
             {
@@ -493,11 +493,11 @@ namespace FentaLix
             if (IngestBuilder.Plan(model).Count == 0)
                 return "error: no ACCEPTED candidates to build — accept them first (ingest_review action=accept / accept_all)";
             try { PresetLibrary.AutoImport(Core.Application.DocumentManager.MdiActiveDocument); } catch { /* never blocks a build */ }
-            string mriss = IngestBuilder.Build(model, false);
+            string report = IngestBuilder.Build(model, false);
             // A generated layout gets a nudge to run the critique gate before presenting it.
             if (model.SourceDesc.StartsWith("generated layout", StringComparison.OrdinalIgnoreCase))
-                mriss += "\nQUALITY GATE: run critique_plan now and fix any FAIL findings before presenting the design to the user.";
-            return mriss;
+                report += "\nQUALITY GATE: run critique_plan now and fix any FAIL findings before presenting the design to the user.";
+            return report;
         }
 
         private static string IngestTail(CandidateModel m) =>
