@@ -109,11 +109,11 @@ namespace FentaLix
                 bool off = ImagePlan.VerifyScale(pp, 38.1, out double corrected, out string note1);
                 // A scale of 21.0 already agrees with the dims. It must come back unchanged with a
                 // false return and a "verified" note.
-                bool ok  = ImagePlan.VerifyScale(pp, 21.0, out double kept, out string note2);
+                bool alsoFixed = ImagePlan.VerifyScale(pp, 21.0, out double kept, out string note2);
                 return Expect(off && Math.Abs(corrected - 21.2) < 0.7 && note1 != null && note1.Contains("SCALE CORRECTED")
-                        && !ok && Math.Abs(kept - 21) < 1e-9 && note2 != null && note2.Contains("verified"),
+                        && !alsoFixed && Math.Abs(kept - 21) < 1e-9 && note2 != null && note2.Contains("verified"),
                     $"corrected={off} c1={corrected:0.###} n1='{Trunc(note1 ?? "")}' " +
-                    $"alsoFixed={ok} c2={kept:0.###}");
+                    $"alsoFixed={alsoFixed} c2={kept:0.###}");
             }
 
             /// <summary>The user's rule: every wall is either vertical or horizontal —
