@@ -609,7 +609,7 @@ namespace FentaLix
             var sh = m.Target.Shift;
             foreach (var w in m.Walls)
                 foreach (var q in w.Centerline)
-                { var q2 = q; minX = Math.Min(minX, q2.X + sh.X); maxX = Math.Max(maxX, q2.X + sh.X); minY = Math.Min(minY, q2.Y + sh.Y); maxY = Math.Max(maxY, q2.Y + sh.Y); }
+                { minX = Math.Min(minX, q.X + sh.X); maxX = Math.Max(maxX, q.X + sh.X); minY = Math.Min(minY, q.Y + sh.Y); maxY = Math.Max(maxY, q.Y + sh.Y); }
             // A floor with no wall points gets a default 12 m square centred on the origin.
             return minX > maxX ? (new Point3d(-6000, -6000, 0), new Point3d(6000, 6000, 0)) : (new Point3d(minX, minY, 0), new Point3d(maxX, maxY, 0));
         }

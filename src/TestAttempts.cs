@@ -41,7 +41,7 @@ namespace FentaLix
                 {
                     // Any exception from Parse counts as failing closed. Only a successful parse
                     // fails this check, because a half plan would be drafted as if it were whole.
-                    var p = ImagePlan.Parse(cut);
+                    ImagePlan.Parse(cut);
                     return "truncated JSON was accepted as a plan (must fail closed)";
                 }
                 catch (Exception) { }

@@ -233,9 +233,8 @@ namespace FentaLix
                 // captured message is checked.
                 if (!ProjectEdit.EditFloor(hit.AbsPath, (t, fdb) => { var e = SetWallCenterline(t, fdb, filePick, filePts, newWidth); if (e != null) error = e; }))
                     return "error: wall edit in " + hit.File + " failed";
-                string r = error ?? $"wall centerline updated in {hit.File} ({newPts.Count} points); " + "the xref reloads automatically"
+                return error ?? $"wall centerline updated in {hit.File} ({newPts.Count} points); " + "the xref reloads automatically"
                     + (reflow.Count > 0 ? "\n" + string.Join("\n", reflow) : "");
-                return r;
             }
             // host drawing: edit the axis, then reflow the wall's cavity + join, with the wall
             // reactor paused (mirrors draw_wall's DrawWall path).
