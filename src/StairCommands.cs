@@ -50,7 +50,7 @@ namespace FentaLix
         /// exterior wall where the site rules hold, its landing in a corner of the wall and its
         /// entry facing back into the building.
         /// </summary>
-        public static string PlaceInSelection(Transaction tr, Database db, double h, double w)
+        public static string PlaceDefault(Transaction tr, Database db, double h, double w)
         {
             var sol = StairSolver.Solve(h, 0, w, "U");
             if (!sol.Ok) return "error: " + sol.Reason;
@@ -144,7 +144,7 @@ namespace FentaLix
             var pr = ed.GetPoint(po);
             if (pr.Status == PromptStatus.None)
             {
-                ed.WriteMessage("\n" + Txn.Run((tr, db) => PlaceInSelection(tr, db, h, w)));
+                ed.WriteMessage("\n" + Txn.Run((tr, db) => PlaceDefault(tr, db, h, w)));
                 return;
             }
             if (pr.Status != PromptStatus.OK) return;

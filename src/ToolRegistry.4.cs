@@ -222,7 +222,7 @@ namespace FentaLix
                 // The wall reactor is paused during auto-placement. The finally block resumes it
                 // even when the transaction throws.
                 WallReactor.Suspend();
-                try { Txn.Run((tr, db) => { auto = StairCommands.PlaceInSelection(tr, db, h, w); }); }
+                try { Txn.Run((tr, db) => { auto = StairCommands.PlaceDefault(tr, db, h, w); }); }
                 finally { WallReactor.Resume(); }
                 return auto;
             }
