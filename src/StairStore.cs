@@ -19,7 +19,7 @@ namespace FentaLix
         public double Riser, Going;
         public int Flight1Risers, Flight2Risers;
         public int Side = 1;
-        public int Rail = 4;
+        public int Rail = (int)RailMode.Auto;
         public List<Point3d> Path = new List<Point3d>();  // curved plan: centreline via points
         public List<StairPath.StairRun> Profile = new List<StairPath.StairRun>();  // height profile
 
