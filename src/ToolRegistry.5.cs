@@ -10,7 +10,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using ADB = Autodesk.AutoCAD.DatabaseServices;
-using DataType = System.ValueTuple<string, string, string>;
+using PropertySpec = System.ValueTuple<string, string, string>;
 
 namespace FentaLix
 {
@@ -506,7 +506,7 @@ namespace FentaLix
             "after the user's explicit go-ahead) materializes the accepted set";
 
         /// <summary>Schema properties plus two number-array settings.</summary>
-        private static JsonObject PropsWith2Arrays((string, string) arr1, (string, string) arr2, params DataType[] rest)
+        private static JsonObject PropsWith2Arrays((string, string) arr1, (string, string) arr2, params PropertySpec[] rest)
         {
             var o = Props(rest);
             foreach (var (key, desc) in new[] { arr1, arr2 })
