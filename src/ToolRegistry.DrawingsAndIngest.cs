@@ -10,7 +10,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using ADB = Autodesk.AutoCAD.DatabaseServices;
-using DataType = System.ValueTuple<string, string, string>;
+using PropertySpec = System.ValueTuple<string, string, string>;
 
 namespace FentaLix
 {
@@ -377,11 +377,11 @@ namespace FentaLix
                 // intact.
                 IngestSession.Current = model;
                 IngestOverlay.Show(model, -1);
-                string mriss = (imported.Length > 0 ? imported + "\n" : "") + model.Listing() +
+                string report = (imported.Length > 0 ? imported + "\n" : "") + model.Listing() +
                     "\nNOTHING is built yet — the ghosts show the solved layout (rooms are staged too, detect_rooms is NOT needed). " +
                     "Walk the user through the rooms and sizes above, adjust with ingest_review/ingest_stage if asked, and ONLY after their explicit go-ahead call ingest_build confirm=true. " +
                     "After building, run critique_plan and fix any FAIL findings before presenting.";
-                return mriss;
+                return report;
             }
             catch (InvalidOperationException ex)
             {
@@ -493,11 +493,11 @@ namespace FentaLix
             if (IngestBuilder.Plan(model).Count == 0)
                 return "error: no ACCEPTED candidates to build — accept them first (ingest_review action=accept / accept_all)";
             try { PresetLibrary.AutoImport(Core.Application.DocumentManager.MdiActiveDocument); } catch { /* never blocks a build */ }
-            string mriss = IngestBuilder.Build(model, false);
+            string report = IngestBuilder.Build(model, false);
             // A generated layout gets a nudge to run the critique gate before presenting it.
             if (model.SourceDesc.StartsWith("generated layout", StringComparison.OrdinalIgnoreCase))
-                mriss += "\nQUALITY GATE: run critique_plan now and fix any FAIL findings before presenting the design to the user.";
-            return mriss;
+                report += "\nQUALITY GATE: run critique_plan now and fix any FAIL findings before presenting the design to the user.";
+            return report;
         }
 
         private static string IngestTail(CandidateModel m) =>
@@ -506,7 +506,7 @@ namespace FentaLix
             "after the user's explicit go-ahead) materializes the accepted set";
 
         /// <summary>Schema properties plus two number-array settings.</summary>
-        private static JsonObject PropsWith2Arrays((string, string) arr1, (string, string) arr2, params DataType[] rest)
+        private static JsonObject PropsWith2Arrays((string, string) arr1, (string, string) arr2, params PropertySpec[] rest)
         {
             var o = Props(rest);
             foreach (var (key, desc) in new[] { arr1, arr2 })
