@@ -52,6 +52,16 @@ namespace FentaLix
             bool clarifyFirst = ClarifyGates(intent);
             int selfTests = 0;
             bool checkpointed = false;
+            // The checkpoint is flagged before the attempt, so a failed checkpoint is reported
+            // once and is not retried on a later round.
+            void Checkpoint(string tool)
+            {
+                checkpointed = true;
+                string cp;
+                try { cp = MainThread.Invoke(() => Checkpoints.Take(tool)); }
+                catch (Exception e) { cp = "checkpoint failed: " + e.Message; }
+                onEvent(new JsonObject { ["type"] = "note", ["text"] = cp });
+            }
             // A reasoning model plans in text BETWEEN tool rounds ("multi-pass refinement"), so its
             // multi-element turns (sweep → label → verify of each) legitimately need more rounds
             // than the non-reasoning budget.
@@ -101,19 +111,10 @@ namespace FentaLix
                 // at resolve_target, and gets the ask-the-user fallback if it can't disambiguate.
                 // Checkpoint once, at the first mutating tool of an executing turn: a durable
                 // .dwg.bak the user can restore from (CCUNDO). Main-thread; best-effort.
+                // First() cannot throw here because anyMutating guarantees that at least one name
+                // in the batch is mutating.
                 if (anyMutating && !clarifyFirst && !checkpointed)
-                {
-                    // This is set before the attempt, so a failed checkpoint is reported once and
-                    // is not retried on a later round.
-                    checkpointed = true;
-                    // First() cannot throw here because anyMutating guarantees that at least one
-                    // name in the batch is mutating.
-                    var firstMut = tools.Select(Name).First(ToolRegistry.IsMutating);
-                    string cp;
-                    try { cp = MainThread.Invoke(() => Checkpoints.Take(firstMut)); }
-                    catch (Exception e) { cp = "checkpoint failed: " + e.Message; }
-                    onEvent(new JsonObject { ["type"] = "note", ["text"] = cp });
-                }
+                    Checkpoint(tools.Select(Name).First(ToolRegistry.IsMutating));
                 // Taken after the checkpoint and before any tool runs, so the comparison covers
                 // only this batch's effects.
                 string before = anyMutating ? Metrics() : "";
@@ -135,14 +136,7 @@ namespace FentaLix
                     {
                         // The gate can open mid-batch, so the checkpoint is also taken here,
                         // before the first mutating tool that actually runs.
-                        if (!checkpointed && ToolRegistry.IsMutating(name))
-                        {
-                            checkpointed = true;
-                            string cp;
-                            try { cp = MainThread.Invoke(() => Checkpoints.Take(name)); }
-                            catch (Exception e) { cp = "checkpoint failed: " + e.Message; }
-                            onEvent(new JsonObject { ["type"] = "note", ["text"] = cp });
-                        }
+                        if (!checkpointed && ToolRegistry.IsMutating(name)) Checkpoint(name);
                         res = SafeExecute(name, input);
                     }
                     // Error detection is purely textual. Any result whose trimmed text starts with
