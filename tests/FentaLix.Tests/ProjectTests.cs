@@ -29,6 +29,16 @@ namespace FentaLix.Tests
             ((BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead))
                 .Cast<ObjectId>().ToArray();
 
+        /// <summary>Reads the drawing file as it stands on disk.</summary>
+        static void ReadFile(string path, Action<Transaction, Database> read)
+        {
+            using (var db = new Database(false, true))
+            {
+                db.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, false, null);
+                using (var tr = db.TransactionManager.StartTransaction()) read(tr, db);
+            }
+        }
+
         [Fact]
         public void Two_floors_get_their_files_their_xrefs_and_the_manifest_and_a_rerun_changes_nothing()
         {
@@ -67,12 +77,8 @@ namespace FentaLix.Tests
                 Txn.AppendToModelSpace(tr, db, new Line(new Point3d(1000, 0, 0), new Point3d(5000, 2000, 0))));
 
             Assert.True(ok);
-            using (var file = new Database(false, true))
-            {
-                file.ReadDwgFile(hit.AbsPath, FileOpenMode.OpenForReadAndAllShare, false, null);
-                using (var tr = file.TransactionManager.StartTransaction())
-                    Assert.Equal(new Point3d(1000, 0, 0), ModelSpaceOf(tr, file).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>().Single().StartPoint);
-            }
+            ReadFile(hit.AbsPath, (tr, file) =>
+                Assert.Equal(new Point3d(1000, 0, 0), ModelSpaceOf(tr, file).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>().Single().StartPoint));
             // In the host the line sits where it was drawn: file coordinates + the xref's insert.
             var ext = Cad.ModelSpace<BlockReference>().Single(b => b.Position.X == 40000).GeometricExtents;
             Assert.Equal(new Point3d(41000, 0, 0), ext.MinPoint);
@@ -129,17 +135,13 @@ namespace FentaLix.Tests
             Assert.Contains("drawn into Tower-L1.dwg", said);
             Assert.Contains("door placed in Tower-L1.dwg: single-swing, width 900", said);
             Assert.Empty(WallTests.Masters());
-            using (var floor = new Database(false, true))
+            ReadFile(Path.Combine(dir, "Tower-L1.dwg"), (tr, floor) =>
             {
-                floor.ReadDwgFile(Path.Combine(dir, "Tower-L1.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
-                using (var tr = floor.TransactionManager.StartTransaction())
-                {
-                    var wall = WallBuilder.EnumerateMasters(tr, floor).Single();
-                    Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(5000, 0, 0) }, wall.Centerline);
-                    var door = OpeningStore.LoadAll(tr, floor).Single();
-                    Assert.Equal((wall.Id, 2000.0), (door.HostId, door.PosDist));
-                }
-            }
+                var wall = WallBuilder.EnumerateMasters(tr, floor).Single();
+                Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(5000, 0, 0) }, wall.Centerline);
+                var door = OpeningStore.LoadAll(tr, floor).Single();
+                Assert.Equal((wall.Id, 2000.0), (door.HostId, door.PosDist));
+            });
         }
 
         [Fact]
@@ -160,16 +162,12 @@ namespace FentaLix.Tests
             Assert.Contains("saved back into Tower-L1.dwg", said);
             Assert.False(ProjectEdit.InRefEdit());
             Assert.Empty(Cad.ModelSpace<Line>());
-            using (var floor = new Database(false, true))
+            ReadFile(Path.Combine(dir, "Tower-L1.dwg"), (tr, floor) =>
             {
-                floor.ReadDwgFile(Path.Combine(dir, "Tower-L1.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
-                using (var tr = floor.TransactionManager.StartTransaction())
-                {
-                    var lines = ModelSpaceOf(tr, floor).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>().ToList();
-                    Assert.Contains(lines, l => l.StartPoint == new Point3d(0, 3000, 0));
-                    Assert.Single(WallBuilder.EnumerateMasters(tr, floor));
-                }
-            }
+                var lines = ModelSpaceOf(tr, floor).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>().ToList();
+                Assert.Contains(lines, l => l.StartPoint == new Point3d(0, 3000, 0));
+                Assert.Single(WallBuilder.EnumerateMasters(tr, floor));
+            });
         }
 
         [Fact]
@@ -193,13 +191,10 @@ namespace FentaLix.Tests
                 "CCSECTION", "39000,0", "46000,0", "North", "40000,-30000");
             Func<string[]> drawn = () =>
             {
-                using (var db = new Database(false, true))
-                {
-                    db.ReadDwgFile(floor, FileOpenMode.OpenForReadAndAllShare, false, null);
-                    using (var tr = db.TransactionManager.StartTransaction())
-                        return ModelSpaceOf(tr, db).Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
-                            .Select(e => e.GetType().Name + " " + WallXData.Marker(e)).OrderBy(t => t).ToArray();
-                }
+                string[] names = null;
+                ReadFile(floor, (tr, db) => names = ModelSpaceOf(tr, db).Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
+                    .Select(e => e.GetType().Name + " " + WallXData.Marker(e)).OrderBy(t => t).ToArray());
+                return names;
             };
             var before = drawn();
 
@@ -266,12 +261,8 @@ namespace FentaLix.Tests
             string said = Cad.Type("CCROOM", "42000,1500", "Bedroom", "Guest");
 
             Assert.Contains("Room created in Tower-L1.dwg: 10.64 m²", said);
-            using (var floor = new Database(false, true))
-            {
-                floor.ReadDwgFile(Path.Combine(dir, "Tower-L1.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
-                using (var tr = floor.TransactionManager.StartTransaction())
-                    Assert.Equal(new Point3d(100, 100, 0), RoomStore.LoadAll(tr, floor).Single().Boundary[0]);
-            }
+            ReadFile(Path.Combine(dir, "Tower-L1.dwg"), (tr, floor) =>
+                Assert.Equal(new Point3d(100, 100, 0), RoomStore.LoadAll(tr, floor).Single().Boundary[0]));
         }
 
         [Fact]
@@ -284,12 +275,8 @@ namespace FentaLix.Tests
 
             Assert.Contains("(saved into Tower-L0.dwg", said);
             Assert.Empty(RoomTests.Rooms());
-            using (var floor = new Database(false, true))
-            {
-                floor.ReadDwgFile(Path.Combine(dir, "Tower-L0.dwg"), FileOpenMode.OpenForReadAndAllShare, false, null);
-                using (var tr = floor.TransactionManager.StartTransaction())
-                    Assert.Equal("conference", RoomStore.LoadAll(tr, floor).Single().Type);
-            }
+            ReadFile(Path.Combine(dir, "Tower-L0.dwg"), (tr, floor) =>
+                Assert.Equal("conference", RoomStore.LoadAll(tr, floor).Single().Type));
         }
     }
 }
