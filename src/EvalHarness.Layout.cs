@@ -406,11 +406,11 @@ namespace FentaLix {
             Case(r, "tags: name-only title; L×W for rectangles, area for irregular; drafting style", () => {
                 MelbelixTypes.RegisterAll();
                 // The working database is swapped for text creation and restored in finally, even
-                // if drawing throws. The using declarations dispose db at the end of the try
-                // block, before finally runs.
+                // if drawing throws. db is declared outside the try, so it is disposed only after
+                // finally has restored the prior working database.
                 var prior = HostApplicationServices.WorkingDatabase;
+                using var db = new Database(true, true);
                 try {
-                    using var db = new Database(true, true);
                     using var tr = db.TransactionManager.StartTransaction();
                     HostApplicationServices.WorkingDatabase = db;
                     // Rectangle room: the title reads the name only, with its L x W beneath.

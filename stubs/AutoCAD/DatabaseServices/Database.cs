@@ -112,6 +112,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Vars["INSUNITS"] = 4; Vars["MEASUREMENT"] = 1; Vars["LTSCALE"] = 1.0; Vars["CLAYER"] = "0"; Vars["TEXTSIZE"] = 2.5;
         }
 
+        // AutoCAD goes down when the working database is disposed under it; here the dispose is refused.
+        protected override void DeleteUnmanagedObject()
+        {
+            if (HostApplicationServices.WorkingDatabase == this)
+                throw new Runtime.Exception(ErrorStatus.NotApplicable, "the working database was disposed");
+        }
+
         // ---- object registry ----
         internal ObjectId Register(DBObject o)
         {
