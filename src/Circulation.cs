@@ -49,13 +49,13 @@ namespace FentaLix
             if (!string.IsNullOrWhiteSpace(type)
                 && RoomTaxonomy.IsKnownRoomType(type))
                 return type;
-            // Order matters: "master" is tested before "bed", so "Master Bedroom" resolves to
-            // master-bed rather than bedroom.
+            // Order matters: the toilet words are tested first, so "Master Bathroom" is a toilet,
+            // and "master" before "bed", so "Master Bedroom" resolves to master-bed rather than bedroom.
             string n = (name ?? "").ToLowerInvariant();
-            if (n.Contains("master")) return "master-bed";
-            if (n.Contains("bed")) return "bedroom";
             if (n.Contains("toilet") || n.Contains("bath")
                 || n.Contains("wc")) return "toilet";
+            if (n.Contains("master")) return "master-bed";
+            if (n.Contains("bed")) return "bedroom";
             if (n.Contains("kitchen")) return "kitchen";
             if (n.Contains("corridor") || n.Contains("passage")
                 || n.Contains("lobby") || n.Contains("foyer")

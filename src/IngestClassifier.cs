@@ -420,9 +420,9 @@ namespace FentaLix
     {
         private static readonly (string Word, string Type)[] TypeWords =
         {
-            ("MASTER", "master-bed"),
+            ("TOILET", "toilet"), ("BATH", "toilet"), ("WC", "toilet"), ("MASTER", "master-bed"),
             ("BED", "bedroom"), ("LIVING", "living"), ("LOUNGE", "living"), ("DINING", "dining"),
-            ("KITCHEN", "kitchen"), ("TOILET", "toilet"), ("BATH", "toilet"), ("WC", "toilet"), ("WASH", "toilet"),
+            ("KITCHEN", "kitchen"), ("WASH", "toilet"),
             ("BALCONY", "balcony"), ("STUDY", "study"), ("STORE", "store"), ("OFFICE", "office"),
             ("CORRIDOR", "corridor"), ("PASSAGE", "corridor"), ("LOBBY", "corridor"), ("HALL", "corridor")
         };
@@ -432,8 +432,8 @@ namespace FentaLix
         internal static string Match(string text)
         {
             string t = (text ?? "").ToUpperInvariant();
-            // The first word in list order wins. MASTER comes before BED, so "MASTER BEDROOM" maps
-            // to master-bed. No match returns null.
+            // The first word in list order wins. TOILET, BATH and WC come first, so "MASTER BATH" maps to
+            // toilet, and MASTER before BED, so "MASTER BEDROOM" maps to master-bed. No match returns null.
             return TypeWords.FirstOrDefault(tw => t.Contains(tw.Word)).Type;
         }
 

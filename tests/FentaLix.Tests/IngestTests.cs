@@ -104,12 +104,12 @@ namespace FentaLix.Tests
                   L(7750, 4750, 4060, 4750), L(3940, 4750, 250, 4750), L(250, 4750, 250, 250),
                   L(3940, 250, 3940, 4750), L(4060, 250, 4060, 4750),
                   new DBText { TextString = "LIVING", Position = new Point3d(2000, 2500, 0) },
-                  new DBText { TextString = "KITCHEN", Position = new Point3d(6000, 2500, 0) });
+                  new DBText { TextString = "MASTER BATH", Position = new Point3d(6000, 2500, 0) });
 
             Cad.Type("CCADOPT", "CCINGESTREVIEW", "All", "CCINGESTBUILD", "Yes");
 
             Assert.Equal(new[] { 120.0, 250, 250, 250, 250 }, WallTests.Masters().Select(w => Math.Round(w.Width)).OrderBy(w => w));
-            Assert.Equal(2, Cad.Read(tr => RoomStore.LoadAll(tr, Cad.Db)).Count);
+            Assert.Equal(new[] { "living", "toilet" }, Cad.Read(tr => RoomStore.LoadAll(tr, Cad.Db)).Select(r => r.Type).OrderBy(t => t));
         }
 
         [Fact]

@@ -178,9 +178,11 @@ namespace FentaLix.Tests
         [InlineData("toilet", 1000, 700, null)]
         [InlineData("toilet", 1000, 699, "toilet door @(4000,3000) is 699 mm — under the 700 mm minimum")]
         [InlineData("toilet", 899, 700, "entrance door @(2000,0) is 899 mm — under the 900 mm minimum")]
-        public void Circulation_a_door_just_under_its_minimum_is_named_by_what_it_serves(string typeB, double entrance, double inner, string violation)
+        [InlineData("", 1000, 699, "toilet door @(4000,3000) is 699 mm — under the 700 mm minimum", "Master Bathroom")]
+        public void Circulation_a_door_just_under_its_minimum_is_named_by_what_it_serves(string typeB, double entrance, double inner, string violation, string nameB = "B")
         {
             var m = TwoRooms(typeB, out Guid wall);
+            m.Rooms[1].Name = nameB;
             m.Openings[0].Width = entrance;
             CirculationSample.Door(m, wall, 4000, 3000, inner);
 
